@@ -46,7 +46,9 @@ public enum BracketState
     Armed,
     Triggering,
     Closed,
-    Canceled
+    Canceled,
+    Trailing,
+    Failed
 }
 
 /// <summary>

@@ -18,9 +18,11 @@ public sealed class OrderRecord
     public DateTime? ExpireTimeUtc;
     public double MinQty, DisplayQty;
     public string ExecInst = string.Empty, Text = string.Empty;
+    /// <summary>Mid price of the symbol when the order was sent; 0 when no quote was cached.</summary>
+    public double ArrivalMark;
     /// <summary>
-    /// Only PendingNew and Accepted count as working. Every other status, including any added
-    /// later, reads as not working.
+    /// A sent or acknowledged order is stored as New, and only New counts as working. Every other
+    /// status reads as not working.
     /// </summary>
-    public bool Working => Status is OrderStatus.PendingNew or OrderStatus.Accepted;
+    public bool Working => Status is OrderStatus.New;
 }

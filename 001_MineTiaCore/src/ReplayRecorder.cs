@@ -13,3 +13,10 @@ public readonly record struct ReplayEvent(
     double         Px,
     double         Qty,
     ReplayEventKind Kind);
+
+/// <summary>What a recorded order event was: a fill or a cancel.</summary>
+public enum ReplayEventKind
+{
+    Fill,
+    Cancel
+}

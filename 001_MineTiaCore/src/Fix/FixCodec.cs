@@ -122,13 +122,16 @@ public static class FixCodec
         public string Sender = string.Empty;
         public string Target = string.Empty;
         public int SeqNum;
-        public readonly List<(int tag, string val)> Fields = new();
+        public readonly List<(int Tag, string Value)> Fields = new();
 
         public string? First(int tag) { foreach (var (t, v) in Fields) if (t == tag) return v; return null; }
         public int Int(int tag, int fallback = 0) => int.TryParse(First(tag), NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : fallback;
         public double Double(int tag, double fallback = 0) => double.TryParse(First(tag), NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : fallback;
-        public string Preview() => string.Join('|', Fields.Select(f => $"{f.tag}={f.val}"));
+        public string Preview() => string.Join('|', Fields.Select(f => $"{f.Tag}={f.Value}"));
     }
+
+    /// <summary>The tag numbers, under the codec's name: the same constants as <see cref="FixTags"/>.</summary>
+    public abstract class Tag : FixTags;
 
     /// <summary>Stateful TCP framer: accumulates bytes, emits complete messages using 9=.</summary>
     public sealed class Framer

@@ -134,8 +134,8 @@ public sealed class AlertEngine : IDisposable
                 {
                     // Fires on the edge only. For above with level 1.2000: prev 1.1999 and mid
                     // 1.2000 fires, but prev 1.2000 and mid 1.2001 does not. Any condition other
-                    // than PriceAbove is tested as below.
-                    var crossed = r.Condition == AlertCondition.PriceAbove ? prev < r.Price && mid >= r.Price
+                    // than CrossesAbove is tested as below.
+                    var crossed = r.Condition == AlertCondition.CrossesAbove ? prev < r.Price && mid >= r.Price
                                                                            : prev > r.Price && mid <= r.Price;
                     if (crossed) FirePrice(r, mid, q.Digits);
                 }
@@ -152,7 +152,7 @@ public sealed class AlertEngine : IDisposable
 
     private void FirePrice(AlertRule rule, double mid, int digits)
     {
-        var dir = rule.Condition == AlertCondition.PriceAbove ? "above" : "below";
+        var dir = rule.Condition == AlertCondition.CrossesAbove ? "above" : "below";
         // Uses the quote's digits, at least one; digits 5 gives 1.23450. The invariant culture
         // keeps a dot separator.
         var level = rule.Price.ToString("0." + new string('0', Math.Max(1, digits)), CultureInfo.InvariantCulture);

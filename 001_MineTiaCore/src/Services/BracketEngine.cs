@@ -128,9 +128,9 @@ public sealed class BracketEngine : IDisposable
             var positionId = b.PositionId.Length == 0 ? null : b.PositionId;
             var order = await _mgr.PlaceOrderAsync(b.AccountId, b.Symbol, side, b.Qty, "Market",
                 0, "GTC", positionId).ConfigureAwait(false);
-            // Once sent, the bracket is finished. A null order marks it Failed, and it is not
-            // retried.
-            b.State = order is null ? BracketState.Failed : BracketState.Canceled;
+            // Once sent, the bracket is finished and Closed. A null order marks it Failed, and it is
+            // not retried.
+            b.State = order is null ? BracketState.Failed : BracketState.Closed;
             if (order is null) b.FiredLeg = BracketLeg.None;
             _store.Save(b);
         }

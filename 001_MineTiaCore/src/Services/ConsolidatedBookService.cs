@@ -1,4 +1,3 @@
-using MineTia.Core.Models;
 
 namespace MineTia.Core.Services;
 

@@ -60,8 +60,8 @@ public sealed class FillQualityService : IDisposable
                 // Relative to the arrival mark: mark 1.1000 and raw 0.00011 give 1.0.
                 slipPips   = raw / o.ArrivalMark * 10000;
             }
-            double latencyMs = (o.SentUtc != default)
-                ? (o.UpdatedUtc - o.SentUtc).TotalMilliseconds
+            double latencyMs = (o.CreatedUtc != default)
+                ? (o.UpdatedUtc - o.CreatedUtc).TotalMilliseconds
                 : 0;
             // An update stamped before the send would give negative latency, so it is clamped to
             // 0.

@@ -55,7 +55,7 @@ public sealed class FixSessionManager : IAsyncDisposable
         // The running state must be read before the old session is removed and stopped. Any state
         // other than these three leaves the new session stopped.
         var wasRunning = existed
-                         && Get(acc.Id)!.State is FixSessionState.LoggedOn or FixSessionState.Connected or FixSessionState.Connecting;
+                         && Get(acc.Id)!.State is FixSessionState.LoggedOn or FixSessionState.LogonSent or FixSessionState.Connecting;
         _db.SaveAccount(acc);
         if (existed)
         {
@@ -232,8 +232,8 @@ public sealed class FixSessionManager : IAsyncDisposable
         var tags = new FixSession.AdvancedOrderTags(
             StopPx:        req.StopPx,
             ExpireTimeUtc: req.Tif == "GTD" ? req.ExpireTimeUtc : null,
-            MinQty:        req.MinQty > 0 ? req.MinQty * contractSize : 0,
-            DisplayQty:    req.DisplayQty > 0 ? req.DisplayQty * contractSize : 0,
+            MinQtyUnits:   req.MinQty > 0 ? req.MinQty * contractSize : 0,
+            DisplayQtyUnits: req.DisplayQty > 0 ? req.DisplayQty * contractSize : 0,
             ExecInst:      req.ExecInst ?? "",
             Text:          req.Text ?? "");
         var id = await t.SendOrderAsync(sym.WireId, req.Side, contractQty, req.Type, req.Price, req.Tif,
@@ -248,7 +248,8 @@ public sealed class FixSessionManager : IAsyncDisposable
             ExpireTimeUtc = req.Tif == "GTD" ? req.ExpireTimeUtc : null,
             MinQty = req.MinQty, DisplayQty = req.DisplayQty,
             ExecInst = req.ExecInst ?? "", Text = req.Text ?? "",
-            CreatedUtc = DateTime.UtcNow, UpdatedUtc = DateTime.UtcNow
+            CreatedUtc = DateTime.UtcNow, UpdatedUtc = DateTime.UtcNow,
+            ArrivalMark = _md?.Get(accountId, sym.WireId)?.Mid ?? 0
         });
         return rec;
     }

@@ -1,5 +1,4 @@
 using MineTia.Core.Fix;
-using MineTia.Core.Stores;
 namespace MineTia.Core.Services;
 /// <summary>
 /// Turns the net-position book + the live mark into "where is the risk
