@@ -9,13 +9,16 @@ public static class DemoAccounts
 {
     /// <summary>
     /// Both entries carry placeholder passwords and AutoConnect on. Names are the match key for
-    /// EnsureDefaultsAsync, so renaming one makes it seed a second row.
+    /// EnsureDefaultsAsync, so renaming one makes it seed a second row. The environment variable
+    /// OBVETO_DEMO_HOST, when set, replaces the host of both.
     /// </summary>
-    public static IEnumerable<FixAccount> Defaults() => new[]
+    public static IEnumerable<FixAccount> Defaults() => Defaults(Environment.GetEnvironmentVariable("OBVETO_DEMO_HOST"));
+
+    static IEnumerable<FixAccount> Defaults(string? host) => new[]
     {
         new FixAccount
         {
-            Name = "cTrader 1000001", Host = "demo-uk-eqx-01.p.c-trader.com", Port = 5201,
+            Name = "cTrader 1000001", Host = host ?? "demo-uk-eqx-01.p.c-trader.com", Port = 5201,
             SenderCompId = "demo.ctrader.1000001", TargetCompId = "cServer",
             Username = "1000001", Password = "CHANGE_ME",
             SenderSubId = "QUOTE", TargetSubId = "QUOTE", SeparateTradeSession = true,
@@ -24,7 +27,7 @@ public static class DemoAccounts
         },
         new FixAccount
         {
-            Name = "HFTBridge SR Global", Host = "203.0.113.10", Port = 9401,
+            Name = "HFTBridge SR Global", Host = host ?? "203.0.113.10", Port = 9401,
             SenderCompId = "hftbridge.demo-user-01", TargetCompId = "HFTbridge",
             Username = "demo-user-01", Password = "CHANGE_ME",
             SenderSubId = "QUOTE", TargetSubId = "QUOTE", SeparateTradeSession = true,
