@@ -7,7 +7,7 @@ public sealed class AlertRule
     public long AccountId;
     /// <summary>What kind of event trips this rule.</summary>
     public AlertCondition Condition;
-    /// <summary>Trigger price for <see cref="AlertCondition.PriceAbove"/> / <see cref="AlertCondition.PriceBelow"/>.</summary>
+    /// <summary>Trigger price for <see cref="AlertCondition.CrossesAbove"/> / <see cref="AlertCondition.CrossesBelow"/>.</summary>
     public double Price;
     /// <summary>
     /// May start empty. AlertEngine then fills it from the first quote matched by Symbol and saves

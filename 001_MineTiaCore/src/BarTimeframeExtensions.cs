@@ -13,6 +13,8 @@ public static class BarTimeframeExtensions
         BarTimeframe.M1 => 60,
         BarTimeframe.M5 => 300,
         BarTimeframe.M15 => 900,
+        BarTimeframe.S1 => 1,
+        BarTimeframe.H1 => 3600,
         _ => 0,
     };
 
@@ -23,6 +25,8 @@ public static class BarTimeframeExtensions
         BarTimeframe.M1 => "1m",
         BarTimeframe.M5 => "5m",
         BarTimeframe.M15 => "15m",
+        BarTimeframe.S1 => "1s",
+        BarTimeframe.H1 => "1h",
         _ => "?",
     };
 }

@@ -80,7 +80,9 @@ public enum BarTimeframe
     S5,
     M1,
     M5,
-    M15
+    M15,
+    S1,
+    H1
 }
 
 /// <summary>

@@ -15,6 +15,8 @@ internal class Program
         // never gain a locale decimal comma.
         System.Globalization.CultureInfo.DefaultThreadCurrentCulture    = System.Globalization.CultureInfo.InvariantCulture;
         System.Globalization.CultureInfo.DefaultThreadCurrentUICulture  = System.Globalization.CultureInfo.InvariantCulture;
+        // Unhandled exceptions are written to the crash log under the application data folder.
+        CrashLogger.Install();
         var builder = PhotinoBlazorAppBuilder.CreateDefault(args);
 
         // Quiet framework logging — silences the TLS / framing exception stream
@@ -34,15 +36,15 @@ internal class Program
             sp.GetRequiredService<OrderStore>(),
             Environment.GetEnvironmentVariable("OBVETO_DUCKDB")));
         builder.Services.AddSingleton<FixSessionManager>();
-        // The demo test and the digits lookup resolve the session on each call; an unknown session
-        // counts as non-demo with zero digits.
+        // The hedging test and the digits lookup resolve the session on each call; an unknown
+        // session counts as non-hedging with zero digits.
         builder.Services.AddSingleton(sp => {
             var mgr = sp.GetRequiredService<FixSessionManager>();
             return new PnlService(
                 sp.GetRequiredService<OrderStore>(),
                 sp.GetRequiredService<MarketDataStore>(),
                 sp.GetRequiredService<ConfigDb>(),
-                id => mgr.Get(id)?.Account.AccountMode == AccountMode.Demo,
+                id => mgr.Get(id)?.Account.AccountMode == AccountMode.Hedging,
                 (id, sym) => mgr.Get(id)?.FindByName(sym)?.Digits ?? 0);
         });
         // Same lookups as the profit and loss service, so both classify sessions and round prices
@@ -52,7 +54,7 @@ internal class Program
             return new RiskHeatmapService(
                 sp.GetRequiredService<OrderStore>(),
                 sp.GetRequiredService<MarketDataStore>(),
-                id => mgr.Get(id)?.Account.AccountMode == AccountMode.Demo,
+                id => mgr.Get(id)?.Account.AccountMode == AccountMode.Hedging,
                 (id, sym) => mgr.Get(id)?.FindByName(sym)?.Digits ?? 0);
         });
         builder.Services.AddSingleton<SessionHealthService>();

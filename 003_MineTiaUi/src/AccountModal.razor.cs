@@ -32,7 +32,7 @@ public partial class AccountModal
     /// returns null, the state pattern does not match.
     /// </summary>
     private bool WillReconnect =>
-        Account.Id != 0 && Mgr.Get(Account.Id)?.State is FixSessionState.Connected
+        Account.Id != 0 && Mgr.Get(Account.Id)?.State is FixSessionState.LogonSent
             or FixSessionState.Connecting or FixSessionState.LoggedOn;
 
     /// <summary>Populate the form for a local JalnobexSync FIX gateway: a single session without

@@ -72,7 +72,7 @@ public class AddSymbolsDialog : ComponentBase
         {
             Db.SetWatchlistSymbol(Watchlist.Id, _accountId, sym, true, order++);
             // On-demand accounts start streaming the new symbols the moment they join.
-            if (session?.Account.SubscribeMode == SubscribeMode.OnDemand)
+            if (session?.Account.SubscribeMode == SubscribeMode.Manual)
                 await Mgr.SetSymbolSubscriptionAsync(_accountId, sym, true);
         }
         // Runs only after every picked symbol is stored and any subscriptions are awaited. An

@@ -378,7 +378,7 @@ public class CommandPalette : ComponentBase, IAsyncDisposable
         if (acctId == 0 || string.IsNullOrEmpty(sym)) return;
         // Only positions on accounts in Active mode are flattened. The symbol must equal the
         // trimmed ticket symbol exactly.
-        foreach (var p in Orders.Positions(id => Mgr.Get(id)?.Account.AccountMode == AccountMode.Active)
+        foreach (var p in Orders.Positions(id => Mgr.Get(id)?.Account.AccountMode == AccountMode.Hedging)
                                 .Where(p => p.AccountId == acctId && p.Symbol == sym))
         {
             // An empty PositionId is passed on as null.

@@ -600,12 +600,12 @@ public class Shell : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Only LoggedOn is green. LoggingOut shares gray with the disconnected states.
+    /// Only LoggedOn is green. Stopping shares gray with the disconnected states.
     /// </summary>
     public static string StateColor(FixSession s) => s.State switch
     {
         FixSessionState.LoggedOn => "var(--green)",
-        FixSessionState.Connecting or FixSessionState.LoggingOn => "var(--yellow)",
+        FixSessionState.Connecting or FixSessionState.LogonSent => "var(--yellow)",
         _ => "var(--gray)",
     };
     /// <summary>
@@ -616,17 +616,17 @@ public class Shell : ComponentBase, IDisposable
     {
         FixSessionState.LoggedOn => "Logged on",
         FixSessionState.Connecting => "Connecting…",
-        FixSessionState.LoggingOn => "Logon sent…",
-        FixSessionState.LoggingOut => "Stopping…",
+        FixSessionState.LogonSent => "Logon sent…",
+        FixSessionState.Stopping => "Stopping…",
         _ => string.IsNullOrEmpty(s.StateDetail) ? "Disconnected" : s.StateDetail,
     };
     /// <summary>
-    /// ManualSymbols shows its count, e.g. 3 symbols → "3 sel". Any mode other than All and
-    /// ManualSymbols shows "off".
+    /// Manual shows its count of ManualSymbols, e.g. 3 symbols → "3 sel". Any mode other than All
+    /// and Manual shows "off".
     /// </summary>
     private string SubBadge(FixSession s) => s.Account.SubscribeMode switch
     {
-        SubscribeMode.All => "ALL", SubscribeMode.ManualSymbols => $"{s.ManualSymbols.Count} sel", _ => "off",
+        SubscribeMode.All => "ALL", SubscribeMode.Manual => $"{s.ManualSymbols.Count} sel", _ => "off",
     };
 
     // ---------- tabs ----------

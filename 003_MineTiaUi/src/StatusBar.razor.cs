@@ -26,7 +26,7 @@ public class StatusBar : ComponentBase, IDisposable
     [Inject] private MarketDataStore Md { get; set; } = default!;
     [Inject] private FixSessionManager Mgr { get; set; } = default!;
 
-    private int Up => Mgr.Sessions.Count(s => s.State == FixSessionState.LoggedIn);
+    private int Up => Mgr.Sessions.Count(s => s.State == FixSessionState.LoggedOn);
 
     /// <summary>
     /// Sequence numbers must stay fixed per source position, not per runtime item, so Blazor can
@@ -203,7 +203,7 @@ public class StatusBar : ComponentBase, IDisposable
                 yield return ($"{acc.Name} DISABLED", "off", $"daily-loss kill tripped ({Usd(rl)} / {Usd(-mx)}) — new entries blocked, closes allowed");
                 continue;
             }
-            var openPos = Orders.Positions(id => Mgr.Get(id)?.Account.AccountMode == AccountMode.Demo)
+            var openPos = Orders.Positions(id => Mgr.Get(id)?.Account.AccountMode == AccountMode.Hedging)
                                 .Count(p => p.AccountId == acc.Id);
             // A cap of 0 skips the check and yields OK. With a cap of 5, either 4 or 5 open
             // positions shows NEAR-LIMIT.

@@ -198,7 +198,7 @@ public partial class TradeDock : ComponentBase, IDisposable
     private OrderRequest BuildRequest(string side) => new(
         Symbol: St.TicketSymbol.Trim(), Side: side, Qty: St.TicketQty, Type: St.TicketType,
         Price: St.TicketPrice, Tif: St.TicketTif, StopPx: NeedsStop ? St.TicketStopPx : 0,
-        ExpireTime: St.TicketTif == "GTD" ? ExpireUtc() : null,
+        ExpireTimeUtc: St.TicketTif == "GTD" ? ExpireUtc() : null,
         MinQty: AdvancedOn ? St.TicketMinQty : 0, DisplayQty: AdvancedOn ? St.TicketDisplayQty : 0,
         ExecInst: AdvancedOn ? (St.TicketExecInst ?? "") : "",
         Text: St.TicketText ?? "");

@@ -98,7 +98,7 @@ public sealed class BarStore : IDisposable
     }
 
     private static readonly BarTimeframe[] AllTfs =
-        { BarTimeframe.Tick, BarTimeframe.S5, BarTimeframe.M1, BarTimeframe.M5, BarTimeframe.M15 };
+        { BarTimeframe.Tick, BarTimeframe.S1, BarTimeframe.S5, BarTimeframe.M1, BarTimeframe.M5, BarTimeframe.M15, BarTimeframe.H1 };
 
     public void Dispose() => _md.Tick -= OnTick;
 }

@@ -151,14 +151,14 @@ public class ActivityView : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Unmatched kinds fall back to the accent colour, the same as Books.
+    /// Unmatched kinds fall back to the accent colour, the same as Depth.
     /// </summary>
     private static string Colour(ActivityKind k) => k switch
     {
-        ActivityKind.Symbol   => "var(--acc-teal)",
+        ActivityKind.MarketData => "var(--acc-teal)",
         ActivityKind.Session  => "var(--pnl-long)",
-        ActivityKind.Books    => "var(--accent)",
-        ActivityKind.Flow     => "var(--pnl-short)",
+        ActivityKind.Depth    => "var(--accent)",
+        ActivityKind.Order    => "var(--pnl-short)",
         _                     => "var(--accent)",
     };
 

@@ -8,7 +8,7 @@ namespace MineTia.Ui.Views;
 /// <summary>A real-time candlestick chart of the in-memory bars for one symbol, with the account's recent fills marked.</summary>
 public partial class ChartView : ComponentBase, IDisposable
 {
-    private static readonly BarTimeframe[] Tfs = [BarTimeframe.OneSecond, BarTimeframe.OneMinute, BarTimeframe.FiveMinute, BarTimeframe.FifteenMinute, BarTimeframe.OneHour];
+    private static readonly BarTimeframe[] Tfs = [BarTimeframe.S1, BarTimeframe.M1, BarTimeframe.M5, BarTimeframe.M15, BarTimeframe.H1];
     private const int NB = 60;
 
     [Parameter] public long AccountId { get; set; }
@@ -21,7 +21,7 @@ public partial class ChartView : ComponentBase, IDisposable
 
     private string? _wireId;
     private string? _name;
-    private BarTimeframe _tf = BarTimeframe.FiveMinute;
+    private BarTimeframe _tf = BarTimeframe.M5;
     private int _digits = 5;
     private int _hover = -1;
     private IReadOnlyList<Bar> _shown = Array.Empty<Bar>();

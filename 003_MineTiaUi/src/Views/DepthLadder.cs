@@ -46,13 +46,13 @@ public class DepthLadder : ComponentBase, IDisposable
     /// The book is looked up by the symbol's wire id, while subscriptions use its name.
     /// </summary>
     private DepthBook? Book => S is null || Sym is null ? null : Md.GetBook(S.Account.Id, Sym.WireId);
-    private bool Live => S is not null && S.State == FixSessionState.Up;
+    private bool Live => S is not null && S.State == FixSessionState.LoggedOn;
     private int Digits => Sym?.Digits ?? 5;
     /// <summary>
     /// The account's level count if positive, else 10, capped at 20: 15 stays 15, 50 becomes 20,
     /// null or 0 becomes 10.
     /// </summary>
-    private int Levels => Math.Min(S?.Account.DepthLevels is > 0 ? S.Account.DepthLevels!.Value : 10, 20);
+    private int Levels => Math.Min(S?.Account.DepthLevels is > 0 ? S.Account.DepthLevels : 10, 20);
 
     private string Status => S?.Account.SupportsDepth != true
         ? "top-of-book only"

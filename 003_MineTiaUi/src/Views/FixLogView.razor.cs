@@ -26,8 +26,8 @@ public class FixLogView : Microsoft.AspNetCore.Components.ComponentBase, IDispos
     /// tag. Both legs are merged newest first and capped at 1000. Hiding drops every IsAdmin entry,
     /// not just heartbeats. Each access rebuilds the list from fresh snapshots.
     /// </summary>
-    private IEnumerable<(string? Leg, FixLogEntry E)> Entries => (S?.LogSnapshot() ?? Array.Empty<FixLogEntry>()).Select(e => (Trade is null ? null : "QUOTE", e))
-        .Concat((Trade?.LogSnapshot() ?? Array.Empty<FixLogEntry>()).Select(e => ((string?)"TRADE", e)))
+    private IEnumerable<(string? Leg, FixLogEntry E)> Entries => (S?.LogSnapshot() ?? Array.Empty<FixLogEntry>()).Select(e => (Leg: Trade is null ? null : "QUOTE", E: e))
+        .Concat((Trade?.LogSnapshot() ?? Array.Empty<FixLogEntry>()).Select(e => (Leg: (string?)"TRADE", E: e)))
         .Where(x => !St.HideHeartbeats || !x.E.IsAdmin).OrderByDescending(x => x.E.Utc).Take(1000);
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)

@@ -23,10 +23,10 @@ public class OverviewView : ComponentBase, IDisposable
     [Parameter] public EventCallback<FixAccount> OnEdit { get; set; }
 
     /// <summary>
-    /// Only Running counts as up. Connecting and LoggingOn sessions are included in the total but
+    /// Only LoggedOn counts as up. Connecting and LogonSent sessions are included in the total but
     /// not in this count.
     /// </summary>
-    private int Up => Mgr.Sessions.Count(s => s.State == FixSessionState.Running);
+    private int Up => Mgr.Sessions.Count(s => s.State == FixSessionState.LoggedOn);
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -142,7 +142,7 @@ public class OverviewView : ComponentBase, IDisposable
             builder.AddAttribute(78, "style", "flex:1;display:flex;justify-content:flex-end;gap:8px");
             // A connect still in progress counts as active, so it can be cancelled with
             // Disconnect. Every other state offers Connect.
-            var active = s.State is FixSessionState.Connecting or FixSessionState.LoggingOn or FixSessionState.Running;
+            var active = s.State is FixSessionState.Connecting or FixSessionState.LogonSent or FixSessionState.LoggedOn;
             if (active)
             {
                 builder.OpenElement(79, "button");
@@ -209,7 +209,7 @@ public class OverviewView : ComponentBase, IDisposable
     private string SubText(FixSession s) => s.Account.SubscribeMode switch
     {
         SubscribeMode.All => "ALL",
-        SubscribeMode.Selected => $"{s.ManualSymbols.Count} sel",
+        SubscribeMode.Manual => $"{s.ManualSymbols.Count} sel",
         _ => "off",
     };
 

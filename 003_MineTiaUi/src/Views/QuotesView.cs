@@ -41,7 +41,7 @@ public class QuotesView : ComponentBase, IDisposable
     /// <summary>
     /// A watchlist counts as live when any one of its accounts is logged on.
     /// </summary>
-    private bool Live => WatchlistId == 0 ? S?.State == FixSessionState.Logged_on : AccountIds.Any(a => Mgr.Get(a)?.State == FixSessionState.Logged_on);
+    private bool Live => WatchlistId == 0 ? S?.State == FixSessionState.LoggedOn : AccountIds.Any(a => Mgr.Get(a)?.State == FixSessionState.LoggedOn);
     private string Title => WatchlistId == 0 ? (S?.Account.Name ?? "?") : (Wl?.Name ?? "watchlist");
     private string SessionLabel
     {
