@@ -595,6 +595,11 @@ public class Shell : ComponentBase, IDisposable
             Username = acc.Username, Password = acc.Password, HeartbeatSec = acc.HeartbeatSec,
             ResetSeqOnLogon = acc.ResetSeqOnLogon, AutoConnect = acc.AutoConnect,
             SubscribeMode = acc.SubscribeMode,
+            SenderSubId = acc.SenderSubId, TargetSubId = acc.TargetSubId,
+            SeparateTradeSession = acc.SeparateTradeSession, TradePort = acc.TradePort,
+            TradeSenderSubId = acc.TradeSenderSubId, TradeTargetSubId = acc.TradeTargetSubId,
+            AccountMode = acc.AccountMode, SupportsAdvancedOrders = acc.SupportsAdvancedOrders,
+            SupportsDepth = acc.SupportsDepth, DepthLevels = acc.DepthLevels, MdOnePerRequest = acc.MdOnePerRequest,
         };
         StateHasChanged();
     }

@@ -19,7 +19,6 @@ public class PhotinoWindow
     private readonly BlockingCollection<Action> _queue = new();
     private readonly Dictionary<string, NetCustomSchemeDelegate> _schemes = new();
     private readonly ConcurrentDictionary<WebSocket, SemaphoreSlim> _sockets = new();
-    private readonly ConcurrentQueue<string> _pending = new();
     private HttpListener _http;
     private volatile bool _closed;
 
@@ -72,9 +71,9 @@ public class PhotinoWindow
         if (error is not null) throw error;
     }
 
+    /// <summary>Sends to the loaded page; with no page connected the message is lost, as in a webview.</summary>
     public void SendWebMessage(string message)
     {
-        if (_sockets.IsEmpty) _pending.Enqueue(message);
         foreach (var (ws, gate) in _sockets) _ = SendAsync(ws, gate, message);
     }
 
@@ -161,9 +160,10 @@ public class PhotinoWindow
     private async Task MessagesAsync(HttpListenerContext ctx)
     {
         var ws = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
+        // A window shows one page: a newly loaded page replaces the one before it.
+        foreach (var old in _sockets.Keys) { _sockets.TryRemove(old, out _); old.Abort(); }
         var gate = new SemaphoreSlim(1, 1);
         _sockets[ws] = gate;
-        while (_pending.TryDequeue(out var m)) await SendAsync(ws, gate, m);
         var buf = new byte[64 * 1024];
         var msg = new MemoryStream();
         try

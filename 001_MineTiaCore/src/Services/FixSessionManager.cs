@@ -67,8 +67,8 @@ public sealed class FixSessionManager : IAsyncDisposable
         }
         var s = Attach(acc);
         // The session is restarted only if the old one was running, so an idle account stays idle
-        // after an edit.
-        if (wasRunning) s.Start();
+        // after an edit; a new account with AutoConnect starts at once.
+        if (wasRunning || (!existed && acc.AutoConnect)) s.Start();
         Raise();
         return s;
     }

@@ -15,6 +15,7 @@ public class OverviewView : ComponentBase, IDisposable
 {
     [Microsoft.AspNetCore.Components.Inject] private MarketDataStore Md { get; set; } = default!;
     [Microsoft.AspNetCore.Components.Inject] private FixSessionManager Mgr { get; set; } = default!;
+    [Microsoft.AspNetCore.Components.Inject] private AppState St { get; set; } = default!;
 
     /// <summary>
     /// Add and edit are handed to the parent. This view only raises the callbacks.
@@ -215,9 +216,13 @@ public class OverviewView : ComponentBase, IDisposable
 
     /// <summary>
     /// Deletion goes by account Id through the manager. The list only changes once Mgr.Sessions no
-    /// longer holds the session.
+    /// longer holds the session; the account's tabs close with it.
     /// </summary>
-    private async Task Delete(FixSession s) => await Mgr.DeleteAccountAsync(s.Account.Id);
+    private async Task Delete(FixSession s)
+    {
+        await Mgr.DeleteAccountAsync(s.Account.Id);
+        St.PruneTabs(k => !k.StartsWith($"acct:{s.Account.Id}:", StringComparison.Ordinal));
+    }
 
     public void Dispose()
     {
