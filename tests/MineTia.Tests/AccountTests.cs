@@ -5,22 +5,13 @@ using MineTia.Core.Services;
 using MineTia.Ui;
 using MineTia.Ui.Views;
 using static MineTia.Tests.Harness;
+using static MineTia.Tests.UiHarness;
 
 namespace MineTia.Tests;
 
 /// <summary>Jobs 3–8: accounts and sessions from the modal, the Overview and the seeding.</summary>
 public class AccountTests
 {
-    /// <summary>Clicks the first element the selector finds, retrying while live sessions re-render.</summary>
-    static void Click<T>(IRenderedComponent<T> c, string selector) where T : IComponent
-    {
-        for (var i = 0; ; i++)
-        {
-            try { c.WaitForElement(selector).Click(); return; }
-            catch (Bunit.Rendering.UnknownEventHandlerIdException) when (i < 20) { }
-        }
-    }
-
     [Fact]
     public async Task Save_stays_disabled_until_name_host_port_and_username_are_valid()
     {
@@ -49,8 +40,8 @@ public class AccountTests
         var id = (await h.Core.Mgr.SaveAccountAsync(acc)).Account.Id;
         var shell = h.Ctx.Render<Shell>();
 
-        Click(shell, "button[title=Edit]");
-        Click(shell, ".modal-foot .btn.primary");
+        await Click(shell, "button[title=Edit]");
+        await Click(shell, ".modal-foot .btn.primary");
         shell.WaitForAssertion(() => Assert.Empty(shell.FindAll(".modal")));
         var saved = h.Core.Db.GetAccounts().Single();
         Assert.Equal(("QUOTE", "QUOTE", true, 5442, "TRD", "TRD", AccountMode.Netting, true, true, 7, true),
@@ -59,7 +50,7 @@ public class AccountTests
 
         h.Get<AppState>().OpenTab($"acct:{id}:quotes", "activity", "Dual · Quotes");
         h.Get<AppState>().Activate("overview");
-        Click(shell, "button[title=Delete]");
+        await Click(shell, "button[title=Delete]");
         shell.WaitForAssertion(() => Assert.Empty(h.Core.Mgr.Sessions));
         Assert.Empty(h.Core.Db.GetAccounts());
         Assert.Equal(["overview"], h.Get<AppState>().Tabs.Select(t => t.Key));
@@ -71,9 +62,9 @@ public class AccountTests
         await using var h = new UiHarness();
         var s = await h.Core.Mgr.SaveAccountAsync(h.Core.Local());
         var overview = h.Ctx.Render<OverviewView>();
-        Click(overview, ".ca-start");
+        await Click(overview, ".ca-start");
         await Until(() => s.State == FixSessionState.LoggedOn);
-        Click(overview, ".ca-stop");
+        await Click(overview, ".ca-stop");
         await Until(() => s.State == FixSessionState.Disconnected);
     }
 

@@ -3,6 +3,7 @@ using MineTia.Core;
 using MineTia.Core.Services;
 using MineTia.Ui;
 using static MineTia.Tests.Harness;
+using static MineTia.Tests.UiHarness;
 
 namespace MineTia.Tests;
 
@@ -18,9 +19,9 @@ public class ShellTests
         Assert.Contains("Workspace", shell.Markup);
 
         var st = h.Get<AppState>();
-        ClickNode(shell, "Alpha", () => st.ExpandedAccounts.Contains(s.Account.Id));
-        ClickNode(shell, "Live Quotes", () => st.ActiveTabKey.EndsWith("quotes"));
-        ClickNode(shell, "Settings", () => st.ActiveTabKey == "settings");
+        await Click(shell, ".node", n => n.TextContent.Contains("Alpha"));
+        await Click(shell, ".node", n => n.TextContent.Contains("Live Quotes"));
+        await Click(shell, ".node", n => n.TextContent.Contains("Settings"));
         Assert.Equal(["overview", $"acct:{s.Account.Id}:quotes", "settings"], st.Tabs.Select(t => t.Key));
         Assert.Equal("settings", st.ActiveTabKey);
 
@@ -33,17 +34,6 @@ public class ShellTests
         var again = new AppState(h.Core.Db);
         Assert.Equal(["overview", "settings"], again.Tabs.Select(t => t.Key));
         Assert.Equal("settings", again.ActiveTabKey);
-    }
-
-    /// <summary>Clicks a sidebar node; live sessions re-render the shell, so a stale handler is retried.</summary>
-    internal static void ClickNode(IRenderedComponent<Shell> shell, string label, Func<bool> done)
-    {
-        for (var i = 0; !done(); i++)
-        {
-            shell.WaitForAssertion(() => Assert.Contains(shell.FindAll(".node"), n => n.TextContent.Contains(label)));
-            try { shell.FindAll(".node").First(n => n.TextContent.Contains(label)).Click(); }
-            catch (Bunit.Rendering.UnknownEventHandlerIdException) when (i < 20) { }
-        }
     }
 
     [Fact]

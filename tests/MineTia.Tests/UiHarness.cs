@@ -1,4 +1,5 @@
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using MineTia.Core;
 using MineTia.Core.Services;
@@ -48,6 +49,21 @@ public sealed class UiHarness : IAsyncDisposable
     }
 
     public T Get<T>() where T : notnull => Ctx.Services.GetRequiredService<T>();
+
+    /// <summary>Waits for the element, then finds and clicks it on the renderer's dispatcher, so a
+    /// render from a live session can't come between the two.</summary>
+    public static Task Click<T>(IRenderedComponent<T> c, string selector, Func<AngleSharp.Dom.IElement, bool>? which = null) where T : IComponent
+    {
+        c.WaitForAssertion(() => Assert.Contains(c.FindAll(selector), e => which?.Invoke(e) ?? true));
+        return c.InvokeAsync(() => c.FindAll(selector).First(e => which?.Invoke(e) ?? true).Click());
+    }
+
+    /// <summary>Sets an input's value (change event) on the renderer's dispatcher.</summary>
+    public static Task Change<T>(IRenderedComponent<T> c, string selector, object value, Func<AngleSharp.Dom.IElement, bool>? which = null) where T : IComponent
+    {
+        c.WaitForAssertion(() => Assert.Contains(c.FindAll(selector), e => which?.Invoke(e) ?? true));
+        return c.InvokeAsync(() => c.FindAll(selector).First(e => which?.Invoke(e) ?? true).Change(value));
+    }
 
     /// <summary>Window controls that record what they were asked to do.</summary>
     sealed class RecordingChrome(List<string> calls) : IWindowChrome
