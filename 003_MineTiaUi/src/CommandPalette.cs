@@ -210,6 +210,9 @@ public class CommandPalette : ComponentBase, IAsyncDisposable
             return;
         }
 
+        // With focus in an editable field the key belongs to the field: no hotkey acts.
+        if (editable) return;
+
         // While the cheat-sheet is open, only Escape does anything. It closes the sheet, so
         // trading hotkeys are blocked.
         if (_cheat)
@@ -391,7 +394,7 @@ public class CommandPalette : ComponentBase, IAsyncDisposable
         // awaited.
         foreach (var o in Orders.Working.Where(o => o.AccountId == acctId && o.Symbol == sym).ToList())
         {
-            var s = Mgr.Get(o.AccountId);
+            var s = Mgr.TradeLeg(o.AccountId) ?? Mgr.Get(o.AccountId);
             // Orders whose account has no session are skipped.
             if (s is not null) await s.CancelOrderAsync(o.ClOrdId, o.Ticket);
         }
@@ -401,7 +404,7 @@ public class CommandPalette : ComponentBase, IAsyncDisposable
     {
         foreach (var o in Orders.Working.ToList())
         {
-            var s = Mgr.Get(o.AccountId);
+            var s = Mgr.TradeLeg(o.AccountId) ?? Mgr.Get(o.AccountId);
             if (s is not null) await s.CancelOrderAsync(o.ClOrdId, o.Ticket);
         }
     }

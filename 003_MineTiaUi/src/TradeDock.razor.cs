@@ -488,7 +488,8 @@ public partial class TradeDock : ComponentBase, IDisposable
 
     private async Task Cancel(OrderRecord o)
     {
-        var s = Mgr.Get(o.AccountId);
+        // Order messages go on the trade leg where the account has one.
+        var s = Mgr.TradeLeg(o.AccountId) ?? Mgr.Get(o.AccountId);
         if (s is null) return;
         await s.CancelOrderAsync(o.ClOrdId, o.Ticket);
     }

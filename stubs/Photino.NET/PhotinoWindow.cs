@@ -20,7 +20,8 @@ public class PhotinoWindow
     private readonly Dictionary<string, NetCustomSchemeDelegate> _schemes = new();
     private readonly ConcurrentDictionary<WebSocket, SemaphoreSlim> _sockets = new();
     private HttpListener _http;
-    private volatile bool _closed;
+    private volatile bool _closed, _awaitingAttach;
+    private volatile WebSocket _page;
 
     public PhotinoWindow(PhotinoWindow parent = null) => _managedThreadId = Environment.CurrentManagedThreadId;
 
@@ -71,10 +72,17 @@ public class PhotinoWindow
         if (error is not null) throw error;
     }
 
-    /// <summary>Sends to the loaded page; with no page connected the message is lost, as in a webview.</summary>
+    /// <summary>Sends to the loaded page; with no page connected the message is lost, as in a webview.
+    /// Until a newly loaded page has attached its renderer, render batches still in flight from the
+    /// previous page's renderer are dropped: the new page has no renderer for them.</summary>
     public void SendWebMessage(string message)
     {
-        foreach (var (ws, gate) in _sockets) _ = SendAsync(ws, gate, message);
+        if (_awaitingAttach)
+        {
+            if (message.StartsWith("__bwv:[\"RenderBatch\"", StringComparison.Ordinal)) return;
+            if (message.Contains("attachWebRenderer", StringComparison.Ordinal)) _awaitingAttach = false;
+        }
+        if (_page is { } ws && _sockets.TryGetValue(ws, out var gate)) _ = SendAsync(ws, gate, message);
     }
 
     /// <summary>Serves the page and runs the window's thread until Close.</summary>
@@ -160,8 +168,6 @@ public class PhotinoWindow
     private async Task MessagesAsync(HttpListenerContext ctx)
     {
         var ws = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
-        // A window shows one page: a newly loaded page replaces the one before it.
-        foreach (var old in _sockets.Keys) { _sockets.TryRemove(old, out _); old.Abort(); }
         var gate = new SemaphoreSlim(1, 1);
         _sockets[ws] = gate;
         var buf = new byte[64 * 1024];
@@ -176,7 +182,13 @@ public class PhotinoWindow
                 if (!r.EndOfMessage) continue;
                 var text = Encoding.UTF8.GetString(msg.ToArray());
                 msg.SetLength(0);
-                if (!_queue.IsAddingCompleted) _queue.Add(() => WebMessageReceived?.Invoke(this, text));
+                if (_queue.IsAddingCompleted) continue;
+                _queue.Add(() =>
+                {
+                    // A window shows one page: the page that attached last gets the messages.
+                    if (text.StartsWith("__bwv:[\"AttachPage\"", StringComparison.Ordinal)) (_page, _awaitingAttach) = (ws, true);
+                    WebMessageReceived?.Invoke(this, text);
+                });
             }
         }
         catch { }

@@ -97,7 +97,8 @@ public sealed class BulkActionService
         foreach (var order in ScopedWorking(accountId, symbol))
         {
             var label = order.Symbol + " · " + order.ClOrdId;
-            var session = _mgr.Get(order.AccountId);
+            // Order messages go on the trade leg where the account has one.
+            var session = _mgr.TradeLeg(order.AccountId) ?? _mgr.Get(order.AccountId);
             if (session is null)
             {
                 // A missing session fails only this order, and the loop carries on.
