@@ -46,7 +46,8 @@ public sealed class BracketEngine : IDisposable
 
     private void OnOrdersChanged()
     {
-        foreach (var b in _store.Active)
+        // Pending brackets are not Active, so the whole store is walked to find them.
+        foreach (var b in _store.All)
         {
             // A bracket without an entry ClOrdId is never armed here.
             if (b.State != BracketState.Pending || b.EntryClOrdId.Length == 0) continue;
