@@ -164,8 +164,10 @@ public sealed class BracketEngine : IDisposable
             TpPips = tpPrice > 0 && mid > 0 ? Math.Abs(tpPrice - mid) / pip : 0,
             State = BracketState.Pending, CreatedUtc = DateTime.UtcNow
         };
-        // It stays Pending until OnOrdersChanged sees the entry fill.
-        return _store.Save(b);
+        // It stays Pending until OnOrdersChanged sees the entry fill, which may already be in.
+        _store.Save(b);
+        OnOrdersChanged();
+        return b;
     }
 
     public Bracket AttachExisting(long accountId, string symbol, string side, string positionId,
