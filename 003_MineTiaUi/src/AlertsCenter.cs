@@ -38,7 +38,7 @@ public class AlertsCenter : ComponentBase, IDisposable
         b.AddAttribute(3, "class", "iconbtn " + (_open ? "on" : null));
         b.AddAttribute(4, "title", $"Alerts · {Alerts.ArmedCount} armed");
         b.AddAttribute(5, "onclick", Click(() => _open = !_open));
-        b.AddMarkupContent(6, "🔔");
+        b.AddContent(6, Icons.Info(16));
         if (unread > 0)
         {
             b.OpenElement(7, "span");
