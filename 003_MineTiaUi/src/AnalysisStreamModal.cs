@@ -287,13 +287,13 @@ public class AnalysisStreamModal : ComponentBase
         // Persist before subscribing, so a failed or slow subscription never loses the saved
         // stream.
         Db.SaveAnalysisWatchlist(Stream);
-        // Any series on a Wickless account needs its symbol subscribed.
+        // Any series on a Manual account needs its symbol subscribed.
         foreach (var s in Stream.Series)
         {
             var acc = Mgr.Get(s.AccountId);
-            // A null session (account not connected) compares unequal to Wickless, so such series
+            // A null session (account not connected) compares unequal to Manual, so such series
             // are skipped without subscribing.
-            if (acc?.Account.SubscribeMode == SubscribeMode.Wickless)
+            if (acc?.Account.SubscribeMode == SubscribeMode.Manual)
                 try { await Mgr.SetSymbolSubscriptionAsync(s.AccountId, s.Symbol, true); }
                 catch { }
         }

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using MineTia.Core.Models;
 using MineTia.Core.Services;
 
 namespace MineTia.Ui;

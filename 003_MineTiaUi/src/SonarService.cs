@@ -17,7 +17,7 @@ namespace MineTia.Ui;
 ///
 /// <para>Everything else is a genuine event and fires the moment it happens:
 /// fills, rejects, session drop and recovery. Only session state transitions
-/// involving <see cref="FixSessionState.Down"/> fire, and a session seen for the
+/// involving <see cref="FixSessionState.LoggedOn"/> fire, and a session seen for the
 /// first time fires nothing.</para>
 ///
 /// <para><b>Throttle.</b> At most one tick per symbol per <see cref="TickThrottle"/>
@@ -160,9 +160,9 @@ public sealed class SonarService : IDisposable
             _sessState[acct] = s.State;
             if (!dropOn || prev == s.State)
                 continue;
-            if (prev == FixSessionState.Down && s.State != FixSessionState.Down)
+            if (prev == FixSessionState.LoggedOn && s.State != FixSessionState.LoggedOn)
                 Emit(new SonarCue(SonarCueKind.Drop, s.Account.Name, 0, 0, ""));
-            else if (prev != FixSessionState.Down && s.State == FixSessionState.Down)
+            else if (prev != FixSessionState.LoggedOn && s.State == FixSessionState.LoggedOn)
                 Emit(new SonarCue(SonarCueKind.Recover, s.Account.Name, 0, 0, ""));
         }
     }

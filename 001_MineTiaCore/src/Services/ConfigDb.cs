@@ -75,6 +75,13 @@ public sealed class ConfigDb : IDisposable
           account_id INTEGER DEFAULT 0, symbol TEXT NOT NULL,
           sort_order INTEGER DEFAULT 0, qt_lots REAL DEFAULT 0.1,
           PRIMARY KEY(watchlist_id, account_id, symbol));
+        CREATE TABLE IF NOT EXISTS analysis_watchlists (
+          id INTEGER PRIMARY KEY, name TEXT NOT NULL, sort_order INTEGER DEFAULT 0,
+          digits INTEGER DEFAULT 5, price_mode TEXT DEFAULT 'bidask');
+        CREATE TABLE IF NOT EXISTS analysis_series (
+          watchlist_id INTEGER REFERENCES analysis_watchlists(id) ON DELETE CASCADE,
+          account_id INTEGER, symbol TEXT NOT NULL, sort_order INTEGER DEFAULT 0,
+          color TEXT DEFAULT 'bid', chart_type TEXT DEFAULT 'step');
         CREATE TABLE IF NOT EXISTS orders_journal (
           cl_ord_id TEXT PRIMARY KEY, account_id INTEGER, symbol TEXT, side TEXT,
           qty REAL, type TEXT, tif TEXT, px REAL, status TEXT,
@@ -631,6 +638,75 @@ public sealed class ConfigDb : IDisposable
             cmd.Parameters.AddWithValue("$w", watchlistId);
             cmd.Parameters.AddWithValue("$a", accountId);
             cmd.Parameters.AddWithValue("$s", symbol);
+            cmd.ExecuteNonQuery();
+        }
+    }
+
+    // ---------- Analysis watchlists ----------
+
+    /// <summary>Every analysis watchlist with its series, in sort order.</summary>
+    public List<AnalysisWatchlist> GetAnalysisWatchlists()
+    {
+        var lists = new Dictionary<long, AnalysisWatchlist>();
+        using var cmd = _db.CreateCommand();
+        cmd.CommandText = "SELECT id,name,sort_order,digits,price_mode FROM analysis_watchlists ORDER BY sort_order,id";
+        using (var r = cmd.ExecuteReader())
+            while (r.Read())
+                lists[r.GetInt64(0)] = new AnalysisWatchlist { Id = r.GetInt64(0), Name = r.GetString(1), SortOrder = r.GetInt32(2), Digits = r.GetInt32(3), PriceMode = r.GetString(4) };
+        using var c2 = _db.CreateCommand();
+        c2.CommandText = "SELECT watchlist_id,account_id,symbol,sort_order,color,chart_type FROM analysis_series ORDER BY sort_order";
+        using var r2 = c2.ExecuteReader();
+        while (r2.Read())
+            if (lists.TryGetValue(r2.GetInt64(0), out var wl))
+                wl.Series.Add(new AnalysisSeries { AccountId = r2.GetInt64(1), Symbol = r2.GetString(2), SortOrder = r2.GetInt32(3), Color = r2.GetString(4), ChartType = r2.GetString(5) });
+        return lists.Values.ToList();
+    }
+
+    /// <summary>Inserts or updates the watchlist and replaces its series.</summary>
+    public long SaveAnalysisWatchlist(AnalysisWatchlist wl)
+    {
+        lock (_write)
+        {
+            using var tx = _db.BeginTransaction();
+            using var cmd = _db.CreateCommand();
+            cmd.Transaction = tx;
+            cmd.CommandText = wl.Id == 0
+                ? "INSERT INTO analysis_watchlists (name,sort_order,digits,price_mode) VALUES ($n,$o,$d,$p) RETURNING id"
+                : "UPDATE analysis_watchlists SET name=$n,sort_order=$o,digits=$d,price_mode=$p WHERE id=$id RETURNING id";
+            cmd.Parameters.AddWithValue("$id", wl.Id);
+            cmd.Parameters.AddWithValue("$n", wl.Name);
+            cmd.Parameters.AddWithValue("$o", wl.SortOrder);
+            cmd.Parameters.AddWithValue("$d", wl.Digits);
+            cmd.Parameters.AddWithValue("$p", wl.PriceMode);
+            wl.Id = (long)cmd.ExecuteScalar()!;
+            cmd.Parameters.Clear();
+            cmd.CommandText = "DELETE FROM analysis_series WHERE watchlist_id=$w";
+            cmd.Parameters.AddWithValue("$w", wl.Id);
+            cmd.ExecuteNonQuery();
+            cmd.CommandText = "INSERT INTO analysis_series (watchlist_id,account_id,symbol,sort_order,color,chart_type) VALUES ($w,$a,$s,$o,$c,$t)";
+            foreach (var se in wl.Series)
+            {
+                cmd.Parameters.Clear();
+                cmd.Parameters.AddWithValue("$w", wl.Id);
+                cmd.Parameters.AddWithValue("$a", se.AccountId);
+                cmd.Parameters.AddWithValue("$s", se.Symbol);
+                cmd.Parameters.AddWithValue("$o", se.SortOrder);
+                cmd.Parameters.AddWithValue("$c", se.Color);
+                cmd.Parameters.AddWithValue("$t", se.ChartType);
+                cmd.ExecuteNonQuery();
+            }
+            tx.Commit();
+            return wl.Id;
+        }
+    }
+
+    public void DeleteAnalysisWatchlist(long id)
+    {
+        lock (_write)
+        {
+            using var cmd = _db.CreateCommand();
+            cmd.CommandText = "DELETE FROM analysis_series WHERE watchlist_id=$id; DELETE FROM analysis_watchlists WHERE id=$id";
+            cmd.Parameters.AddWithValue("$id", id);
             cmd.ExecuteNonQuery();
         }
     }

@@ -309,6 +309,198 @@ CREATE TABLE IF NOT EXISTS tick_bars (
         return res;
     }
 
+    // ------------------------------------------------------------- chart and replay readers --
+
+    /// <summary>Runs a parameterised read under the connection lock; empty when the store is off
+    /// or the read fails.</summary>
+    private List<T> Read<T>(string sql, Func<DbDataReader, T> row, params (string Name, object Value)[] args)
+    {
+        try { return ReadOrThrow(sql, row, args); }
+        catch { return new(); }
+    }
+
+    private List<T> ReadOrThrow<T>(string sql, Func<DbDataReader, T> row, params (string Name, object Value)[] args)
+    {
+        if (!Enabled || _con == null) throw new InvalidOperationException(InitError ?? "capture store is disabled");
+        var list = new List<T>();
+        lock (_dbLock)
+        using (var cmd = _con.CreateCommand())
+        {
+            cmd.CommandText = sql;
+            foreach (var (name, value) in args) cmd.Parameters.Add(new DuckDBParameter(name, value));
+            using var r = cmd.ExecuteReader();
+            while (r.Read()) list.Add(row(r));
+        }
+        return list;
+    }
+
+    private static DateTime Utc(DbDataReader r, int i) => DateTime.SpecifyKind(r.GetDateTime(i), DateTimeKind.Utc);
+
+    /// <summary>The newest ticks of a symbol before <paramref name="beforeUtc"/>, at most
+    /// <paramref name="cap"/>, oldest first; Up marks a mid at or above the one before it.</summary>
+    public List<ChartTickRow> ReadTicks(long accountId, string symbol, DateTime beforeUtc, int cap)
+    {
+        var rows = Read(@"SELECT ts, bid, ask, mid FROM ticks
+            WHERE account_id = $a AND symbol = $s AND ts < $before ORDER BY ts DESC LIMIT $cap",
+            r => (Ts: Utc(r, 0), Bid: r.GetDouble(1), Ask: r.GetDouble(2), Mid: r.GetDouble(3)),
+            ("a", accountId), ("s", symbol), ("before", beforeUtc.ToUniversalTime()), ("cap", cap));
+        rows.Reverse();
+        return rows.Select((t, i) => new ChartTickRow(t.Ts, t.Bid, t.Ask, t.Mid, i == 0 || t.Mid >= rows[i - 1].Mid)).ToList();
+    }
+
+    /// <summary>OHLC bars of the mid for a ChartTimeframes key, from the raw ticks and the rolled-up
+    /// minute bars, the newest <paramref name="cap"/> opening before <paramref name="beforeUtc"/>,
+    /// oldest first. An unknown key gives none.</summary>
+    public List<ChartBarRow> ReadBars(long accountId, string symbol, string timeframe, DateTime beforeUtc, int cap)
+    {
+        if (ChartTimeframes.Interval(timeframe) is not { } interval) return new();
+        var rows = Read(@"WITH pts AS (
+                SELECT ts, mid AS o, mid AS h, mid AS l, mid AS c, 1 AS n FROM ticks WHERE account_id = $a AND symbol = $s
+                UNION ALL
+                SELECT bucket, o, h, l, c, ticks FROM tick_bars WHERE account_id = $a AND symbol = $s)
+            SELECT time_bucket(CAST($i AS INTERVAL), ts) AS b, arg_min(o, ts), max(h), min(l), arg_max(c, ts), CAST(sum(n) AS BIGINT)
+            FROM pts GROUP BY b HAVING b < $before ORDER BY b DESC LIMIT $cap",
+            r => new ChartBarRow(Utc(r, 0), r.GetDouble(1), r.GetDouble(2), r.GetDouble(3), r.GetDouble(4), Convert.ToInt64(r.GetValue(5))),
+            ("a", accountId), ("s", symbol), ("i", interval), ("before", beforeUtc.ToUniversalTime()), ("cap", cap));
+        rows.Reverse();
+        return rows;
+    }
+
+    /// <summary>Ticks captured per UTC day for a symbol, oldest day first.</summary>
+    public List<ChartSessionRow> ReadSessionsForSymbol(long accountId, string symbol) =>
+        Read(@"SELECT date_trunc('day', ts) AS d, count(*) FROM ticks WHERE account_id = $a AND symbol = $s
+            GROUP BY d ORDER BY d",
+            r => new ChartSessionRow(Utc(r, 0), Convert.ToInt64(r.GetValue(1))), ("a", accountId), ("s", symbol));
+
+    /// <summary>The ticks of a symbol in [from, to], the latest <paramref name="cap"/>, oldest first.</summary>
+    public List<ReplayFrame> ReplayTicks(long accountId, string symbol, DateTime fromUtc, DateTime toUtc, int cap)
+    {
+        var rows = Read(@"SELECT ts, bid, ask, mid FROM ticks
+            WHERE account_id = $a AND symbol = $s AND ts BETWEEN $from AND $to ORDER BY ts DESC LIMIT $cap",
+            r => new ReplayFrame(Utc(r, 0), r.GetDouble(1), r.GetDouble(2), r.GetDouble(3)),
+            ("a", accountId), ("s", symbol), ("from", fromUtc.ToUniversalTime()), ("to", toUtc.ToUniversalTime()), ("cap", cap));
+        rows.Reverse();
+        return rows;
+    }
+
+    /// <summary>The account's fills and cancels on a symbol in [from, to], oldest first. A fill
+    /// carries its last price and quantity; a cancel the order's price and quantity.</summary>
+    public List<ReplayEvent> ReplayEvents(long accountId, string symbol, DateTime fromUtc, DateTime toUtc, int cap) =>
+        Read(@"WITH o AS (SELECT cl_ord_id, max(price) AS price, max(qty_units) AS qty FROM orders GROUP BY cl_ord_id)
+            SELECT e.ts, e.side, e.exec_type,
+                   CASE WHEN e.exec_type = '4' THEN coalesce(o.price, 0) ELSE e.last_px END,
+                   CASE WHEN e.exec_type = '4' THEN coalesce(o.qty, 0) ELSE e.last_qty_units END
+            FROM executions e LEFT JOIN o ON o.cl_ord_id = e.cl_ord_id
+            WHERE e.account_id = $a AND e.symbol = $s AND e.ts BETWEEN $from AND $to
+              AND (e.exec_type = '4' OR e.last_qty_units > 0)
+            ORDER BY e.ts LIMIT $cap",
+            r => new ReplayEvent(Utc(r, 0), r.GetString(1), r.GetDouble(3), r.GetDouble(4),
+                r.GetString(2) == "4" ? ReplayEventKind.Cancel : ReplayEventKind.Fill),
+            ("a", accountId), ("s", symbol), ("from", fromUtc.ToUniversalTime()), ("to", toUtc.ToUniversalTime()), ("cap", cap));
+
+    // ------------------------------------------------------------- table browser ------------
+
+    public sealed record DbColumn(string Name, string Type, bool Nullable);
+    /// <summary>A filter on one column: =, !=, &lt;, &gt; (value cast to the column's type) or LIKE
+    /// (on the column as text).</summary>
+    public sealed record DbFilter(string Column, string Op, string Value);
+
+    public sealed class DbPage
+    {
+        public DbColumn[] Columns = Array.Empty<DbColumn>();
+        public List<string[]> Rows = new();
+        public long Total;
+        public double ElapsedMs;
+        public string? Error;
+        public bool Ok => Error == null;
+    }
+
+    public sealed class DbColumnStats
+    {
+        public string Column = string.Empty;
+        public long Rows, Distinct, Nulls;
+        public string Min = string.Empty, Max = string.Empty;
+        public double ElapsedMs;
+        public string? Error;
+        public bool Ok => Error == null;
+    }
+
+    private static readonly string[] FilterOps = { "=", "!=", "<", ">", "LIKE" };
+    private static string Ident(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
+
+    /// <summary>The table's columns from the catalog; the names checked here are the only ones that
+    /// go into the SQL text, quoted.</summary>
+    private DbColumn[] TableColumns(string schema, string table) =>
+        ReadOrThrow(@"SELECT column_name, data_type, is_nullable = 'YES' FROM information_schema.columns
+            WHERE table_schema = $sc AND table_name = $t ORDER BY ordinal_position",
+            r => new DbColumn(r.GetString(0), r.GetString(1), r.GetBoolean(2)), ("sc", schema), ("t", table)).ToArray();
+
+    /// <summary>The WHERE clause for the filters, their values bound as parameters.</summary>
+    private static (string Sql, List<(string, object)> Args) Where(DbColumn[] cols, List<DbFilter> filters)
+    {
+        var parts = new List<string>();
+        var args = new List<(string, object)>();
+        foreach (var f in filters)
+        {
+            var col = cols.FirstOrDefault(c => c.Name == f.Column) ?? throw new ArgumentException("unknown column " + f.Column);
+            if (!FilterOps.Contains(f.Op)) throw new ArgumentException("unknown operator " + f.Op);
+            var p = "f" + args.Count;
+            parts.Add(f.Op == "LIKE" ? $"CAST({Ident(col.Name)} AS VARCHAR) LIKE ${p}" : $"{Ident(col.Name)} {f.Op} CAST(${p} AS {col.Type})");
+            args.Add((p, f.Value));
+        }
+        return (parts.Count == 0 ? "" : " WHERE " + string.Join(" AND ", parts), args);
+    }
+
+    /// <summary>One page of a table's rows under the filters, and the filtered row count when
+    /// <paramref name="countTotal"/> is set.</summary>
+    public DbPage Page(string schema, string table, int pageSize, long offset, List<DbFilter> filters, bool countTotal)
+    {
+        var page = new DbPage();
+        var sw = Stopwatch.StartNew();
+        try
+        {
+            page.Columns = TableColumns(schema, table);
+            if (page.Columns.Length == 0) throw new ArgumentException($"no table {schema}.{table}");
+            var (where, args) = Where(page.Columns, filters);
+            var from = $" FROM {Ident(schema)}.{Ident(table)}{where}";
+            args.Add(("lim", pageSize));
+            args.Add(("off", offset));
+            page.Rows = ReadOrThrow("SELECT *" + from + " LIMIT $lim OFFSET $off", r =>
+            {
+                var row = new string[r.FieldCount];
+                for (int i = 0; i < r.FieldCount; i++)
+                    row[i] = r.IsDBNull(i) ? "" : Convert.ToString(r.GetValue(i), System.Globalization.CultureInfo.InvariantCulture) ?? "";
+                return row;
+            }, args.ToArray());
+            if (countTotal)
+                page.Total = ReadOrThrow("SELECT count(*)" + from, r => Convert.ToInt64(r.GetValue(0)), args.SkipLast(2).ToArray()).FirstOrDefault();
+        }
+        catch (Exception ex) { page.Error = ex.Message; }
+        page.ElapsedMs = sw.Elapsed.TotalMilliseconds;
+        return page;
+    }
+
+    /// <summary>Row, distinct and null counts and the min and max of one column under the filters.</summary>
+    public DbColumnStats ColumnStats(string schema, string table, string column, List<DbFilter> filters)
+    {
+        var stats = new DbColumnStats { Column = column };
+        var sw = Stopwatch.StartNew();
+        try
+        {
+            var cols = TableColumns(schema, table);
+            if (!cols.Any(c => c.Name == column)) throw new ArgumentException($"no column {column} in {schema}.{table}");
+            var (where, args) = Where(cols, filters);
+            var c = Ident(column);
+            var row = ReadOrThrow($"SELECT count(*), count(DISTINCT {c}), count(*) - count({c}), CAST(min({c}) AS VARCHAR), CAST(max({c}) AS VARCHAR) FROM {Ident(schema)}.{Ident(table)}{where}",
+                r => (Convert.ToInt64(r.GetValue(0)), Convert.ToInt64(r.GetValue(1)), Convert.ToInt64(r.GetValue(2)),
+                      r.IsDBNull(3) ? "" : r.GetString(3), r.IsDBNull(4) ? "" : r.GetString(4)), args.ToArray());
+            (stats.Rows, stats.Distinct, stats.Nulls, stats.Min, stats.Max) = row[0];
+        }
+        catch (Exception ex) { stats.Error = ex.Message; }
+        stats.ElapsedMs = sw.Elapsed.TotalMilliseconds;
+        return stats;
+    }
+
     // ------------------------------------------------------------- stats / utils ------------
 
     public readonly record struct CaptureStats(

@@ -14,6 +14,9 @@ public sealed class MarketDataStore : IDisposable
     private readonly ConcurrentDictionary<(long acc, string sym), DepthBook> _books = new();
     private readonly ConcurrentDictionary<long, long> _ticksPerAccount = new();
     private readonly ConcurrentDictionary<(long acc, string sym), int> _tpsWindow = new();
+    /// <summary>Timestamped ticks per (account, wire id), the newest TickHistoryCap kept.</summary>
+    private readonly ConcurrentDictionary<(long acc, string sym), Queue<AnalysisTick>> _history = new();
+    private const int TickHistoryCap = 20_000;
     private readonly Timer _flush;
     private readonly Timer _tpsRoller;
     private int _dirty;
@@ -48,6 +51,12 @@ public sealed class MarketDataStore : IDisposable
         // as it was.
         if (prevMid > 0) q.Dir = mid > prevMid ? 1 : mid < prevMid ? -1 : q.Dir;
         q.Ticks++; q.LastUtc = DateTime.UtcNow; if (mid > 0) q.PushMid(mid);
+        var ring = _history.GetOrAdd((accountId, sym.WireId), _ => new Queue<AnalysisTick>());
+        lock (ring)
+        {
+            ring.Enqueue(new AnalysisTick(q.LastUtc.Ticks, bid, ask));
+            if (ring.Count > TickHistoryCap) ring.Dequeue();
+        }
         _ticksPerAccount.AddOrUpdate(accountId, 1, (_, v) => v + 1);
         _tpsWindow.AddOrUpdate((accountId, sym.WireId), 1, (_, v) => v + 1);
         Interlocked.Increment(ref _msgsInWindow);
@@ -75,6 +84,28 @@ public sealed class MarketDataStore : IDisposable
     public QuoteState? GetByName(long accountId, string name)
         => _quotes.Values.FirstOrDefault(q => q.Name.Equals(name, StringComparison.OrdinalIgnoreCase)
                                               && _quotes.ContainsKey((accountId, q.WireId)) && _quotes[(accountId, q.WireId)] == q);
+    /// <summary>The ticks of (account, wire id) stamped at or after <paramref name="sinceUtcTicks"/>,
+    /// oldest first, from the in-memory ring.</summary>
+    public List<AnalysisTick> TickHistory(long accountId, string wireId, long sinceUtcTicks)
+    {
+        if (!_history.TryGetValue((accountId, wireId), out var ring)) return new();
+        lock (ring) return ring.Where(t => t.UtcTicks >= sinceUtcTicks).ToList();
+    }
+
+    /// <summary>One radar blip from the quote's mid ring, computed as RadarService computes its
+    /// points: momentum is tanh of the move across the ring in points / 22, activity the standard
+    /// deviation of the mid steps in points / 9, capped at 1. Zero for a quote with under two mids.</summary>
+    public RadarBlip RadarMetrics(long accountId, string wireId)
+    {
+        if (Get(accountId, wireId) is not { MidCount: >= 2 } q) return new RadarBlip(wireId, wireId, 0, 0);
+        var mids = q.Mids().ToArray();
+        var scale = Math.Pow(10, q.Digits);
+        var steps = mids.Skip(1).Select((m, i) => (m - mids[i]) * scale).ToArray();
+        var mean = steps.Average();
+        var std = Math.Sqrt(steps.Sum(d => (d - mean) * (d - mean)) / steps.Length);
+        return new RadarBlip(q.WireId, q.Name, Math.Tanh((mids[^1] - mids[0]) * scale / 22.0), Math.Min(1.0, std / 9.0));
+    }
+
     public long TicksFor(long accountId) => _ticksPerAccount.TryGetValue(accountId, out var v) ? v : 0;
     public int StreamingCount(long accountId) => _quotes.Keys.Count(k => k.acc == accountId);
     public IEnumerable<QuoteState> For(long accountId) => _quotes.Where(kv => kv.Key.acc == accountId).Select(kv => kv.Value);

@@ -298,7 +298,7 @@ public class AnalysisView : ComponentBase, IAsyncDisposable
 
     /// <summary>Ticks flow from the MarketDataStore memory store (every
     /// subscribed symbol), so each analysis symbol must be subscribed — on
-    /// db sessions the manager follows the persisted flag.
+    /// Manual sessions the manager follows the persisted flag.
     /// Idempotent: one that is already subscribed is left alone.</summary>
     private async Task EnsureSubscribedAsync()
     {
@@ -308,7 +308,7 @@ public class AnalysisView : ComponentBase, IAsyncDisposable
             var s = Mgr.Get(def.AccountId);
             // Only sessions in Db subscribe mode are touched, and a missing session is skipped. A
             // symbol not yet found by name still gets a subscribe attempt.
-            if (s is null || s.Account.SubscribeMode != SubscribeMode.Db) continue;
+            if (s is null || s.Account.SubscribeMode != SubscribeMode.Manual) continue;
             var sym = s.FindByName(def.Symbol);
             if (sym is not null && s.IsSubscribed(sym.WireId)) continue;
             try { await Mgr.SetSymbolSubscriptionAsync(def.AccountId, def.Symbol, true); }

@@ -29,12 +29,12 @@ public class ConsolidatedView : ComponentBase, IDisposable
     string? _lastRoute;
     string _filter = "";
 
-    ConsolidatedBookService.ConsolidatedSnapshot _snap = null!;
+    ConsolidatedBookService.ConsolidatedSnapshot _snap = ConsolidatedBookService.ConsolidatedSnapshot.Empty;
 
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         // The snapshot is taken once per render so the header, KPI cards and rows all read the
-        // same figures. It stays null until the first render, so Snap and Rows must only be read
+        // same figures. It stays empty until the first render, so Snap and Rows must only be read
         // from inside this method.
         _snap = Cvr.Compute(); // computed once per render — the template reads this
 

@@ -58,7 +58,7 @@ public class RadarView : ComponentBase, IDisposable
             // Only the Ready state counts as live, so any connecting or degraded state shows the
             // offline empty text.
             var s = Mgr.Get(AccountId);
-            return s != null && s.State == FixSessionState.Ready;
+            return s != null && s.State == FixSessionState.LoggedOn;
         }
     }
 

@@ -149,10 +149,10 @@ public class SymbolChartView : ComponentBase, IAsyncDisposable
         foreach (var tf in ChartTimeframes.All)
         {
             // Match by name, not by duration value.
-            var active = St.TickChartMode == "ohlc" && St.TickChartTimeframe == tf.Name;
+            var active = St.TickChartMode == "ohlc" && St.TickChartTimeframe == tf.Key;
             builder.OpenElement(48, "span");
             builder.AddAttribute(49, "class", "mpill " + (active ? "active" : null));
-            builder.AddAttribute(50, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetMode("ohlc", tf.Name)));
+            builder.AddAttribute(50, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetMode("ohlc", tf.Key)));
             builder.AddContent(51, tf.Label);
             builder.CloseElement();
         }
