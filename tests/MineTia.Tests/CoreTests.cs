@@ -61,8 +61,12 @@ public class CoreTests
         orders.OnExecReport(1, Exec((11, "cx-1"), (41, "c"), (150, "4"), (39, "4")));
         Assert.Equal(OrderStatus.Canceled, orders.All.Single(o => o.ClOrdId == "c").Status);
 
-        orders.OnExecReport(1, Exec((11, "unknown"), (39, "0")));
-        Assert.Equal(OrderStatus.New, orders.All.Single(o => o.ClOrdId == "unknown").Status);
+        orders.OnExecReport(1, Exec((11, "early"), (150, "F"), (39, "2"), (14, "1000"), (6, "150.5")));
+        Assert.Equal(OrderStatus.Filled, orders.All.Single(o => o.ClOrdId == "early").Status);
+        // The order is tracked after its fill came in: the journal gets its fields, the fill stays.
+        orders.Track(new OrderRecord { ClOrdId = "early", AccountId = 1, WireId = "4", Symbol = "USDJPY", Qty = 1 });
+        var early = new ConfigDb(tmp.File("c.db")).LoadJournal(10).Single(o => o.ClOrdId == "early");
+        Assert.Equal(("USDJPY", 1.0, OrderStatus.Filled, 1.0), (early.Symbol, early.Qty, early.Status, early.FilledQty));
     }
 
     [Fact]

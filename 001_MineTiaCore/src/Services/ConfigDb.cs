@@ -713,6 +713,37 @@ public sealed class ConfigDb : IDisposable
 
     // ---------- Orders journal ----------
 
+    /// <summary>Writes the order's own fields over a journal row that an execution report created
+    /// first, before the order was tracked.</summary>
+    public void JournalOrderDetails(OrderRecord o)
+    {
+        lock (_write)
+        {
+            using var cmd = _db.CreateCommand();
+            cmd.CommandText = """
+            UPDATE orders_journal SET account_id=$a,symbol=$s,side=$sd,qty=$q,type=$t,tif=$tf,px=$p,created_at=$cr,
+                stop_px=$spx,expire_time=$exp,min_qty=$mq,display_qty=$dq,exec_inst=$ei,text_note=$tx
+            WHERE cl_ord_id=$c
+            """;
+            cmd.Parameters.AddWithValue("$c", o.ClOrdId);
+            cmd.Parameters.AddWithValue("$a", o.AccountId);
+            cmd.Parameters.AddWithValue("$s", o.Symbol);
+            cmd.Parameters.AddWithValue("$sd", o.Side);
+            cmd.Parameters.AddWithValue("$q", o.Qty);
+            cmd.Parameters.AddWithValue("$t", o.Type);
+            cmd.Parameters.AddWithValue("$tf", o.Tif);
+            cmd.Parameters.AddWithValue("$p", o.Price);
+            cmd.Parameters.AddWithValue("$cr", o.CreatedUtc.ToString("o"));
+            cmd.Parameters.AddWithValue("$spx", o.StopPx);
+            cmd.Parameters.AddWithValue("$exp", o.ExpireTimeUtc?.ToString("o") ?? "");
+            cmd.Parameters.AddWithValue("$mq", o.MinQty);
+            cmd.Parameters.AddWithValue("$dq", o.DisplayQty);
+            cmd.Parameters.AddWithValue("$ei", o.ExecInst ?? "");
+            cmd.Parameters.AddWithValue("$tx", o.Text ?? "");
+            cmd.ExecuteNonQuery();
+        }
+    }
+
     public void JournalOrder(OrderRecord o)
     {
         lock (_write)

@@ -58,6 +58,9 @@ public sealed class OrderStore
         // updates.
         _orders[o.ClOrdId] = o;
         _db.JournalOrder(o);
+        // A report that came before the order was tracked journaled a stub row; the upsert keeps
+        // its blank fields, so the order's own fields are written over it.
+        if (ex is not null) _db.JournalOrderDetails(o);
         Raise();
         return o;
     }
