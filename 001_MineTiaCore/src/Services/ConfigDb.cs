@@ -713,47 +713,28 @@ public sealed class ConfigDb : IDisposable
 
     // ---------- Orders journal ----------
 
-    /// <summary>Writes the order's own fields over a journal row that an execution report created
-    /// first, before the order was tracked.</summary>
-    public void JournalOrderDetails(OrderRecord o)
-    {
-        lock (_write)
-        {
-            using var cmd = _db.CreateCommand();
-            cmd.CommandText = """
-            UPDATE orders_journal SET account_id=$a,symbol=$s,side=$sd,qty=$q,type=$t,tif=$tf,px=$p,created_at=$cr,
-                stop_px=$spx,expire_time=$exp,min_qty=$mq,display_qty=$dq,exec_inst=$ei,text_note=$tx
-            WHERE cl_ord_id=$c
-            """;
-            cmd.Parameters.AddWithValue("$c", o.ClOrdId);
-            cmd.Parameters.AddWithValue("$a", o.AccountId);
-            cmd.Parameters.AddWithValue("$s", o.Symbol);
-            cmd.Parameters.AddWithValue("$sd", o.Side);
-            cmd.Parameters.AddWithValue("$q", o.Qty);
-            cmd.Parameters.AddWithValue("$t", o.Type);
-            cmd.Parameters.AddWithValue("$tf", o.Tif);
-            cmd.Parameters.AddWithValue("$p", o.Price);
-            cmd.Parameters.AddWithValue("$cr", o.CreatedUtc.ToString("o"));
-            cmd.Parameters.AddWithValue("$spx", o.StopPx);
-            cmd.Parameters.AddWithValue("$exp", o.ExpireTimeUtc?.ToString("o") ?? "");
-            cmd.Parameters.AddWithValue("$mq", o.MinQty);
-            cmd.Parameters.AddWithValue("$dq", o.DisplayQty);
-            cmd.Parameters.AddWithValue("$ei", o.ExecInst ?? "");
-            cmd.Parameters.AddWithValue("$tx", o.Text ?? "");
-            cmd.ExecuteNonQuery();
-        }
-    }
-
-    public void JournalOrder(OrderRecord o)
-    {
-        lock (_write)
-        {
-            using var cmd = _db.CreateCommand();
-            cmd.CommandText = """
+    public void JournalOrder(OrderRecord o) => WriteOrder(o, """
             INSERT INTO orders_journal (cl_ord_id,account_id,symbol,side,qty,type,tif,px,status,filled_qty,avg_px,ticket,position_id,reject_text,created_at,updated_at,stop_px,expire_time,min_qty,display_qty,exec_inst,text_note)
             VALUES ($c,$a,$s,$sd,$q,$t,$tf,$p,$st,$fq,$ap,$tk,$pid,$rj,$cr,$up,$spx,$exp,$mq,$dq,$ei,$tx)
             ON CONFLICT(cl_ord_id) DO UPDATE SET status=$st,filled_qty=$fq,avg_px=$ap,ticket=$tk,position_id=$pid,reject_text=$rj,updated_at=$up
-            """;
+            """);
+
+    /// <summary>Writes the order's own fields over a journal row that an execution report created
+    /// first, before the order was tracked.</summary>
+    public void JournalOrderDetails(OrderRecord o) => WriteOrder(o, """
+            UPDATE orders_journal SET account_id=$a,symbol=$s,side=$sd,qty=$q,type=$t,tif=$tf,px=$p,created_at=$cr,
+                stop_px=$spx,expire_time=$exp,min_qty=$mq,display_qty=$dq,exec_inst=$ei,text_note=$tx
+            WHERE cl_ord_id=$c
+            """);
+
+    /// <summary>Runs a journal statement with every field of the order bound; a statement that
+    /// names fewer leaves the others unused.</summary>
+    private void WriteOrder(OrderRecord o, string sql)
+    {
+        lock (_write)
+        {
+            using var cmd = _db.CreateCommand();
+            cmd.CommandText = sql;
             cmd.Parameters.AddWithValue("$c", o.ClOrdId);
             cmd.Parameters.AddWithValue("$a", o.AccountId);
             cmd.Parameters.AddWithValue("$s", o.Symbol);

@@ -297,10 +297,7 @@ CREATE TABLE IF NOT EXISTS tick_bars (
                     // returned along with the error.
                     if (sw.ElapsedMilliseconds > QueryTimeoutMs)
                     { res.Error = $"query timed out after {QueryTimeoutMs} ms"; break; }
-                    var row = new string[r.FieldCount];
-                    for (int i = 0; i < r.FieldCount; i++)
-                        row[i] = r.IsDBNull(i) ? "" : Convert.ToString(r.GetValue(i), System.Globalization.CultureInfo.InvariantCulture) ?? "";
-                    res.Rows.Add(row);
+                    res.Rows.Add(Cells(r));
                 }
             }
         }
@@ -332,6 +329,15 @@ CREATE TABLE IF NOT EXISTS tick_bars (
             while (r.Read()) list.Add(row(r));
         }
         return list;
+    }
+
+    /// <summary>The current row's cells as invariant text, NULL as "".</summary>
+    private static string[] Cells(DbDataReader r)
+    {
+        var row = new string[r.FieldCount];
+        for (int i = 0; i < r.FieldCount; i++)
+            row[i] = r.IsDBNull(i) ? "" : Convert.ToString(r.GetValue(i), System.Globalization.CultureInfo.InvariantCulture) ?? "";
+        return row;
     }
 
     private static DateTime Utc(DbDataReader r, int i) => DateTime.SpecifyKind(r.GetDateTime(i), DateTimeKind.Utc);
@@ -465,13 +471,7 @@ CREATE TABLE IF NOT EXISTS tick_bars (
             var from = $" FROM {Ident(schema)}.{Ident(table)}{where}";
             args.Add(("lim", pageSize));
             args.Add(("off", offset));
-            page.Rows = ReadOrThrow("SELECT *" + from + " LIMIT $lim OFFSET $off", r =>
-            {
-                var row = new string[r.FieldCount];
-                for (int i = 0; i < r.FieldCount; i++)
-                    row[i] = r.IsDBNull(i) ? "" : Convert.ToString(r.GetValue(i), System.Globalization.CultureInfo.InvariantCulture) ?? "";
-                return row;
-            }, args.ToArray());
+            page.Rows = ReadOrThrow("SELECT *" + from + " LIMIT $lim OFFSET $off", Cells, args.ToArray());
             if (countTotal)
                 page.Total = ReadOrThrow("SELECT count(*)" + from, r => Convert.ToInt64(r.GetValue(0)), args.SkipLast(2).ToArray()).FirstOrDefault();
         }
