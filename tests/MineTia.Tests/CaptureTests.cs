@@ -21,7 +21,9 @@ public class CaptureTests
         await s.CancelOrderAsync(rest!.ClOrdId, rest.Ticket);
         await Until(() => rest.Status == OrderStatus.Canceled);
         await Until(() => duck.ReplayEvents(id, "EURUSD", DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow, 100).Count == 2
-                          && duck.ReadTicks(id, "EURUSD", DateTime.UtcNow.AddSeconds(1), 100).Count >= 3);
+                          && duck.ReadTicks(id, "EURUSD", DateTime.UtcNow.AddSeconds(1), 100).Count >= 3
+                          && duck.Page("main", "ticks", 5, 0, [new("symbol", "=", "USDJPY")], true).Total >= 5
+                          && duck.ColumnStats("main", "ticks", "symbol", [new("bid", ">", "100")]).Distinct == 4);
 
         var ticks = duck.ReadTicks(id, "EURUSD", DateTime.UtcNow.AddSeconds(1), 100);
         Assert.True(ticks.SequenceEqual(ticks.OrderBy(t => t.Ts)));
