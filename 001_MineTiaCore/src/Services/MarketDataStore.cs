@@ -92,18 +92,13 @@ public sealed class MarketDataStore : IDisposable
         lock (ring) return ring.Where(t => t.UtcTicks >= sinceUtcTicks).ToList();
     }
 
-    /// <summary>One radar blip from the quote's mid ring, computed as RadarService computes its
-    /// points: momentum is tanh of the move across the ring in points / 22, activity the standard
-    /// deviation of the mid steps in points / 9, capped at 1. Zero for a quote with under two mids.</summary>
+    /// <summary>One radar blip over the quote's whole mid ring, by RadarService's momentum and
+    /// intensity. Zero for a quote with under two mids.</summary>
     public RadarBlip RadarMetrics(long accountId, string wireId)
     {
         if (Get(accountId, wireId) is not { MidCount: >= 2 } q) return new RadarBlip(wireId, wireId, 0, 0);
-        var mids = q.Mids().ToArray();
-        var scale = Math.Pow(10, q.Digits);
-        var steps = mids.Skip(1).Select((m, i) => (m - mids[i]) * scale).ToArray();
-        var mean = steps.Average();
-        var std = Math.Sqrt(steps.Sum(d => (d - mean) * (d - mean)) / steps.Length);
-        return new RadarBlip(q.WireId, q.Name, Math.Tanh((mids[^1] - mids[0]) * scale / 22.0), Math.Min(1.0, std / 9.0));
+        var (momentum, intensity) = RadarService.Motion(q.Mids().ToArray(), 0, Math.Pow(10, q.Digits));
+        return new RadarBlip(q.WireId, q.Name, momentum, intensity);
     }
 
     public long TicksFor(long accountId) => _ticksPerAccount.TryGetValue(accountId, out var v) ? v : 0;

@@ -40,27 +40,7 @@ public sealed class RadarService : IDisposable
             int effectiveWin = Math.Min(win, mids.Length);
             int start = mids.Length - effectiveWin;
             double scale = Math.Pow(10, q.Digits);
-            // The scaled move divided by 22 goes through tanh, which bounds momentum to (-1, 1).
-            // At 5 digits a 0.00022 move is 22 units, and tanh(1) ≈ 0.76.
-            double momentum = Math.Tanh((mids[mids.Length - 1] - mids[start]) * scale / 22.0);
-
-            int count = effectiveWin - 1;
-            double mean = 0;
-            for (int i = start + 1; i < mids.Length; i++) mean += (mids[i] - mids[i - 1]) * scale;
-            // count is the number of steps; the guard keeps a one-mid window from dividing by
-            // zero.
-            mean /= count > 0 ? count : 1;
-
-            double variance = 0;
-            for (int i = start + 1; i < mids.Length; i++)
-            {
-                double diff = (mids[i] - mids[i - 1]) * scale;
-                variance += (diff - mean) * (diff - mean);
-            }
-            // Population standard deviation: it divides by the step count, not count − 1.
-            double stdPts = Math.Sqrt(variance / (count > 0 ? count : 1));
-            // Intensity saturates at 1 once the step deviation reaches 9 scaled units.
-            double intensity = Math.Min(1.0, stdPts / 9.0);
+            var (momentum, intensity) = Motion(mids, start, scale);
 
             // Spread in scaled units: 0.00015 at 5 digits is 15.
             double width = (q.Ask - q.Bid) * scale;
@@ -69,6 +49,34 @@ public sealed class RadarService : IDisposable
         }
 
         return output;
+    }
+
+    /// <summary>Momentum and intensity of the mids from <paramref name="start"/> to the end, in units
+    /// of <paramref name="scale"/> per price unit.</summary>
+    public static (double Momentum, double Intensity) Motion(double[] mids, int start, double scale)
+    {
+        // The scaled move divided by 22 goes through tanh, which bounds momentum to (-1, 1).
+        // At 5 digits a 0.00022 move is 22 units, and tanh(1) ≈ 0.76.
+        double momentum = Math.Tanh((mids[mids.Length - 1] - mids[start]) * scale / 22.0);
+
+        int count = mids.Length - start - 1;
+        double mean = 0;
+        for (int i = start + 1; i < mids.Length; i++) mean += (mids[i] - mids[i - 1]) * scale;
+        // count is the number of steps; the guard keeps a one-mid window from dividing by
+        // zero.
+        mean /= count > 0 ? count : 1;
+
+        double variance = 0;
+        for (int i = start + 1; i < mids.Length; i++)
+        {
+            double diff = (mids[i] - mids[i - 1]) * scale;
+            variance += (diff - mean) * (diff - mean);
+        }
+        // Population standard deviation: it divides by the step count, not count − 1.
+        double stdPts = Math.Sqrt(variance / (count > 0 ? count : 1));
+        // Intensity saturates at 1 once the step deviation reaches 9 scaled units.
+        double intensity = Math.Min(1.0, stdPts / 9.0);
+        return (momentum, intensity);
     }
 
     public void Dispose() => _md.Changed -= Raise;
