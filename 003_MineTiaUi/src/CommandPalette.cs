@@ -394,7 +394,7 @@ public class CommandPalette : ComponentBase, IAsyncDisposable
         // awaited.
         foreach (var o in Orders.Working.Where(o => o.AccountId == acctId && o.Symbol == sym).ToList())
         {
-            var s = Mgr.TradeLeg(o.AccountId) ?? Mgr.Get(o.AccountId);
+            var s = Mgr.OrderLeg(o.AccountId);
             // Orders whose account has no session are skipped.
             if (s is not null) await s.CancelOrderAsync(o.ClOrdId, o.Ticket);
         }
@@ -404,7 +404,7 @@ public class CommandPalette : ComponentBase, IAsyncDisposable
     {
         foreach (var o in Orders.Working.ToList())
         {
-            var s = Mgr.TradeLeg(o.AccountId) ?? Mgr.Get(o.AccountId);
+            var s = Mgr.OrderLeg(o.AccountId);
             if (s is not null) await s.CancelOrderAsync(o.ClOrdId, o.Ticket);
         }
     }

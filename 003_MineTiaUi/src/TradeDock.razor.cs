@@ -488,8 +488,7 @@ public partial class TradeDock : ComponentBase, IDisposable
 
     private async Task Cancel(OrderRecord o)
     {
-        // Order messages go on the trade leg where the account has one.
-        var s = Mgr.TradeLeg(o.AccountId) ?? Mgr.Get(o.AccountId);
+        var s = Mgr.OrderLeg(o.AccountId);
         if (s is null) return;
         await s.CancelOrderAsync(o.ClOrdId, o.Ticket);
     }

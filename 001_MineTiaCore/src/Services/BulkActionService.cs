@@ -97,8 +97,7 @@ public sealed class BulkActionService
         foreach (var order in ScopedWorking(accountId, symbol))
         {
             var label = order.Symbol + " · " + order.ClOrdId;
-            // Order messages go on the trade leg where the account has one.
-            var session = _mgr.TradeLeg(order.AccountId) ?? _mgr.Get(order.AccountId);
+            var session = _mgr.OrderLeg(order.AccountId);
             if (session is null)
             {
                 // A missing session fails only this order, and the loop carries on.

@@ -40,6 +40,8 @@ public sealed class FixSessionManager : IAsyncDisposable
     public FixSession? Get(long accountId) => _sessions.TryGetValue(accountId, out var s) ? s : null;
     /// <summary>leg-B trade session for an account, or null when SeparateTradeSession is off.</summary>
     public FixSession? TradeLeg(long accountId) => _tradeLegs.TryGetValue(accountId, out var s) ? s : null;
+    /// <summary>The session order messages go on: the trade leg where the account has one, else its session.</summary>
+    public FixSession? OrderLeg(long accountId) => TradeLeg(accountId) ?? Get(accountId);
 
     public void AutoConnect()
     {
