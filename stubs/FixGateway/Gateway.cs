@@ -79,7 +79,7 @@ public sealed class Gateway : IDisposable
             foreach (var o in _resting.ToArray())
             {
                 if (o.ExpireUtc is { } exp && exp <= DateTime.UtcNow) { _resting.Remove(o); expired.Add(o); continue; }
-                if (o.OrdType is "3" or "4" && Triggered(o)) { o.OrdType = o.OrdType == "3" ? "1" : "2"; }
+                Trigger(o);
                 if (Marketable(o) is double px) { _resting.Remove(o); fills.Add((o, px)); }
             }
         }
@@ -87,8 +87,12 @@ public sealed class Gateway : IDisposable
         foreach (var o in expired) _ = Route(o).ReportAsync(o, "4", "4", 0, 0, "GTD expired");
     }
 
-    static bool Triggered(GatewayOrder o) =>
-        o.Side == "1" ? o.Instrument.Ask >= o.StopPx : o.Instrument.Bid <= o.StopPx;
+    /// <summary>A stop whose price is reached becomes a market order, a stop limit a limit order.</summary>
+    static void Trigger(GatewayOrder o)
+    {
+        if (o.OrdType is "3" or "4" && (o.Side == "1" ? o.Instrument.Ask >= o.StopPx : o.Instrument.Bid <= o.StopPx))
+            o.OrdType = o.OrdType == "3" ? "1" : "2";
+    }
 
     /// <summary>The fill price when the order can trade now, else null. Stops wait for their trigger.</summary>
     static double? Marketable(GatewayOrder o)
@@ -119,7 +123,7 @@ public sealed class Gateway : IDisposable
         }
         if (reason is not null) { await o.Owner.ReportAsync(o, "8", "8", 0, 0, reason); return; }
 
-        if (o.OrdType is "3" or "4" && Triggered(o)) o.OrdType = o.OrdType == "3" ? "1" : "2";
+        Trigger(o);
         if (Marketable(o) is double px) { await Fill(o, px); return; }
         if (o.Tif is "3" or "4") { await o.Owner.ReportAsync(o, "4", "4", 0, 0, "not marketable: " + (o.Tif == "3" ? "IOC" : "FOK")); return; }
         lock (_resting) _resting.Add(o);
