@@ -44,7 +44,7 @@ public class CoreTests
         var orders = new OrderStore(new ConfigDb(tmp.File("c.db"))) { DigitsResolver = (_, _) => 3 };
         orders.Track(new OrderRecord { ClOrdId = "a", AccountId = 1, WireId = "4", Qty = 2 });
 
-        orders.OnExecReport(1, Exec((11, "a"), (150, "0"), (39, "2")));
+        orders.OnExecReport(1, Exec((11, "a"), (150, "0"), (39, "0")));
         var a = orders.All.Single(o => o.ClOrdId == "a");
         Assert.Equal(OrderStatus.New, a.Status);
         Assert.Contains(a, orders.Working);
@@ -67,6 +67,20 @@ public class CoreTests
         orders.Track(new OrderRecord { ClOrdId = "early", AccountId = 1, WireId = "4", Symbol = "USDJPY", Qty = 1 });
         var early = new ConfigDb(tmp.File("c.db")).LoadJournal(10).Single(o => o.ClOrdId == "early");
         Assert.Equal(("USDJPY", 1.0, OrderStatus.Filled, 1.0), (early.Symbol, early.Qty, early.Status, early.FilledQty));
+
+        // A trade on part of the order stays partly filled, and its fill still counts once the rest
+        // is cancelled: closing it realizes the gain.
+        orders.Track(new OrderRecord { ClOrdId = "d", AccountId = 1, WireId = "4", Symbol = "EURJPY", Side = "Buy", Qty = 2 });
+        orders.OnExecReport(1, Exec((11, "d"), (150, "F"), (39, "1"), (14, "1000"), (6, "150")));
+        var d = orders.All.Single(o => o.ClOrdId == "d");
+        Assert.Equal(OrderStatus.PartiallyFilled, d.Status);
+        orders.OnExecReport(1, Exec((11, "d"), (150, "4"), (39, "4")));
+        Assert.Equal(OrderStatus.Canceled, d.Status);
+        Assert.Equal(1.0, orders.Positions().Single(p => p.Symbol == "EURJPY").NetQty);
+        orders.Track(new OrderRecord { ClOrdId = "e", AccountId = 1, WireId = "4", Symbol = "EURJPY", Side = "Sell", Qty = 1 });
+        orders.OnExecReport(1, Exec((11, "e"), (150, "F"), (39, "2"), (14, "1000"), (6, "151")));
+        var pnl = new PnlService(orders, new MarketDataStore(), new ConfigDb(tmp.File("c.db")), digitsResolver: (_, _) => 3);
+        Assert.Equal(1000.0, pnl.RealizedToday(1).Realized, 6);
     }
 
     [Fact]

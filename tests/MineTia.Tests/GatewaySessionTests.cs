@@ -20,6 +20,21 @@ public class GatewaySessionTests
     }
 
     [Fact]
+    public async Task Reconnect_without_sequence_reset_carries_the_outbound_sequence_on()
+    {
+        await using var h = new Harness();
+        var acc = h.Local();
+        acc.ResetSeqOnLogon = false;
+        var s = await h.ConnectAsync(acc);
+        await s.StopAsync();
+        var sent = s.SeqOut;
+        s.Start();
+        await Until(() => s.State == FixSessionState.LoggedOn);
+        Assert.True(s.SeqOut > sent);
+        Assert.Contains(s.LogSnapshot(), e => e.Outbound && e.MsgType == "A" && e.Preview.Contains("141=N"));
+    }
+
+    [Fact]
     public async Task Orders_fill_rest_cancel_and_unknown_symbols_are_refused()
     {
         await using var h = new Harness();

@@ -42,6 +42,14 @@ public sealed class Harness : IAsyncDisposable
         return s;
     }
 
+    /// <summary>Accounts "One" and "Two", each logged on to its own gateway port.</summary>
+    public async Task<(FixSession One, FixSession Two)> ConnectTwoAsync()
+    {
+        var two = Local("Two");
+        two.Port = Port(1);
+        return (await ConnectAsync(Local("One")), await ConnectAsync(two));
+    }
+
     public static async Task Until(Func<bool> cond, int ms = 10000)
     {
         var end = DateTime.UtcNow.AddMilliseconds(ms);

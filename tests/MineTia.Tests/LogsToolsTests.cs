@@ -93,6 +93,12 @@ public class LogsToolsTests
         alerts.ToggleArmed(rule.Id);
         await Mid(1.1990); await Mid(1.2005);
         Assert.Equal(2, fired);
+
+        // A quote with only its bid has no mid to cross with.
+        alerts.SaveRule(new AlertRule { AccountId = 9, Symbol = "EURUSD", Condition = AlertCondition.CrossesBelow, Price = 1.1000 });
+        await Mid(1.2000);
+        h.Core.Md.OnTick(9, sym, 1.2000, 0); await Task.Delay(150);
+        Assert.Equal(2, fired);
     }
 
     [Fact]

@@ -139,7 +139,8 @@ public sealed class FixSession : IAsyncDisposable
             {
                 _runCts = new CancellationTokenSource();
                 _attempt = 0;
-                _runTask = Task.Run(() => RunAsync(_runCts.Token));
+                var token = _runCts.Token;
+                _runTask = Task.Run(() => RunAsync(token));
             }
         }
         Companion?.Start();
@@ -215,9 +216,9 @@ public sealed class FixSession : IAsyncDisposable
                 await _client.ConnectAsync(Account.Host, Account.Port, connectCts.Token).ConfigureAwait(false);
             }
             _stream = _client.GetStream();
-            // The outbound sequence restarts for every connection, so each logon goes out as seq
-            // 1.
-            _outSeq = 0;
+            // The outbound sequence restarts only when the logon asks for a reset (141=Y); otherwise
+            // it carries on from the last message sent.
+            if (Account.ResetSeqOnLogon) _outSeq = 0;
             // Resetting the inbound time keeps the time spent disconnected from counting as idle
             // in the heartbeat loop.
             Interlocked.Exchange(ref _lastInboundTicks, DateTime.UtcNow.Ticks);
@@ -429,8 +430,9 @@ public sealed class FixSession : IAsyncDisposable
             // without touching any book.
             if (sym is not null && action >= 0 && entry >= 0 && havePx && _byWireId.ContainsKey(sym))
             {
-                bool wanted; lock (_gate) wanted = _depthSubscribed.Contains(sym);
-                if (wanted)
+                // The book is changed under the lock that an unsubscribe takes to drop it.
+                lock (_gate)
+                if (_depthSubscribed.Contains(sym))
                 {
                     if (!_incBooks.TryGetValue(sym, out var book))
                         _incBooks[sym] = book = (new Dictionary<double, double>(), new Dictionary<double, double>());
@@ -460,9 +462,15 @@ public sealed class FixSession : IAsyncDisposable
         Commit();
         foreach (var wid in touched)
         {
-            if (!_byWireId.TryGetValue(wid, out var sym2) || !_incBooks.TryGetValue(wid, out var book)) continue;
-            var bids = book.Bids.OrderByDescending(kv => kv.Key).Select(kv => new DepthLevel(kv.Key, kv.Value)).ToArray();
-            var asks = book.Asks.OrderBy(kv => kv.Key).Select(kv => new DepthLevel(kv.Key, kv.Value)).ToArray();
+            if (!_byWireId.TryGetValue(wid, out var sym2)) continue;
+            DepthLevel[] bids, asks;
+            // The ladder is copied under the lock that guards the book against an unsubscribe.
+            lock (_gate)
+            {
+                if (!_incBooks.TryGetValue(wid, out var book)) continue;
+                bids = book.Bids.OrderByDescending(kv => kv.Key).Select(kv => new DepthLevel(kv.Key, kv.Value)).ToArray();
+                asks = book.Asks.OrderBy(kv => kv.Key).Select(kv => new DepthLevel(kv.Key, kv.Value)).ToArray();
+            }
             // A tick is published only when both sides of the book still hold at least one level.
             if (bids.Length > 0 && asks.Length > 0) try { Tick?.Invoke(sym2, bids[0].Price, asks[0].Price); } catch { }
             try { DepthTick?.Invoke(sym2, bids, asks); } catch { }
@@ -540,7 +548,7 @@ public sealed class FixSession : IAsyncDisposable
     {
         if (State != FixSessionState.LoggedOn || !Account.SupportsDepth) return;
         // The id is marked before sending, so a second call for the same id returns without
-        // sending another request.
+        // sending another request while the first is in flight.
         lock (_gate) { if (!_depthSubscribed.Add(wireId)) return; }
         // A negative DepthLevels is clamped to 0, which FIX MarketDepth (264) reads as full book.
         var levels = Account.DepthLevels < 0 ? 0 : Account.DepthLevels;
@@ -551,7 +559,9 @@ public sealed class FixSession : IAsyncDisposable
             (267, "2"), (FixTags.MDEntryType, "0"), (FixTags.MDEntryType, "1"),
             (FixTags.NoRelatedSym, "1"), (FixTags.Symbol, wireId),
         };
-        await SendAsync("V", body, ct).ConfigureAwait(false);
+        // A request that fails to go out clears the mark again, so a later call can retry it.
+        try { await SendAsync("V", body, ct).ConfigureAwait(false); }
+        catch { lock (_gate) _depthSubscribed.Remove(wireId); throw; }
         RaiseChanged();
     }
 
@@ -679,7 +689,14 @@ public sealed class FixSession : IAsyncDisposable
             while (!ct.IsCancellationRequested)
             {
                 await Task.Delay(period, ct).ConfigureAwait(false);
-                if (State != FixSessionState.LoggedOn) continue;
+                if (State != FixSessionState.LoggedOn)
+                {
+                    // A logon left unanswered for more than three periods closes the socket, so
+                    // RunAsync tries again.
+                    if (State == FixSessionState.LogonSent && DateTime.UtcNow - new DateTime(Interlocked.Read(ref _lastInboundTicks), DateTimeKind.Utc) > 3 * period)
+                    { StateDetail = "no answer to logon — reconnecting"; try { _client?.Close(); } catch { } break; }
+                    continue;
+                }
                 // A Heartbeat goes out every period regardless of other outbound traffic.
                 await SendAsync("0", Array.Empty<(int, string)>(), ct).ConfigureAwait(false);
                 var idle = DateTime.UtcNow - new DateTime(Interlocked.Read(ref _lastInboundTicks), DateTimeKind.Utc);

@@ -17,6 +17,8 @@ public sealed class ActivityMeter : IDisposable
     private readonly MarketDataStore _md;
     private readonly FixSessionManager _mgr;
     private readonly ConcurrentDictionary<string, ActivityLane> _lanes = new();
+    /// <summary>Each wired session with the action that unwires it; a session is wired once.</summary>
+    private readonly ConcurrentDictionary<FixSession, Action> _wired = new();
     private readonly Timer _roller;
     private readonly Timer _flush;
     private volatile int _head;
@@ -54,9 +56,13 @@ public sealed class ActivityMeter : IDisposable
         var legLabel = acct + " · " + (isTradeLeg ? "TRADE" : "QUOTE") + " leg";
         // Created up front so the leg shows with zero counts before its first message.
         _lanes.GetOrAdd(legKey, k => new ActivityLane(k, ActivityKind.Session, legLabel, Buckets));
-        s.MessageJournaled += (_, _) => Bump(legKey, ActivityKind.Session, legLabel);
-        s.ExecutionReport += _ => Bump($"order:{accountId}", ActivityKind.Order, acct + " · ORDERS");
-        s.DepthTick += (_, _, _) => Bump($"depth:{accountId}", ActivityKind.Depth, acct + " · DEPTH");
+        Action<FixLogEntry, FixCodec.Message> journaled = (_, _) => Bump(legKey, ActivityKind.Session, legLabel);
+        Action<FixCodec.Message> report = _ => Bump($"order:{accountId}", ActivityKind.Order, acct + " · ORDERS");
+        Action<SymbolInfo, DepthLevel[], DepthLevel[]> depth = (_, _, _) => Bump($"depth:{accountId}", ActivityKind.Depth, acct + " · DEPTH");
+        if (!_wired.TryAdd(s, () => { s.MessageJournaled -= journaled; s.ExecutionReport -= report; s.DepthTick -= depth; })) return;
+        s.MessageJournaled += journaled;
+        s.ExecutionReport += report;
+        s.DepthTick += depth;
     }
 
     private void Bump(string key, ActivityKind kind, string label)
@@ -115,6 +121,7 @@ public sealed class ActivityMeter : IDisposable
     {
         _md.Tick -= OnMdTick;
         _mgr.SessionAttached -= WireSession;
+        foreach (var unwire in _wired.Values) unwire();
         _roller.Dispose();
         _flush.Dispose();
     }

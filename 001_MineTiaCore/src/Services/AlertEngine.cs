@@ -121,8 +121,9 @@ public sealed class AlertEngine : IDisposable
             {
                 var q = ResolveQuote(r);
                 if (q is null) continue;
+                // A one-sided quote has no real mid, so it is skipped.
+                if (q.Bid <= 0 || q.Ask <= 0) continue;
                 var mid = q.Mid;
-                if (mid <= 0) continue;
                 // A rule set by symbol alone gets the quote's WireId stored on first match and is
                 // looked up by id from then on.
                 if (r.WireId.Length == 0 && q.WireId.Length > 0)

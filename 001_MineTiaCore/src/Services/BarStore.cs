@@ -34,6 +34,8 @@ public sealed class BarStore : IDisposable
 
     private readonly MarketDataStore _md;
     private readonly ConcurrentDictionary<(long AccountId, string WireId, BarTimeframe Tf), Series> _series = new();
+    /// <summary>Held while ticks are folded and while a snapshot copies a series.</summary>
+    private readonly object _gate = new();
 
     public BarStore(MarketDataStore md)
     {
@@ -47,7 +49,7 @@ public sealed class BarStore : IDisposable
         if (mid <= 0) return;
         // A quote without a timestamp is bucketed by the local UTC clock.
         var now = q.LastUtc == default ? DateTime.UtcNow : q.LastUtc;
-        foreach (var tf in AllTfs) Fold(accountId, q.WireId, tf, mid, now);
+        lock (_gate) foreach (var tf in AllTfs) Fold(accountId, q.WireId, tf, mid, now);
     }
 
     private void Fold(long accountId, string wireId, BarTimeframe tf, double mid, DateTime now)
@@ -88,10 +90,13 @@ public sealed class BarStore : IDisposable
     {
         if (!_series.TryGetValue((accountId, wireId, tf), out var s)) return Array.Empty<Bar>();
         var list = new List<Bar>(Math.Min(max, s.Count + 1));
-        // Before the ring fills, the oldest bar sits at 0; after that, at Head.
-        var start = s.Count < Cap ? 0 : s.Head;
-        for (var i = 0; i < s.Count; i++) list.Add(s.Ring[(start + i) % Cap]);
-        if (s.HasForming) list.Add(s.Forming);
+        lock (_gate)
+        {
+            // Before the ring fills, the oldest bar sits at 0; after that, at Head.
+            var start = s.Count < Cap ? 0 : s.Head;
+            for (var i = 0; i < s.Count; i++) list.Add(s.Ring[(start + i) % Cap]);
+            if (s.HasForming) list.Add(s.Forming);
+        }
         // Trims from the front, so the newest bars, including the forming one, are kept.
         if (list.Count > max) list.RemoveRange(0, list.Count - max);
         return list;

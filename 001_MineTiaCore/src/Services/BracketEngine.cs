@@ -53,9 +53,10 @@ public sealed class BracketEngine : IDisposable
             if (b.State != BracketState.Pending || b.EntryClOrdId.Length == 0) continue;
             var entry = _orders.All.FirstOrDefault(o => o.ClOrdId == b.EntryClOrdId);
             if (entry is null) continue;
-            // Arms on the first fill seen, with the quantity filled at that moment. After that it
-            // is no longer Pending, so this branch never revisits it.
-            if (entry.Status is OrderStatus.Filled or OrderStatus.PartiallyFilled && entry.FilledQty > 0)
+            // Arms on the first fill seen, with the quantity filled at that moment, also when the
+            // rest of the entry was cancelled. After that it is no longer Pending, so this branch
+            // never revisits it.
+            if (entry.Status is OrderStatus.Filled or OrderStatus.PartiallyFilled or OrderStatus.Canceled && entry.FilledQty > 0)
             {
                 b.State = BracketState.Armed;
                 b.Side = entry.Side;

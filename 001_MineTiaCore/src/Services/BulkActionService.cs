@@ -61,8 +61,9 @@ public sealed class BulkActionService
             var posId = string.IsNullOrEmpty(p.PositionId) ? null : p.PositionId;
             // Closes the existing position, then sends the same side and size again with no
             // position id to open the opposite one. Example: NetQty 3 gives Sell 3 twice. The
-            // second leg is sent whatever the first returned.
+            // second leg is sent only when the first went out.
             await CloseOneAsync(result, p.AccountId, p.Symbol, flipSide, qty, posId).ConfigureAwait(false);
+            if (result.AnyFailure) return;
             await CloseOneAsync(result, p.AccountId, p.Symbol, flipSide, qty, null).ConfigureAwait(false);
         });
 

@@ -15,8 +15,8 @@ public sealed class ConfigDb : IDisposable
     private readonly SqliteConnection _db;
     private readonly byte[] _key;
     /// <summary>
-    /// Serialises every write made through this instance on the shared connection. Reads do not
-    /// take it.
+    /// Serialises every use of the shared connection by this instance, reads as well as writes,
+    /// since one connection is not safe across threads and a read during an open transaction fails.
     /// </summary>
     private readonly object _write = new();
 
@@ -36,8 +36,8 @@ public sealed class ConfigDb : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(DbPath)!);
         _db = new SqliteConnection("Data Source=" + DbPath);
         _db.Open();
-        // WAL mode lets reads run while a write is in progress, which fits the pattern here where
-        // only writes take _write and reads never lock.
+        // WAL mode lets other connections read while a write is in progress; this instance's own
+        // reads and writes all take _write.
         Exec("PRAGMA journal_mode=WAL");
         // The key file sits beside the database, so moving the DB without it leaves every stored
         // password unreadable. Decrypt then returns empty strings instead of throwing.
@@ -212,20 +212,23 @@ public sealed class ConfigDb : IDisposable
 
     public List<AlertRule> LoadAlertRules()
     {
-        var list = new List<AlertRule>();
-        using var cmd = _db.CreateCommand();
-        cmd.CommandText = "SELECT id,account_id,wire_id,symbol,condition,price,repeat,sound,armed,created_at FROM alerts ORDER BY id DESC";
-        using var r = cmd.ExecuteReader();
-        while (r.Read()) list.Add(new AlertRule
+        lock (_write)
         {
-            Id = r.GetInt64(0), AccountId = r.GetInt64(1),
-            WireId = r.IsDBNull(2) ? "" : r.GetString(2), Symbol = r.GetString(3),
-            Condition = Enum.TryParse<AlertCondition>(r.GetString(4), out var c) ? c : AlertCondition.CrossesAbove,
-            Price = r.GetDouble(5), Repeat = r.GetInt32(6) != 0, Sound = r.GetInt32(7) != 0,
-            Armed = r.GetInt32(8) != 0,
-            CreatedUtc = r.IsDBNull(9) ? DateTime.UtcNow : DateTime.Parse(r.GetString(9)).ToUniversalTime()
-        });
-        return list;
+            var list = new List<AlertRule>();
+            using var cmd = _db.CreateCommand();
+            cmd.CommandText = "SELECT id,account_id,wire_id,symbol,condition,price,repeat,sound,armed,created_at FROM alerts ORDER BY id DESC";
+            using var r = cmd.ExecuteReader();
+            while (r.Read()) list.Add(new AlertRule
+            {
+                Id = r.GetInt64(0), AccountId = r.GetInt64(1),
+                WireId = r.IsDBNull(2) ? "" : r.GetString(2), Symbol = r.GetString(3),
+                Condition = Enum.TryParse<AlertCondition>(r.GetString(4), out var c) ? c : AlertCondition.CrossesAbove,
+                Price = r.GetDouble(5), Repeat = r.GetInt32(6) != 0, Sound = r.GetInt32(7) != 0,
+                Armed = r.GetInt32(8) != 0,
+                CreatedUtc = r.IsDBNull(9) ? DateTime.UtcNow : DateTime.Parse(r.GetString(9)).ToUniversalTime()
+            });
+            return list;
+        }
     }
 
     /// <summary>
@@ -262,21 +265,24 @@ public sealed class ConfigDb : IDisposable
 
     public List<AlertEvent> LoadAlertEvents(int limit = 200)
     {
-        var list = new List<AlertEvent>();
-        using var cmd = _db.CreateCommand();
-        cmd.CommandText = "SELECT id,kind,account_id,symbol,text,ts,read FROM alert_events ORDER BY id DESC LIMIT $l";
-        cmd.Parameters.AddWithValue("$l", limit);
-        using var r = cmd.ExecuteReader();
-        while (r.Read()) list.Add(new AlertEvent
+        lock (_write)
         {
-            Id = r.GetInt64(0),
-            Kind = Enum.TryParse<AlertKind>(r.GetString(1), out var k) ? k : AlertKind.Price,
-            AccountId = r.GetInt64(2), Symbol = r.IsDBNull(3) ? "" : r.GetString(3),
-            Text = r.IsDBNull(4) ? "" : r.GetString(4),
-            TsUtc = r.IsDBNull(5) ? DateTime.UtcNow : DateTime.Parse(r.GetString(5)).ToUniversalTime(),
-            Read = r.GetInt32(6) != 0
-        });
-        return list;
+            var list = new List<AlertEvent>();
+            using var cmd = _db.CreateCommand();
+            cmd.CommandText = "SELECT id,kind,account_id,symbol,text,ts,read FROM alert_events ORDER BY id DESC LIMIT $l";
+            cmd.Parameters.AddWithValue("$l", limit);
+            using var r = cmd.ExecuteReader();
+            while (r.Read()) list.Add(new AlertEvent
+            {
+                Id = r.GetInt64(0),
+                Kind = Enum.TryParse<AlertKind>(r.GetString(1), out var k) ? k : AlertKind.Price,
+                AccountId = r.GetInt64(2), Symbol = r.IsDBNull(3) ? "" : r.GetString(3),
+                Text = r.IsDBNull(4) ? "" : r.GetString(4),
+                TsUtc = r.IsDBNull(5) ? DateTime.UtcNow : DateTime.Parse(r.GetString(5)).ToUniversalTime(),
+                Read = r.GetInt32(6) != 0
+            });
+            return list;
+        }
     }
 
     public void MarkAlertEventsRead() { lock (_write) Exec("UPDATE alert_events SET read=1 WHERE read=0"); }
@@ -330,29 +336,32 @@ public sealed class ConfigDb : IDisposable
     /// <summary>All brackets, newest first.</summary>
     public List<Bracket> LoadBrackets()
     {
-        var list = new List<Bracket>();
-        using var cmd = _db.CreateCommand();
-        cmd.CommandText = """
-        SELECT id,account_id,symbol,entry_cl_ord_id,position_id,side,qty,stop_price,tp_price,stop_pips,tp_pips,
-               trailing,trail_distance_pips,trail_anchor,state,fired_leg,created_at,updated_at
-        FROM brackets ORDER BY id DESC
-        """;
-        using var r = cmd.ExecuteReader();
-        while (r.Read())
-            list.Add(new Bracket
-            {
-                Id = r.GetInt64(0), AccountId = r.GetInt64(1), Symbol = r.GetString(2),
-                EntryClOrdId = r.GetString(3), PositionId = r.GetString(4),
-                Side = r.GetString(5), Qty = r.GetDouble(6),
-                StopPrice = r.GetDouble(7), TakeProfitPrice = r.GetDouble(8),
-                StopPips = r.GetDouble(9), TpPips = r.GetDouble(10),
-                Trailing = r.GetInt32(11) != 0, TrailDistancePips = r.GetDouble(12), TrailAnchor = r.GetDouble(13),
-                State = Enum.TryParse<BracketState>(r.GetString(14), out var st) ? st : BracketState.Pending,
-                FiredLeg = Enum.TryParse<BracketLeg>(r.GetString(15), out var fl) ? fl : BracketLeg.None,
-                CreatedUtc = DateTime.Parse(r.GetString(16)).ToUniversalTime(),
-                UpdatedUtc = DateTime.Parse(r.GetString(17)).ToUniversalTime()
-            });
-        return list;
+        lock (_write)
+        {
+            var list = new List<Bracket>();
+            using var cmd = _db.CreateCommand();
+            cmd.CommandText = """
+            SELECT id,account_id,symbol,entry_cl_ord_id,position_id,side,qty,stop_price,tp_price,stop_pips,tp_pips,
+                   trailing,trail_distance_pips,trail_anchor,state,fired_leg,created_at,updated_at
+            FROM brackets ORDER BY id DESC
+            """;
+            using var r = cmd.ExecuteReader();
+            while (r.Read())
+                list.Add(new Bracket
+                {
+                    Id = r.GetInt64(0), AccountId = r.GetInt64(1), Symbol = r.GetString(2),
+                    EntryClOrdId = r.GetString(3), PositionId = r.GetString(4),
+                    Side = r.GetString(5), Qty = r.GetDouble(6),
+                    StopPrice = r.GetDouble(7), TakeProfitPrice = r.GetDouble(8),
+                    StopPips = r.GetDouble(9), TpPips = r.GetDouble(10),
+                    Trailing = r.GetInt32(11) != 0, TrailDistancePips = r.GetDouble(12), TrailAnchor = r.GetDouble(13),
+                    State = Enum.TryParse<BracketState>(r.GetString(14), out var st) ? st : BracketState.Pending,
+                    FiredLeg = Enum.TryParse<BracketLeg>(r.GetString(15), out var fl) ? fl : BracketLeg.None,
+                    CreatedUtc = DateTime.Parse(r.GetString(16)).ToUniversalTime(),
+                    UpdatedUtc = DateTime.Parse(r.GetString(17)).ToUniversalTime()
+                });
+            return list;
+        }
     }
 
     public void DeleteBracket(long id) { lock (_write) Exec($"DELETE FROM brackets WHERE id={id}"); }
@@ -387,32 +396,35 @@ public sealed class ConfigDb : IDisposable
 
     public List<FixAccount> GetAccounts()
     {
-        var list = new List<FixAccount>();
-        using var cmd = _db.CreateCommand();
-        cmd.CommandText = "SELECT id,name,host,port,use_tls,sender_comp_id,target_comp_id,username,password_enc,heartbeat_sec,reset_seq_on_logon,auto_connect,subscribe_mode,sender_sub_id,target_sub_id,separate_trade_session,trade_port,trade_sender_sub_id,trade_target_sub_id,account_mode,md_one_per_request,supports_advanced_orders,supports_depth,depth_levels FROM accounts ORDER BY id";
-        using var r = cmd.ExecuteReader();
-        while (r.Read())
-            list.Add(new FixAccount
-            {
-                Id = r.GetInt64(0), Name = r.GetString(1), Host = r.GetString(2), Port = r.GetInt32(3),
-                UseTls = r.GetInt32(4) != 0, SenderCompId = r.GetString(5), TargetCompId = r.GetString(6),
-                Username = r.GetString(7),
-                Password = r.IsDBNull(8) ? string.Empty : Decrypt((byte[])r.GetValue(8)),
-                HeartbeatSec = r.GetInt32(9), ResetSeqOnLogon = r.GetInt32(10) != 0, AutoConnect = r.GetInt32(11) != 0,
-                SubscribeMode = r.GetString(12) switch { "manual" => SubscribeMode.Manual, "none" => SubscribeMode.None, _ => SubscribeMode.All },
-                SenderSubId = r.IsDBNull(13) ? "" : r.GetString(13),
-                TargetSubId = r.IsDBNull(14) ? "" : r.GetString(14),
-                SeparateTradeSession = !r.IsDBNull(15) && r.GetInt32(15) != 0,
-                TradePort = r.IsDBNull(16) ? 0 : r.GetInt32(16),
-                TradeSenderSubId = r.IsDBNull(17) ? "TRADE" : r.GetString(17),
-                TradeTargetSubId = r.IsDBNull(18) ? "TRADE" : r.GetString(18),
-                AccountMode = (!r.IsDBNull(19) && r.GetString(19) == "netting") ? AccountMode.Netting : AccountMode.Hedging,
-                MdOnePerRequest = !r.IsDBNull(20) && r.GetInt32(20) != 0,
-                SupportsAdvancedOrders = !r.IsDBNull(21) && r.GetInt32(21) != 0,
-                SupportsDepth = !r.IsDBNull(22) && r.GetInt32(22) != 0,
-                DepthLevels = r.IsDBNull(23) ? 10 : r.GetInt32(23)
-            });
-        return list;
+        lock (_write)
+        {
+            var list = new List<FixAccount>();
+            using var cmd = _db.CreateCommand();
+            cmd.CommandText = "SELECT id,name,host,port,use_tls,sender_comp_id,target_comp_id,username,password_enc,heartbeat_sec,reset_seq_on_logon,auto_connect,subscribe_mode,sender_sub_id,target_sub_id,separate_trade_session,trade_port,trade_sender_sub_id,trade_target_sub_id,account_mode,md_one_per_request,supports_advanced_orders,supports_depth,depth_levels FROM accounts ORDER BY id";
+            using var r = cmd.ExecuteReader();
+            while (r.Read())
+                list.Add(new FixAccount
+                {
+                    Id = r.GetInt64(0), Name = r.GetString(1), Host = r.GetString(2), Port = r.GetInt32(3),
+                    UseTls = r.GetInt32(4) != 0, SenderCompId = r.GetString(5), TargetCompId = r.GetString(6),
+                    Username = r.GetString(7),
+                    Password = r.IsDBNull(8) ? string.Empty : Decrypt((byte[])r.GetValue(8)),
+                    HeartbeatSec = r.GetInt32(9), ResetSeqOnLogon = r.GetInt32(10) != 0, AutoConnect = r.GetInt32(11) != 0,
+                    SubscribeMode = r.GetString(12) switch { "manual" => SubscribeMode.Manual, "none" => SubscribeMode.None, _ => SubscribeMode.All },
+                    SenderSubId = r.IsDBNull(13) ? "" : r.GetString(13),
+                    TargetSubId = r.IsDBNull(14) ? "" : r.GetString(14),
+                    SeparateTradeSession = !r.IsDBNull(15) && r.GetInt32(15) != 0,
+                    TradePort = r.IsDBNull(16) ? 0 : r.GetInt32(16),
+                    TradeSenderSubId = r.IsDBNull(17) ? "TRADE" : r.GetString(17),
+                    TradeTargetSubId = r.IsDBNull(18) ? "TRADE" : r.GetString(18),
+                    AccountMode = (!r.IsDBNull(19) && r.GetString(19) == "netting") ? AccountMode.Netting : AccountMode.Hedging,
+                    MdOnePerRequest = !r.IsDBNull(20) && r.GetInt32(20) != 0,
+                    SupportsAdvancedOrders = !r.IsDBNull(21) && r.GetInt32(21) != 0,
+                    SupportsDepth = !r.IsDBNull(22) && r.GetInt32(22) != 0,
+                    DepthLevels = r.IsDBNull(23) ? 10 : r.GetInt32(23)
+                });
+            return list;
+        }
     }
 
     public long SaveAccount(FixAccount a)
@@ -489,13 +501,16 @@ public sealed class ConfigDb : IDisposable
 
     public List<string> GetAccountSymbols(long accountId)
     {
-        var list = new List<string>();
-        using var cmd = _db.CreateCommand();
-        cmd.CommandText = "SELECT symbol FROM account_symbols WHERE account_id=$a ORDER BY symbol";
-        cmd.Parameters.AddWithValue("$a", accountId);
-        using var r = cmd.ExecuteReader();
-        while (r.Read()) list.Add(r.GetString(0));
-        return list;
+        lock (_write)
+        {
+            var list = new List<string>();
+            using var cmd = _db.CreateCommand();
+            cmd.CommandText = "SELECT symbol FROM account_symbols WHERE account_id=$a ORDER BY symbol";
+            cmd.Parameters.AddWithValue("$a", accountId);
+            using var r = cmd.ExecuteReader();
+            while (r.Read()) list.Add(r.GetString(0));
+            return list;
+        }
     }
 
     public void SetAccountSymbol(long accountId, string symbol, bool on)
@@ -551,35 +566,41 @@ public sealed class ConfigDb : IDisposable
 
     public List<SymbolInfo> GetCachedSymbols(long accountId)
     {
-        var list = new List<SymbolInfo>();
-        using var cmd = _db.CreateCommand();
-        cmd.CommandText = "SELECT security_id,symbol,digits FROM symbol_cache WHERE account_id=$a";
-        cmd.Parameters.AddWithValue("$a", accountId);
-        using var r = cmd.ExecuteReader();
-        while (r.Read()) list.Add(new SymbolInfo(r.GetString(0), r.GetString(1), r.GetInt32(2)));
-        return list;
+        lock (_write)
+        {
+            var list = new List<SymbolInfo>();
+            using var cmd = _db.CreateCommand();
+            cmd.CommandText = "SELECT security_id,symbol,digits FROM symbol_cache WHERE account_id=$a";
+            cmd.Parameters.AddWithValue("$a", accountId);
+            using var r = cmd.ExecuteReader();
+            while (r.Read()) list.Add(new SymbolInfo(r.GetString(0), r.GetString(1), r.GetInt32(2)));
+            return list;
+        }
     }
 
     // ---------- Watchlists ----------
 
     public List<Watchlist> GetWatchlists()
     {
-        var lists = new Dictionary<long, Watchlist>();
-        using var cmd = _db.CreateCommand();
-        cmd.CommandText = "SELECT id,name,account_id,sort_order FROM watchlists ORDER BY sort_order,id";
-        using (var r = cmd.ExecuteReader())
-            while (r.Read())
-                lists[r.GetInt64(0)] = new Watchlist { Id = r.GetInt64(0), Name = r.GetString(1), AccountId = r.GetInt64(2), SortOrder = r.GetInt32(3) };
-        using var c2 = _db.CreateCommand();
-        // Symbols whose watchlist_id has no loaded watchlist are skipped rather than raising.
-        c2.CommandText = "SELECT watchlist_id,account_id,symbol,sort_order,qt_lots FROM watchlist_symbols ORDER BY sort_order";
-        using var r2 = c2.ExecuteReader();
-        while (r2.Read())
-            if (lists.TryGetValue(r2.GetInt64(0), out var wl))
-                wl.Symbols.Add(new WatchlistSymbol { AccountId = r2.GetInt64(1), Symbol = r2.GetString(2), SortOrder = r2.GetInt32(3), QtLots = r2.GetDouble(4) });
-        // Dictionary enumeration follows insertion order in practice, which preserves the
-        // sort_order, id order of the first query.
-        return lists.Values.ToList();
+        lock (_write)
+        {
+            var lists = new Dictionary<long, Watchlist>();
+            using var cmd = _db.CreateCommand();
+            cmd.CommandText = "SELECT id,name,account_id,sort_order FROM watchlists ORDER BY sort_order,id";
+            using (var r = cmd.ExecuteReader())
+                while (r.Read())
+                    lists[r.GetInt64(0)] = new Watchlist { Id = r.GetInt64(0), Name = r.GetString(1), AccountId = r.GetInt64(2), SortOrder = r.GetInt32(3) };
+            using var c2 = _db.CreateCommand();
+            // Symbols whose watchlist_id has no loaded watchlist are skipped rather than raising.
+            c2.CommandText = "SELECT watchlist_id,account_id,symbol,sort_order,qt_lots FROM watchlist_symbols ORDER BY sort_order";
+            using var r2 = c2.ExecuteReader();
+            while (r2.Read())
+                if (lists.TryGetValue(r2.GetInt64(0), out var wl))
+                    wl.Symbols.Add(new WatchlistSymbol { AccountId = r2.GetInt64(1), Symbol = r2.GetString(2), SortOrder = r2.GetInt32(3), QtLots = r2.GetDouble(4) });
+            // Dictionary enumeration follows insertion order in practice, which preserves the
+            // sort_order, id order of the first query.
+            return lists.Values.ToList();
+        }
     }
 
     public long SaveWatchlist(Watchlist wl)
@@ -647,19 +668,22 @@ public sealed class ConfigDb : IDisposable
     /// <summary>Every analysis watchlist with its series, in sort order.</summary>
     public List<AnalysisWatchlist> GetAnalysisWatchlists()
     {
-        var lists = new Dictionary<long, AnalysisWatchlist>();
-        using var cmd = _db.CreateCommand();
-        cmd.CommandText = "SELECT id,name,sort_order,digits,price_mode FROM analysis_watchlists ORDER BY sort_order,id";
-        using (var r = cmd.ExecuteReader())
-            while (r.Read())
-                lists[r.GetInt64(0)] = new AnalysisWatchlist { Id = r.GetInt64(0), Name = r.GetString(1), SortOrder = r.GetInt32(2), Digits = r.GetInt32(3), PriceMode = r.GetString(4) };
-        using var c2 = _db.CreateCommand();
-        c2.CommandText = "SELECT watchlist_id,account_id,symbol,sort_order,color,chart_type FROM analysis_series ORDER BY sort_order";
-        using var r2 = c2.ExecuteReader();
-        while (r2.Read())
-            if (lists.TryGetValue(r2.GetInt64(0), out var wl))
-                wl.Series.Add(new AnalysisSeries { AccountId = r2.GetInt64(1), Symbol = r2.GetString(2), SortOrder = r2.GetInt32(3), Color = r2.GetString(4), ChartType = r2.GetString(5) });
-        return lists.Values.ToList();
+        lock (_write)
+        {
+            var lists = new Dictionary<long, AnalysisWatchlist>();
+            using var cmd = _db.CreateCommand();
+            cmd.CommandText = "SELECT id,name,sort_order,digits,price_mode FROM analysis_watchlists ORDER BY sort_order,id";
+            using (var r = cmd.ExecuteReader())
+                while (r.Read())
+                    lists[r.GetInt64(0)] = new AnalysisWatchlist { Id = r.GetInt64(0), Name = r.GetString(1), SortOrder = r.GetInt32(2), Digits = r.GetInt32(3), PriceMode = r.GetString(4) };
+            using var c2 = _db.CreateCommand();
+            c2.CommandText = "SELECT watchlist_id,account_id,symbol,sort_order,color,chart_type FROM analysis_series ORDER BY sort_order";
+            using var r2 = c2.ExecuteReader();
+            while (r2.Read())
+                if (lists.TryGetValue(r2.GetInt64(0), out var wl))
+                    wl.Series.Add(new AnalysisSeries { AccountId = r2.GetInt64(1), Symbol = r2.GetString(2), SortOrder = r2.GetInt32(3), Color = r2.GetString(4), ChartType = r2.GetString(5) });
+            return lists.Values.ToList();
+        }
     }
 
     /// <summary>Inserts or updates the watchlist and replaces its series.</summary>
@@ -763,31 +787,34 @@ public sealed class ConfigDb : IDisposable
 
     public List<OrderRecord> LoadJournal(int limit = 500)
     {
-        var list = new List<OrderRecord>();
-        using var cmd = _db.CreateCommand();
-        // created_at is stored in round-trip "o" format, so text order matches time order when all
-        // values share the same offset. The DateTime values stored here use UTC.
-        cmd.CommandText = "SELECT cl_ord_id,account_id,symbol,side,qty,type,tif,px,status,filled_qty,avg_px,ticket,reject_text,created_at,updated_at,position_id,stop_px,expire_time,min_qty,display_qty,exec_inst,text_note FROM orders_journal ORDER BY created_at DESC LIMIT $l";
-        cmd.Parameters.AddWithValue("$l", limit);
-        using var r = cmd.ExecuteReader();
-        while (r.Read())
-            list.Add(new OrderRecord
-            {
-                ClOrdId = r.GetString(0), AccountId = r.GetInt64(1), Symbol = r.GetString(2), Side = r.GetString(3),
-                Qty = r.GetDouble(4), Type = r.GetString(5), Tif = r.GetString(6), Price = r.GetDouble(7),
-                Status = Enum.TryParse<OrderStatus>(r.GetString(8), out var s) ? s : OrderStatus.New,
-                FilledQty = r.GetDouble(9), AvgPx = r.GetDouble(10), Ticket = r.GetString(11), RejectText = r.GetString(12),
-                CreatedUtc = DateTime.Parse(r.GetString(13)).ToUniversalTime(),
-                UpdatedUtc = DateTime.Parse(r.GetString(14)).ToUniversalTime(),
-                PositionId = r.IsDBNull(15) ? string.Empty : r.GetString(15),
-                StopPx = r.IsDBNull(16) ? 0.0 : r.GetDouble(16),
-                ExpireTimeUtc = (!r.IsDBNull(17) && !string.IsNullOrEmpty(r.GetString(17))) ? DateTime.Parse(r.GetString(17)).ToUniversalTime() : null,
-                MinQty = r.IsDBNull(18) ? 0.0 : r.GetDouble(18),
-                DisplayQty = r.IsDBNull(19) ? 0.0 : r.GetDouble(19),
-                ExecInst = r.IsDBNull(20) ? string.Empty : r.GetString(20),
-                Text = r.IsDBNull(21) ? string.Empty : r.GetString(21)
-            });
-        return list;
+        lock (_write)
+        {
+            var list = new List<OrderRecord>();
+            using var cmd = _db.CreateCommand();
+            // created_at is stored in round-trip "o" format, so text order matches time order when all
+            // values share the same offset. The DateTime values stored here use UTC.
+            cmd.CommandText = "SELECT cl_ord_id,account_id,symbol,side,qty,type,tif,px,status,filled_qty,avg_px,ticket,reject_text,created_at,updated_at,position_id,stop_px,expire_time,min_qty,display_qty,exec_inst,text_note FROM orders_journal ORDER BY created_at DESC LIMIT $l";
+            cmd.Parameters.AddWithValue("$l", limit);
+            using var r = cmd.ExecuteReader();
+            while (r.Read())
+                list.Add(new OrderRecord
+                {
+                    ClOrdId = r.GetString(0), AccountId = r.GetInt64(1), Symbol = r.GetString(2), Side = r.GetString(3),
+                    Qty = r.GetDouble(4), Type = r.GetString(5), Tif = r.GetString(6), Price = r.GetDouble(7),
+                    Status = Enum.TryParse<OrderStatus>(r.GetString(8), out var s) ? s : OrderStatus.New,
+                    FilledQty = r.GetDouble(9), AvgPx = r.GetDouble(10), Ticket = r.GetString(11), RejectText = r.GetString(12),
+                    CreatedUtc = DateTime.Parse(r.GetString(13)).ToUniversalTime(),
+                    UpdatedUtc = DateTime.Parse(r.GetString(14)).ToUniversalTime(),
+                    PositionId = r.IsDBNull(15) ? string.Empty : r.GetString(15),
+                    StopPx = r.IsDBNull(16) ? 0.0 : r.GetDouble(16),
+                    ExpireTimeUtc = (!r.IsDBNull(17) && !string.IsNullOrEmpty(r.GetString(17))) ? DateTime.Parse(r.GetString(17)).ToUniversalTime() : null,
+                    MinQty = r.IsDBNull(18) ? 0.0 : r.GetDouble(18),
+                    DisplayQty = r.IsDBNull(19) ? 0.0 : r.GetDouble(19),
+                    ExecInst = r.IsDBNull(20) ? string.Empty : r.GetString(20),
+                    Text = r.IsDBNull(21) ? string.Empty : r.GetString(21)
+                });
+            return list;
+        }
     }
 
     // ---------- FIX message log ----------
@@ -830,53 +857,62 @@ public sealed class ConfigDb : IDisposable
     /// <summary>The newest <paramref name="limit"/> messages for one account+leg, oldest-first.</summary>
     public List<FixLogEntry> LoadLog(long accountId, string leg, int limit = 1000)
     {
-        var list = new List<FixLogEntry>();
-        using var cmd = _db.CreateCommand();
-        cmd.CommandText = """
-        SELECT utc,outbound,msg_type,preview,is_admin FROM (
-          SELECT id,utc,outbound,msg_type,preview,is_admin FROM fix_log
-          WHERE account_id=$a AND leg=$lg ORDER BY id DESC LIMIT $l
-        ) ORDER BY id ASC
-        """;
-        cmd.Parameters.AddWithValue("$a", accountId);
-        cmd.Parameters.AddWithValue("$lg", leg);
-        cmd.Parameters.AddWithValue("$l", limit);
-        using var r = cmd.ExecuteReader();
-        while (r.Read())
-            list.Add(new FixLogEntry(
-                DateTime.Parse(r.GetString(0)).ToUniversalTime(), r.GetInt64(1) != 0L, r.GetString(2), r.GetString(3), r.GetInt64(4) != 0L));
-        return list;
+        lock (_write)
+        {
+            var list = new List<FixLogEntry>();
+            using var cmd = _db.CreateCommand();
+            cmd.CommandText = """
+            SELECT utc,outbound,msg_type,preview,is_admin FROM (
+              SELECT id,utc,outbound,msg_type,preview,is_admin FROM fix_log
+              WHERE account_id=$a AND leg=$lg ORDER BY id DESC LIMIT $l
+            ) ORDER BY id ASC
+            """;
+            cmd.Parameters.AddWithValue("$a", accountId);
+            cmd.Parameters.AddWithValue("$lg", leg);
+            cmd.Parameters.AddWithValue("$l", limit);
+            using var r = cmd.ExecuteReader();
+            while (r.Read())
+                list.Add(new FixLogEntry(
+                    DateTime.Parse(r.GetString(0)).ToUniversalTime(), r.GetInt64(1) != 0L, r.GetString(2), r.GetString(3), r.GetInt64(4) != 0L));
+            return list;
+        }
     }
 
     /// <summary>The newest <paramref name="limit"/> messages of a given MsgType across all accounts/legs, oldest-first.</summary>
     public List<(long AccountId, string Leg, FixLogEntry Entry)> LoadLogByType(string msgType, int limit = 1000)
     {
-        var list = new List<(long, string, FixLogEntry)>();
-        using var cmd = _db.CreateCommand();
-        cmd.CommandText = """
-        SELECT account_id,leg,utc,outbound,msg_type,preview,is_admin FROM (
-          SELECT id,account_id,leg,utc,outbound,msg_type,preview,is_admin FROM fix_log
-          WHERE msg_type=$m ORDER BY id DESC LIMIT $l
-        ) ORDER BY id ASC
-        """;
-        cmd.Parameters.AddWithValue("$m", msgType);
-        cmd.Parameters.AddWithValue("$l", limit);
-        using var r = cmd.ExecuteReader();
-        while (r.Read())
-            list.Add((r.GetInt64(0), r.GetString(1), new FixLogEntry(
-                DateTime.Parse(r.GetString(2)).ToUniversalTime(), r.GetInt64(3) != 0L, r.GetString(4), r.GetString(5), r.GetInt64(6) != 0L)));
-        return list;
+        lock (_write)
+        {
+            var list = new List<(long, string, FixLogEntry)>();
+            using var cmd = _db.CreateCommand();
+            cmd.CommandText = """
+            SELECT account_id,leg,utc,outbound,msg_type,preview,is_admin FROM (
+              SELECT id,account_id,leg,utc,outbound,msg_type,preview,is_admin FROM fix_log
+              WHERE msg_type=$m ORDER BY id DESC LIMIT $l
+            ) ORDER BY id ASC
+            """;
+            cmd.Parameters.AddWithValue("$m", msgType);
+            cmd.Parameters.AddWithValue("$l", limit);
+            using var r = cmd.ExecuteReader();
+            while (r.Read())
+                list.Add((r.GetInt64(0), r.GetString(1), new FixLogEntry(
+                    DateTime.Parse(r.GetString(2)).ToUniversalTime(), r.GetInt64(3) != 0L, r.GetString(4), r.GetString(5), r.GetInt64(6) != 0L)));
+            return list;
+        }
     }
 
     // ---------- UI state ----------
 
     public string? GetUiState(string key)
     {
-        using var cmd = _db.CreateCommand();
-        cmd.CommandText = "SELECT value_json FROM ui_state WHERE key=$k";
-        cmd.Parameters.AddWithValue("$k", key);
-        // A missing key and a NULL value both come back as null.
-        return cmd.ExecuteScalar() as string;
+        lock (_write)
+        {
+            using var cmd = _db.CreateCommand();
+            cmd.CommandText = "SELECT value_json FROM ui_state WHERE key=$k";
+            cmd.Parameters.AddWithValue("$k", key);
+            // A missing key and a NULL value both come back as null.
+            return cmd.ExecuteScalar() as string;
+        }
     }
 
     public void SetUiState(string key, string json)
@@ -894,10 +930,13 @@ public sealed class ConfigDb : IDisposable
     /// <summary>Generic app settings (string-valued); null when the key is unset.</summary>
     public string? GetSetting(string key)
     {
-        using var cmd = _db.CreateCommand();
-        cmd.CommandText = "SELECT value FROM app_settings WHERE key=$k";
-        cmd.Parameters.AddWithValue("$k", key);
-        return cmd.ExecuteScalar() as string;
+        lock (_write)
+        {
+            using var cmd = _db.CreateCommand();
+            cmd.CommandText = "SELECT value FROM app_settings WHERE key=$k";
+            cmd.Parameters.AddWithValue("$k", key);
+            return cmd.ExecuteScalar() as string;
+        }
     }
 
     public void SetSetting(string key, string value)

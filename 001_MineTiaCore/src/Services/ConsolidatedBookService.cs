@@ -126,7 +126,8 @@ public sealed class ConsolidatedBookService : IDisposable
             for (int i = 0; i < venues.Count; i++)
             {
                 var q = perAccount[i];
-                if (q is null) continue;
+                // A stale quote is still listed, marked stale, but takes no part in the best prices.
+                if (q is null || now - q.LastUtc > StaleAfter) continue;
                 present++;
                 // A strict comparison gives ties to the earliest venue in the list.
                 if (q.Bid > bestBid) { bestBid = q.Bid; bI = i; }
@@ -163,7 +164,7 @@ public sealed class ConsolidatedBookService : IDisposable
                       : ConsolidatedState.Normal;
 
             // Win counts, crossed and locked totals and the edge average only take symbols quoted
-            // by at least two accounts. Single-account rows are still listed.
+            // live by at least two accounts. Single-account rows are still listed.
             if (present >= 2)
             {
                 bestCount[bI]++;

@@ -42,6 +42,10 @@ public sealed class DuckDbSink : IDisposable
     private int _pendingTicks;
     private readonly object _dbLock = new();     // single writer connection + appender -> serialise flushes
     private DuckDBConnection? _con;
+    private readonly MarketDataStore _md;
+    private readonly OrderStore _orderStore;
+    /// <summary>The last drain failure, shown in Stats while the store stays enabled.</summary>
+    private string? _drainError;
     private System.Threading.Timer? _drain, _retention;
 
     public int RetentionDays { get; set; } = 7;       // raw ticks kept this long; older roll to M1 bars
@@ -83,6 +87,7 @@ public sealed class DuckDbSink : IDisposable
         }
 
         // Handlers are attached after Enabled is decided, so a failed open never enqueues rows.
+        _md = md; _orderStore = orders;
         md.Tick += OnTick;
         orders.ExecCaptured += OnExec;
         if (Enabled)
@@ -150,7 +155,7 @@ CREATE TABLE IF NOT EXISTS tick_bars (
 
     // ------------------------------------------------------------- background drain ---------
 
-    private void DrainSafe() { try { Drain(); } catch { } }
+    private void DrainSafe() { try { Drain(); _drainError = null; } catch (Exception ex) { _drainError = ex.Message; } }
 
     private void Drain()
     {
@@ -204,21 +209,21 @@ CREATE TABLE IF NOT EXISTS tick_bars (
                     batch++; _execsPersisted++;
                 }
             }
-        }
-        // Stats fields are written outside the lock. Drain can also run from Dispose while a timer
-        // callback is in flight.
-        if (batch > 0)
-        {
-            _rowsPersisted += batch; _lastBatch = batch; _lastFlushUtc = DateTime.UtcNow;
-        }
-        var now = DateTime.UtcNow;
-        double dt = (now - _lastSampleUtc).TotalSeconds;
-        // Samples no more often than about every 450 ms, so a short gap can't inflate the rate.
-        if (dt >= 0.45)
-        {
-            _rate = (int)Math.Round((_rowsPersisted - _rowsAtLastSample) / dt);
-            _rowsAtLastSample = _rowsPersisted;
-            _lastSampleUtc = now;
+            // Stats fields are written under the lock too, since Drain can also run from Dispose
+            // or an overlapping timer callback.
+            if (batch > 0)
+            {
+                _rowsPersisted += batch; _lastBatch = batch; _lastFlushUtc = DateTime.UtcNow;
+            }
+            var now = DateTime.UtcNow;
+            double dt = (now - _lastSampleUtc).TotalSeconds;
+            // Samples no more often than about every 450 ms, so a short gap can't inflate the rate.
+            if (dt >= 0.45)
+            {
+                _rate = (int)Math.Round((_rowsPersisted - _rowsAtLastSample) / dt);
+                _rowsAtLastSample = _rowsPersisted;
+                _lastSampleUtc = now;
+            }
         }
     }
 
@@ -230,17 +235,20 @@ CREATE TABLE IF NOT EXISTS tick_bars (
         // A RetentionDays of zero or less turns off both the roll-up and the delete, so raw ticks
         // are kept indefinitely.
         if (!Enabled || _con == null || RetentionDays <= 0) return;
-        // The insert and the delete share one lock hold and the same cutoff expression, so the
-        // drain can't add rows between them.
+        // The insert and the delete share one lock hold and one cutoff, taken once and floored to
+        // the minute, so the drain can't add rows between them and no minute is rolled up in two
+        // parts.
+        var cutoff = DateTime.UtcNow.AddDays(-RetentionDays);
+        cutoff = new DateTime(cutoff.Ticks - cutoff.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc);
         lock (_dbLock)
         {
-            Exec($@"INSERT INTO tick_bars
+            Exec(@"INSERT INTO tick_bars
                     SELECT time_bucket(INTERVAL '1 minute', ts) AS bucket, account_id, symbol,
                            first(mid ORDER BY ts) AS o, max(mid) AS h, min(mid) AS l,
                            last(mid ORDER BY ts) AS c, count(*) AS ticks
-                    FROM ticks WHERE ts < now() - INTERVAL '{RetentionDays} days'
-                    GROUP BY bucket, account_id, symbol;");
-            Exec($"DELETE FROM ticks WHERE ts < now() - INTERVAL '{RetentionDays} days';");
+                    FROM ticks WHERE ts < $cutoff
+                    GROUP BY bucket, account_id, symbol;", cutoff);
+            Exec("DELETE FROM ticks WHERE ts < $cutoff;", cutoff);
         }
     }
 
@@ -514,22 +522,26 @@ CREATE TABLE IF NOT EXISTS tick_bars (
         try { if (File.Exists(DbPath)) mb = new FileInfo(DbPath).Length / 1048576.0; } catch { }
         return new CaptureStats(Enabled, _rowsPersisted, _rate, _lastBatch, mb, _lastFlushUtc,
                                 _ticksPersisted, _ordersPersisted, _execsPersisted,
-                                Volatile.Read(ref _pendingTicks), InitError);
+                                Volatile.Read(ref _pendingTicks), InitError ?? _drainError);
     }
 
-    private void Exec(string sql)
+    private void Exec(string sql, DateTime? cutoff = null)
     {
         using var cmd = _con!.CreateCommand();
         cmd.CommandText = sql;
+        if (cutoff is { } c) cmd.Parameters.Add(new DuckDBParameter("cutoff", c));
         cmd.ExecuteNonQuery();
     }
 
     public void Dispose()
     {
-        // Timers are stopped before the final drain so no new pass starts, then whatever is still
-        // queued is flushed before the connection closes.
+        // Timers are stopped and the handlers detached before the final drain so no new pass or
+        // row starts, then whatever is still queued is flushed before the connection closes.
         _drain?.Dispose(); _retention?.Dispose();
+        _md.Tick -= OnTick;
+        _orderStore.ExecCaptured -= OnExec;
         try { Drain(); } catch { }      // best-effort final flush
+        Enabled = false;
         try { _con?.Dispose(); } catch { }
     }
 }

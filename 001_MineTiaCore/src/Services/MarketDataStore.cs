@@ -110,10 +110,9 @@ public sealed class MarketDataStore : IDisposable
         foreach (var kv in _tpsWindow)
         {
             // The count from the past second becomes the rate. For example, 37 ticks in the window
-            // gives TicksPerSec 37.
-            if (_quotes.TryGetValue(kv.Key, out var q)) q.TicksPerSec = kv.Value;
-            // Entries are removed so a symbol that stops ticking has nothing left to carry over.
-            _tpsWindow.TryRemove(kv.Key, out _);
+            // gives TicksPerSec 37. The entry is removed as it is read, so a tick landing in between
+            // is counted in the next window, and a symbol that stops ticking has nothing left.
+            if (_tpsWindow.TryRemove(kv.Key, out var n) && _quotes.TryGetValue(kv.Key, out var q)) q.TicksPerSec = n;
         }
         // Quotes silent for more than 1.5 s are zeroed here, because they have no window entry to
         // overwrite their rate.

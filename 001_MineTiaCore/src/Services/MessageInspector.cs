@@ -17,10 +17,10 @@ public sealed class MessageInspectorService : IDisposable
     /// </summary>
     private readonly ConcurrentDictionary<string, MsgTypeWindow> _windows = new(StringComparer.Ordinal);
     /// <summary>
-    /// Used as a set, with the byte value ignored. It keeps a session from being hooked twice when
-    /// WireSessions reruns.
+    /// Each hooked session with its handler. It keeps a session from being hooked twice when
+    /// WireSessions reruns, and lets Dispose unhook it.
     /// </summary>
-    private readonly ConcurrentDictionary<FixSession, byte> _hooked = new();
+    private readonly ConcurrentDictionary<FixSession, Action<FixLogEntry, FixCodec.Message>> _hooked = new();
     private readonly Timer _flush;
     private int _dirty;
     private static readonly IReadOnlyDictionary<int, string> EmptyFields = new Dictionary<int, string>(0);
@@ -90,8 +90,9 @@ public sealed class MessageInspectorService : IDisposable
 
     private void Hook(FixSession s)
     {
-        if (!_hooked.TryAdd(s, 0)) return;   // each new session is wired exactly once
-        s.MessageJournaled += (e, m) => OnJournaled(s, e, m);
+        Action<FixLogEntry, FixCodec.Message> handler = (e, m) => OnJournaled(s, e, m);
+        if (!_hooked.TryAdd(s, handler)) return;   // each new session is wired exactly once
+        s.MessageJournaled += handler;
     }
 
     private void OnJournaled(FixSession s, FixLogEntry e, FixCodec.Message m)
@@ -180,6 +181,7 @@ public sealed class MessageInspectorService : IDisposable
     public void Dispose()
     {
         _mgr.Changed -= WireSessions;
+        foreach (var (s, handler) in _hooked) s.MessageJournaled -= handler;
         _flush.Dispose();
     }
 }

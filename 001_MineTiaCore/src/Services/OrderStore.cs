@@ -85,8 +85,8 @@ public sealed class OrderStore
             _orders[key] = o;
         }
 
-        // Status: prefer ExecType (150), fall back to OrdStatus (39).
-        var status = m.First(150) ?? m.First(39) ?? "0";
+        // Status: prefer OrdStatus (39), the order's own state, and fall back to ExecType (150).
+        var status = m.First(39) ?? m.First(150) ?? "0";
         // Any unmapped code, including "0", becomes New.
         o.Status = status switch
         {
@@ -133,7 +133,8 @@ public sealed class OrderStore
     }
 
     /// <summary>
-    /// Net positions implied by filled and partially filled orders: Net = bought - sold.
+    /// Net positions implied by filled and partially filled orders, and by cancelled orders that
+    /// filled in part: Net = bought - sold.
     ///
     /// Bucketing: when <paramref name="isHedging"/> reports the account as hedging, orders are
     /// grouped by (account, symbol, PositionID), so two fills in different positions of the same
@@ -146,7 +147,7 @@ public sealed class OrderStore
         // |2.2 - 1.2| / 1 = 1.00. On hedging accounts, orders without a PositionId share the ""
         // bucket.
         return _orders.Values
-            .Where(o => o.Status is OrderStatus.Filled or OrderStatus.PartiallyFilled
+            .Where(o => o.Status is OrderStatus.Filled or OrderStatus.PartiallyFilled or OrderStatus.Canceled
                         && o.FilledQty > 0)
             .GroupBy(o => (o.AccountId, o.Symbol,
                            PositionId: (isHedging?.Invoke(o.AccountId) ?? false)

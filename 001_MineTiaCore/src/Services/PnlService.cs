@@ -90,7 +90,7 @@ public sealed class PnlService : IDisposable
         double realized = 0;
         int closed = 0;
         foreach (var g in _orders.All
-                     .Where(o => o.Status is OrderStatus.Filled or OrderStatus.PartiallyFilled
+                     .Where(o => o.Status is OrderStatus.Filled or OrderStatus.PartiallyFilled or OrderStatus.Canceled
                                  && o.FilledQty > 0)
                      .Where(o => scopeAccountId == 0 || o.AccountId == scopeAccountId)
                      .GroupBy(o => GroupKey(o)))

@@ -32,9 +32,9 @@ public static class SymbolTemplates
         // case, is never loaded.
         if (IsBundled(name))
         {
-            using var st = Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourcePrefix + name + ".csv");
-            // The name matched case-insensitively, but the resource lookup uses the name as the
-            // caller gave it, so a different case returns null and the result is empty.
+            // The name matched case-insensitively, so the resource is looked up under its own case.
+            var bundled = BundledNames.First(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
+            using var st = Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourcePrefix + bundled + ".csv");
             if (st is null) return Array.Empty<SymbolInfo>();
             using var r = new System.IO.StreamReader(st);
             return Parse(r.ReadToEnd(), out _);

@@ -91,7 +91,7 @@ public sealed class TapeStore : IDisposable
             if (!_hasSession) { _hi = mid; _lo = mid; _hasSession = true; }
             else { if (mid > _hi) _hi = mid; if (mid < _lo) _lo = mid; }
             _prevMid = mid;
-            _printsInWindow++;
+            Interlocked.Increment(ref _printsInWindow);
         }
         MarkDirty();
     }
