@@ -221,6 +221,9 @@ public class CommandPalette : ComponentBase, IAsyncDisposable
             return;
         }
 
+        // A Ctrl/Cmd chord, such as Ctrl+F or Ctrl+S, belongs to the browser: no hotkey acts.
+        if (ctrl || meta) return;
+
         switch (key)
         {
             case "B" or "b": await Buy(); break;

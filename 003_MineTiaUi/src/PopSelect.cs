@@ -203,5 +203,10 @@ public class PopSelect : ComponentBase, IDisposable
         await ValueChanged.InvokeAsync(v);
     }
 
-    public void Dispose() => _selfRef?.Dispose();
+    /// <summary>An open panel's rescale watch is released before the reference it calls.</summary>
+    public void Dispose()
+    {
+        if (_open) _ = Close();
+        _selfRef?.Dispose();
+    }
 }

@@ -111,7 +111,7 @@ public partial class WatchlistPanel : ComponentBase, IDisposable
     {
         // Non-numeric, zero or negative input is ignored, and the row keeps its previous lot size.
         // The invariant culture means "0.5" parses the same on every locale.
-        if (double.TryParse(raw, System.Globalization.NumberStyles.Any,
+        if (double.TryParse(raw, System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out double v) && v > 0)
         { ws.QtLots = v; Db.SetWatchlistLots(wl.Id, ws.AccountId, ws.Symbol, v); }
     }
@@ -129,15 +129,18 @@ public partial class WatchlistPanel : ComponentBase, IDisposable
                 await Task.Delay(1800);
                 // Reads rec.Status after a fixed 1.8 s wait, so an order still in flight at that
                 // point shows its interim status and ticket rather than the fill or rejection.
-                _qtMsg[key] = rec.Status switch
+                // The continuation runs on a thread-pool thread, so the message and the re-render
+                // are marshalled back through InvokeAsync, where rendering reads the messages.
+                await InvokeAsync(() =>
                 {
-                    CoreOrderStatus.Filled => $"<span class='ok2'>FILLED @ {Enc(rec.AvgPx)}</span>",
-                    CoreOrderStatus.Rejected => $"<span class='er'>REJECTED — {Enc(rec.RejectText)}</span>",
-                    _ => $"{Enc(rec.Status)} · ticket {Enc(rec.Ticket)}"
-                };
-                // The continuation runs on a thread-pool thread, so the re-render has to be
-                // marshalled back through InvokeAsync.
-                await InvokeAsync(StateHasChanged);
+                    _qtMsg[key] = rec.Status switch
+                    {
+                        CoreOrderStatus.Filled => $"<span class='ok2'>FILLED @ {Enc(rec.AvgPx)}</span>",
+                        CoreOrderStatus.Rejected => $"<span class='er'>REJECTED — {Enc(rec.RejectText)}</span>",
+                        _ => $"{Enc(rec.Status)} · ticket {Enc(rec.Ticket)}"
+                    };
+                    StateHasChanged();
+                });
             });
         }
         StateHasChanged();

@@ -61,6 +61,35 @@ public class MarketDataTests
         view.WaitForAssertion(() => Assert.Equal(["USDJPY"], view.FindAll(".tk-r .c-sym").Select(c => c.TextContent.Trim())));
     }
 
+    [Fact]
+    public async Task Quotes_view_of_a_watchlist_marks_only_the_clicked_row_of_a_symbol_on_two_accounts()
+    {
+        await using var h = new UiHarness(ports: 2);
+        var (one, two) = await h.Core.ConnectTwoAsync();
+        var wl = h.Core.Db.SaveWatchlist(new Watchlist { Name = "both", AccountId = one.Account.Id });
+        foreach (var s in new[] { one, two }) h.Core.Db.SetWatchlistSymbol(wl, s.Account.Id, "EURUSD", true);
+        await Until(() => new[] { one, two }.All(s => h.Core.Md.GetByName(s.Account.Id, "EURUSD") is { Bid: > 0 }));
+        var view = h.Ctx.Render<QuotesView>(p => p.Add(v => v.WatchlistId, wl));
+        view.WaitForAssertion(() => Assert.Equal(2, view.FindAll(".tk-r").Count));
+        await view.InvokeAsync(() => view.FindAll(".tk-r")[1].Click());
+        view.WaitForAssertion(() => Assert.Single(view.FindAll(".tk-r.sel")));
+    }
+
+    [Fact]
+    public void Consolidated_book_takes_the_best_prices_from_live_quotes_only()
+    {
+        using var md = new MarketDataStore();
+        var eur = new SymbolInfo("1", "EURUSD", 5);
+        md.OnTick(1, eur, 1.1003, 1.1005);
+        md.OnTick(2, eur, 1.1000, 1.1004);
+        md.OnTick(3, eur, 1.1001, 1.1006);
+        md.Get(1, "1")!.LastUtc = DateTime.UtcNow.AddSeconds(-5);
+        var book = new ConsolidatedBookService(md, () => [new(1, "A", true), new(2, "B", true), new(3, "C", true)]);
+        var row = book.Compute().Rows.Single();
+        Assert.Equal((1.1001, 3L, 1.1004, 2L), (row.BestBid, row.BestBidAcct, row.BestAsk, row.BestAskAcct));
+        Assert.True(row.Venues[0].Stale);
+    }
+
     /// <summary>A one-connection acceptor that logs on, lists EURUSD, then sends the given messages.</summary>
     static async Task ServeAsync(TcpListener l, params (string Type, (int, string)[] Body)[] messages)
     {

@@ -1,15 +1,17 @@
+using System.Globalization;
 using Bunit;
 using MineTia.Core;
 using MineTia.Core.Fix;
 using MineTia.Core.Services;
 using MineTia.Ui;
+using MineTia.Ui.Views;
 using static MineTia.Tests.Harness;
 using static MineTia.Tests.UiHarness;
 
 namespace MineTia.Tests;
 
-/// <summary>Jobs 22–33: the dock ticket, the risk gate, brackets, cancels, positions, bulk actions
-/// and the palette's hotkeys.</summary>
+/// <summary>Jobs 22–33: the dock ticket, the risk gate, brackets, cancels, positions, bulk actions,
+/// the price ladder and the palette's hotkeys.</summary>
 public class TradingTests
 {
     static async Task<(UiHarness H, FixSession S, AppState St)> Dock(bool dual = false, AccountMode mode = AccountMode.Hedging)
@@ -131,10 +133,7 @@ public class TradingTests
     public async Task Bulk_cancel_and_flatten_act_on_their_scope_only()
     {
         await using var h = new UiHarness(ports: 2);
-        var one = await h.Core.ConnectAsync(h.Core.Local("One"));
-        var twoAcc = h.Core.Local("Two");
-        twoAcc.Port = h.Core.Port(1);
-        var two = await h.Core.ConnectAsync(twoAcc);
+        var (one, two) = await h.Core.ConnectTwoAsync();
         var bulk = h.Get<BulkActionService>();
         foreach (var s in new[] { one, two })
         {
@@ -152,6 +151,45 @@ public class TradingTests
     }
 
     [Fact]
+    public async Task Reverse_flips_the_position_and_opens_nothing_when_the_close_fails()
+    {
+        var (h, s, _) = await Dock();
+        await using var _ = h;
+        var bulk = h.Get<BulkActionService>();
+        await h.Core.Mgr.PlaceOrderAsync(s.Account.Id, "EURUSD", "Buy", 0.1);
+        await Until(() => h.Core.Orders.Positions().Any());
+        await bulk.ReverseAsync(h.Core.Orders.Positions().Single());
+        await Until(() => h.Core.Orders.Positions().SingleOrDefault() is { NetQty: -0.1 });
+
+        await s.StopAsync();
+        var result = await bulk.ReverseAsync(h.Core.Orders.Positions().Single());
+        Assert.Equal(("close", false), (Assert.Single(result.Legs).Kind, result.Legs[0].Ok));
+    }
+
+    [Fact]
+    public async Task Ladder_spaces_rows_by_the_symbols_digits_once_it_logs_on_and_a_click_sends_its_lots()
+    {
+        await using var h = new UiHarness();
+        var s = await h.Core.Mgr.SaveAccountAsync(h.Core.Local());
+        var st = h.Get<AppState>();
+        st.LadderSymbol = "USDJPY";
+        var view = h.Ctx.Render<LadderView>(p => p.Add(v => v.AccountId, s.Account.Id));
+        s.Start();
+        view.WaitForAssertion(() =>
+        {
+            var px = view.FindAll(".lad-px").Select(e => double.Parse(e.TextContent, CultureInfo.InvariantCulture)).ToArray();
+            Assert.Equal(0.01, px[0] - px[1], 6);
+        }, TimeSpan.FromSeconds(10));
+
+        // A comma is no thousands mark in a lot size.
+        await view.InvokeAsync(() => view.Find(".qt-lot").Change("0,5"));
+        Assert.Equal(0.1, st.LadderLots);
+        await view.InvokeAsync(() => view.Find(".qt-lot").Change("0.5"));
+        await Click(view, ".askrow .lad-cell.buy");
+        await Until(() => h.Core.Orders.All.SingleOrDefault() is { Type: "Market", Side: "Buy", Qty: 0.5 });
+    }
+
+    [Fact]
     public async Task Palette_filters_commands_and_hotkeys_stay_quiet_in_an_editable_field()
     {
         var (h, s, st) = await Dock();
@@ -162,6 +200,10 @@ public class TradingTests
         Assert.Empty(h.Core.Orders.All);
         await pal.InvokeAsync(() => pal.Instance.OnKey("b", false, false, false, false, editable: false));
         await Until(() => h.Core.Orders.All.Count == 1);
+        // Ctrl+S and Cmd+F are the browser's.
+        await pal.InvokeAsync(() => pal.Instance.OnKey("s", true, false, false, false, editable: false));
+        await pal.InvokeAsync(() => pal.Instance.OnKey("f", false, true, false, false, editable: false));
+        Assert.Single(h.Core.Orders.All);
 
         await pal.InvokeAsync(() => pal.Instance.OnKey("k", true, false, false, false, editable: true));
         var all = pal.FindAll(".pal-row").Count;

@@ -75,6 +75,8 @@ public class AnalysisView : ComponentBase, IAsyncDisposable
     private AnalysisWatchlist? _wl;
     private long _loadedId = -1;
     private bool _ready;
+    /// <summary>Held while a rebuild replaces the series.</summary>
+    private readonly SemaphoreSlim _rebuildGate = new(1, 1);
     private bool _live = true;
     private int _pointCount;
     private int _windowMs = 12000;
@@ -319,71 +321,78 @@ public class AnalysisView : ComponentBase, IAsyncDisposable
     private async Task RebuildAsync()
     {
         if (!_ready || _chart is null) return;
-        // Old series are removed before the list is cleared, so every handle is released exactly
-        // once. The view-level exhaustion and live-follow flags reset with them.
-        foreach (var src in _srcs)
-            try
+        // One rebuild at a time: a change that arrives while series are being created waits for
+        // that rebuild to finish, so two never share the series list.
+        await _rebuildGate.WaitAsync();
+        try
+        {
+            // Old series are removed before the list is cleared, so every handle is released exactly
+            // once. The view-level exhaustion and live-follow flags reset with them.
+            foreach (var src in _srcs)
+                try
+                {
+                    if (src.Bid is not null) await _chart.RemoveSeries(src.Bid);
+                    if (src.Ask is not null) await _chart.RemoveSeries(src.Ask);
+                }
+                catch { /* chart re-init race — safe to ignore */ }
+            _srcs.Clear();
+            _exhausted = false;
+            _live = true;
+            _pointCount = 0;
+
+            if (_wl is null || _wl.Series.Count == 0) { StateHasChanged(); return; }
+            // The same clamp as MidDigits applies here. Five digits give a minimum move of 0.00001.
+            var digits = Math.Clamp(_wl.Digits, 0, 8);
+            var pf = new PriceFormatOptions
             {
-                if (src.Bid is not null) await _chart.RemoveSeries(src.Bid);
-                if (src.Ask is not null) await _chart.RemoveSeries(src.Ask);
+                Type = PriceFormatType.Price,
+                Precision = digits,
+                MinimumMove = Math.Pow(10, -digits),
+            };
+
+            foreach (var def in _wl.Series)
+            {
+                var col = SeriesColor(def.Color);
+                var src = new Src { Def = def };
+                if (def.ChartType == "area")
+                    src.Bid = await _chart.AddSeries(SeriesType.Area, new AreaStyleOptions
+                    {
+                        LineColor = col,
+                        LineWidth = 1,
+                        PriceFormat = pf,
+                        TopColor = Color.FromArgb(70, col),
+                        BottomColor = Color.FromArgb(0, col),
+                        PriceLineVisible = false,
+                        CrosshairMarkerVisible = false,
+                        LastValueVisible = true,
+                    });
+                else
+                    src.Bid = await _chart.AddSeries(SeriesType.Line, new LineStyleOptions
+                    {
+                        Color = col,
+                        LineWidth = 1,
+                        PriceFormat = pf,
+                        LineType = def.ChartType == "line" ? LineType.Simple : LineType.WithSteps,
+                        PriceLineVisible = false,
+                        CrosshairMarkerVisible = false,
+                        LastValueVisible = true,
+                    });
+                if (!Mid)
+                    src.Ask = await _chart.AddSeries(SeriesType.Line, new LineStyleOptions
+                    {
+                        Color = Color.FromArgb(AskDimAlpha, col),
+                        LineWidth = 1,
+                        PriceFormat = pf,
+                        LineType = def.ChartType == "line" ? LineType.Simple : LineType.WithSteps,
+                        PriceLineVisible = false,
+                        CrosshairMarkerVisible = false,
+                        LastValueVisible = false,
+                    });
+                _srcs.Add(src);
             }
-            catch { /* chart re-init race — safe to ignore */ }
-        _srcs.Clear();
-        _exhausted = false;
-        _live = true;
-        _pointCount = 0;
-
-        if (_wl is null || _wl.Series.Count == 0) { StateHasChanged(); return; }
-        // The same clamp as MidDigits applies here. Five digits give a minimum move of 0.00001.
-        var digits = Math.Clamp(_wl.Digits, 0, 8);
-        var pf = new PriceFormatOptions
-        {
-            Type = PriceFormatType.Price,
-            Precision = digits,
-            MinimumMove = Math.Pow(10, -digits),
-        };
-
-        foreach (var def in _wl.Series)
-        {
-            var col = SeriesColor(def.Color);
-            var src = new Src { Def = def };
-            if (def.ChartType == "area")
-                src.Bid = await _chart.AddSeries(SeriesType.Area, new AreaStyleOptions
-                {
-                    LineColor = col,
-                    LineWidth = 1,
-                    PriceFormat = pf,
-                    TopColor = Color.FromArgb(70, col),
-                    BottomColor = Color.FromArgb(0, col),
-                    PriceLineVisible = false,
-                    CrosshairMarkerVisible = false,
-                    LastValueVisible = true,
-                });
-            else
-                src.Bid = await _chart.AddSeries(SeriesType.Line, new LineStyleOptions
-                {
-                    Color = col,
-                    LineWidth = 1,
-                    PriceFormat = pf,
-                    LineType = def.ChartType == "line" ? LineType.Simple : LineType.WithSteps,
-                    PriceLineVisible = false,
-                    CrosshairMarkerVisible = false,
-                    LastValueVisible = true,
-                });
-            if (!Mid)
-                src.Ask = await _chart.AddSeries(SeriesType.Line, new LineStyleOptions
-                {
-                    Color = Color.FromArgb(AskDimAlpha, col),
-                    LineWidth = 1,
-                    PriceFormat = pf,
-                    LineType = def.ChartType == "line" ? LineType.Simple : LineType.WithSteps,
-                    PriceLineVisible = false,
-                    CrosshairMarkerVisible = false,
-                    LastValueVisible = false,
-                });
-            _srcs.Add(src);
+            await SeedAsync();
         }
-        await SeedAsync();
+        finally { _rebuildGate.Release(); }
     }
 
     /// <summary>Paint the back window from the memory store: every tick
@@ -483,8 +492,9 @@ public class AnalysisView : ComponentBase, IAsyncDisposable
                     ? DateTimeOffset.FromUnixTimeMilliseconds(src.OldestMs).UtcDateTime
                     : DateTimeOffset.FromUnixTimeMilliseconds(oldest).UtcDateTime;
                 List<ChartTickRow> rows;
+                // A failed read is not "nothing older": the stream stays open for the next scroll.
                 try { rows = Chart.LoadOlderTicks(src.Def.AccountId, src.Def.Symbol, asOf, 2000); }
-                catch { rows = new(); }
+                catch { continue; }
                 if (PrependTicks(src, rows, newTimes) > 0) changed.Add(src);
                 else src.Exhausted = true; // truly nothing older
             }

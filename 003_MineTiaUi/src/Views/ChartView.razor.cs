@@ -40,7 +40,7 @@ public partial class ChartView : ComponentBase, IDisposable
         if (_wireId is null)
         {
             var q = Symbol is not null ? Md.GetByName(AccountId, Symbol) : Symbols.FirstOrDefault();
-            if (q is not null) Select(q);
+            if (q is not null) { Select(q); Refresh(); }
         }
     }
 

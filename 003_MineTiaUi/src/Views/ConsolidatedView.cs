@@ -261,7 +261,9 @@ public class ConsolidatedView : ComponentBase, IDisposable
         Mgr.Get(r.BestAskAcct)?.State == FixSessionState.LoggedOn;
 
     string RouteTitle(ConsolidatedBookService.ConsolidatedRow r) =>
-        $"Buy {St.TicketQty:0.##} on {r.BestAskAcctName} (lowest ask) · Sell on {r.BestBidAcctName} (highest bid)";
+        r.State == ConsolidatedBookService.ConsolidatedState.Crossed
+            ? $"Buy {St.TicketQty:0.##} on {r.BestAskAcctName} (lowest ask) · Sell on {r.BestBidAcctName} (highest bid)"
+            : $"Buy {St.TicketQty:0.##} on {r.BestAskAcctName} (lowest ask)";
 
     async Task Route(ConsolidatedBookService.ConsolidatedRow r)
     {
@@ -276,10 +278,12 @@ public class ConsolidatedView : ComponentBase, IDisposable
             // returned.
             var b = await Mgr.PlaceOrderAsync(r.BestAskAcct, r.Name, "Buy", qty, "Market", 0, "GTC");
             var s = await Mgr.PlaceOrderAsync(r.BestBidAcct, r.Name, "Sell", qty, "Market", 0, "GTC");
-            // A null from either leg reports the route as rejected. When the manager has no error
-            // text, "pre-flight" is shown.
+            // A null from both legs reports the route as rejected, and a null from one says which
+            // leg went out alone. When the manager has no error text, "pre-flight" is shown.
             _lastRoute = b != null && s != null
                 ? $"arb {r.Name}: bought {r.BestAskAcctName} · sold {r.BestBidAcctName}"
+                : b != null || s != null
+                ? $"route {r.Name}: only {(b != null ? "bought " + r.BestAskAcctName : "sold " + r.BestBidAcctName)}, other leg rejected: " + (Mgr.LastPlaceError ?? "pre-flight")
                 : "route " + r.Name + " rejected: " + (Mgr.LastPlaceError ?? "pre-flight");
         }
         else

@@ -30,6 +30,8 @@ public class DbBrowserView : ComponentBase
     private bool _showAside = true;
 
     private DuckDbSink.DbPage? _page;
+    /// <summary>Numbers of the newest page load and stats load; an older result is dropped.</summary>
+    private int _loadSeq, _statsSeq;
     private readonly List<DuckDbSink.DbFilter> _filters = new();
     private string _draftCol = "";
     private string _draftOp = "=";
@@ -558,8 +560,12 @@ public class DbBrowserView : ComponentBase
         // The filters are snapshotted because the query runs on a pool thread while clicks may
         // keep changing _filters.
         var filters = _filters.ToList();
+        // Each load takes a number, so a slower older load that ends last is dropped.
+        var seq = ++_loadSeq;
         // The query runs on a pool thread so the renderer is not blocked while it executes.
-        _page = await Task.Run(() => Duck.Page(Schema, Table, _size, _offset, filters, true));
+        var page = await Task.Run(() => Duck.Page(Schema, Table, _size, _offset, filters, true));
+        if (seq != _loadSeq) return;
+        _page = page;
         // Callers start this without awaiting, so the render after the triggering event happens
         // before the query ends. This explicit re-render, marshalled onto the renderer's context,
         // is what shows the new page.
@@ -628,10 +634,12 @@ public class DbBrowserView : ComponentBase
         var col = _statsCol;
         if (col is null) return;
         var filters = _filters.ToList();
+        var seq = ++_statsSeq;
         // The filters are snapshotted for the same reason as in LoadAsync: the query runs off the
         // renderer's thread.
         var result = await Task.Run(() => Duck.ColumnStats(Schema, Table, col, filters));
-        if (_statsCol != col) return;   // selection changed meanwhile — drop the stale result
+        // Selection or filters changed meanwhile — drop the stale result.
+        if (_statsCol != col || seq != _statsSeq) return;
         _stats = result;
         await InvokeAsync(StateHasChanged);
     }

@@ -306,18 +306,19 @@ public class DepthLadder : ComponentBase, IDisposable
         // OnChanged runs this on every market-data change, so an unchanged key must return here
         // without touching the feed; the network calls happen only when the key actually changes.
         if (want == _armed) return;
+        // The key is stored before the release and the subscribe call are awaited, so a sync that
+        // runs during either await sees the new key and returns instead of doing them twice.
+        var old = _armed;
+        _armed = want;
         // The old subscription is released with the account id and symbol parsed from the stored
         // key, not the current parameters, because AccountId or Symbol may already have changed.
-        if (_armed.Length > 0)
+        if (old.Length > 0)
         {
             // The split is limited to two parts, so a symbol containing ':' stays whole; the
             // account id never contains one.
-            var parts = _armed.Split(':', 2);
+            var parts = old.Split(':', 2);
             if (long.TryParse(parts[0], out var id)) await Mgr.UnsubscribeDepthAsync(id, parts[1]);
         }
-        // The key is stored before the subscribe call is awaited, so a sync that runs during that
-        // await sees the new key and returns instead of subscribing a second time.
-        _armed = want;
         if (want.Length > 0 && Sym is not null) await Mgr.SubscribeDepthAsync(AccountId, Sym.Name);
     }
 

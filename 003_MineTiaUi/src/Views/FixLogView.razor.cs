@@ -21,6 +21,8 @@ public class FixLogView : Microsoft.AspNetCore.Components.ComponentBase, IDispos
     /// </summary>
     private FixSession? S => Mgr.Get(AccountId);
     private FixSession? Trade => S?.Companion;
+    /// <summary>The sessions whose log this view is hooked to.</summary>
+    private FixSession? _logSession, _logTrade;
     /// <summary>
     /// The quote leg is labelled only when a companion exists, so a single-session account shows no
     /// tag. Both legs are merged newest first and capped at 1000. Hiding drops every IsAdmin entry,
@@ -163,12 +165,14 @@ public class FixLogView : Microsoft.AspNetCore.Components.ComponentBase, IDispos
 
     /// <summary>
     /// Only sessions present at initialisation get log handlers. Mgr.Changed causes a re-render but
-    /// does not subscribe to sessions added later.
+    /// does not subscribe to sessions added later. The sessions are kept so Dispose unhooks the
+    /// same ones.
     /// </summary>
     protected override void OnInitialized()
     {
-        if (S is not null) S.LogAppended += OnLog;
-        if (Trade is not null) Trade.LogAppended += OnLog;
+        _logSession = S; _logTrade = Trade;
+        if (_logSession is not null) _logSession.LogAppended += OnLog;
+        if (_logTrade is not null) _logTrade.LogAppended += OnLog;
         Mgr.Changed += OnChanged;
     }
     /// <summary>
@@ -179,10 +183,10 @@ public class FixLogView : Microsoft.AspNetCore.Components.ComponentBase, IDispos
     private void OnChanged() => InvokeAsync(StateHasChanged);
     public void Dispose()
     {
-        // The sessions are looked up again here, so handlers are removed only from the sessions
-        // current at disposal.
-        if (S is not null) S.LogAppended -= OnLog;
-        if (Trade is not null) Trade.LogAppended -= OnLog;
+        // The handlers are removed from the sessions they were added to, even if the account's
+        // session has been replaced since.
+        if (_logSession is not null) _logSession.LogAppended -= OnLog;
+        if (_logTrade is not null) _logTrade.LogAppended -= OnLog;
         Mgr.Changed -= OnChanged;
     }
 

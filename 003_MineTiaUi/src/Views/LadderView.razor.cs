@@ -70,9 +70,10 @@ public class LadderView : ComponentBase, IDisposable
     protected override void OnParametersSet() => RecomputeStep();
     /// <summary>
     /// InvokeAsync marshals the render onto the component's dispatcher, because these events may be
-    /// raised from other threads.
+    /// raised from other threads. The step is recomputed too, since the symbol's digits are only
+    /// known once its session has logged on and loaded the catalog.
     /// </summary>
-    void OnChanged() => InvokeAsync(StateHasChanged);
+    void OnChanged() => InvokeAsync(() => { RecomputeStep(); StateHasChanged(); });
     public void Dispose() { Md.Changed -= OnChanged; Mgr.Changed -= OnChanged; }
 
     /// <summary>
@@ -132,9 +133,9 @@ public class LadderView : ComponentBase, IDisposable
 
     void OnLotChange(ChangeEventArgs e)
     {
-        // The decimal separator is always '.' whatever the browser locale. Unparsable, zero or
-        // negative input leaves the lot size unchanged.
-        if (double.TryParse(e.Value?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var l) && l > 0)
+        // The decimal separator is always '.' whatever the browser locale, and a ',' is not taken
+        // as a thousands mark. Unparsable, zero or negative input leaves the lot size unchanged.
+        if (double.TryParse(e.Value?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var l) && l > 0)
         { St.LadderLots = l; St.Raise(); }
     }
 

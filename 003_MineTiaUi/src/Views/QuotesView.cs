@@ -29,10 +29,11 @@ public class QuotesView : ComponentBase, IDisposable
     private string? _selSymbol;
     private long _selAccount;
 
-    /// <summary>Per-row account for watchlist mode — each label belongs to the account it’s traded
-    /// on. Off watchlist mode it’s just the effective account.</summary>
-    private long AccountFor(string name) => WatchlistId == 0 ? EffectiveAccountId : AccountIds.FirstOrDefault(a => Mgr.Get(a)?.FindByName(name) is not null);
-    private void Select(string name) { _selSymbol = name; _selAccount = AccountFor(name); }
+    /// <summary>Per-row account for watchlist mode — each row belongs to the account whose quote it
+    /// shows, so one name on two accounts gives two rows. Off watchlist mode it’s just the
+    /// effective account.</summary>
+    private long AccountFor(QuoteState q) => WatchlistId == 0 ? EffectiveAccountId : AccountIds.FirstOrDefault(a => Mgr.Get(a)?.FindByName(q.Name) is { } info && ReferenceEquals(Md.Get(a, info.WireId), q));
+    private void Select(QuoteState q) { _selSymbol = q.Name; _selAccount = AccountFor(q); }
 
     private Watchlist? Wl => WatchlistId == 0 ? null : Db.GetWatchlists().FirstOrDefault(w => w.Id == WatchlistId);
     private long EffectiveAccountId => WatchlistId == 0 ? AccountId : (Wl?.AccountId ?? 0);
@@ -148,8 +149,8 @@ public class QuotesView : ComponentBase, IDisposable
         {
             // Highlighting needs both the name and the resolved account to match, so a name shared
             // across accounts only lights the row tied to the selected account.
-            __b.OpenElement(47, "div"); __b.AddAttribute(48, "class", "tk-r " + (_selSymbol == q.Name && _selAccount == AccountFor(q.Name) ? "sel" : null));
-            __b.AddAttribute(49, "style", "cursor:pointer"); __b.AddAttribute(50, "onclick", EventCallback.Factory.Create(this, () => Select(q.Name)));
+            __b.OpenElement(47, "div"); __b.AddAttribute(48, "class", "tk-r " + (_selSymbol == q.Name && _selAccount == AccountFor(q) ? "sel" : null));
+            __b.AddAttribute(49, "style", "cursor:pointer"); __b.AddAttribute(50, "onclick", EventCallback.Factory.Create(this, () => Select(q)));
             __b.OpenElement(51, "span"); __b.AddAttribute(52, "class", "c-sym"); __b.AddContent(53, q.Name); __b.CloseElement();
             __b.AddMarkupContent(54, "\n                    ");
             // A default timestamp means the symbol has not ticked yet.

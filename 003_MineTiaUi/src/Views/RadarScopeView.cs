@@ -362,10 +362,11 @@ public class RadarScopeView : ComponentBase, IDisposable
     {
         get
         {
-            var x0 = 100 + RMax;                                   // = 184 (east)
-            // The wedge opens at about 0.31 rad, so y0 = 100 − sin(0.31) × 84 ≈ 74.4. The arc
+            // The wedge opens at about 0.31 rad on the ring: x0 = 100 + cos(0.31) × 84 ≈ 180.0 and
+            // y0 = 100 − sin(0.31) × 84 ≈ 74.4. The arc
             // (sweep flag 1) closes on the sweep line end at (184, 100), so the wedge sits just
             // counter-clockwise of the line and trails it as the group rotates clockwise.
+            var x0 = 100 + Math.Cos(0.31) * RMax;
             var y0 = 100 - Math.Sin(0.31) * RMax;
             var x1 = 100 + RMax;                                   // end of the sweep line
             var y1 = 100.0;

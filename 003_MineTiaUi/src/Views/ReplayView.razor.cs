@@ -394,8 +394,8 @@ public class ReplayView : ComponentBase, IDisposable
     {
         _wireId = q.WireId; _name = q.Name; _digits = q.Digits;
         Reload();
-        // From then on, a full reload every 2 s replaces the frames, including any appended by
-        // OnLiveTick, with the store's copy.
+        // From then on, while live, a full reload every 2 s replaces the frames, including any
+        // appended by OnLiveTick, with the store's copy.
         _reload?.Change(2000, 2000);
     }
 
@@ -412,8 +412,11 @@ public class ReplayView : ComponentBase, IDisposable
     private void ReloadSafe()
     {
         // An exception escaping a System.Threading.Timer callback would bring down the process, so
-        // failed reloads are swallowed and retried on the next tick.
-        try { Reload(); InvokeAsync(StateHasChanged); } catch { /* ignore */ }
+        // failed reloads are swallowed and retried on the next tick. In replay mode the window is
+        // left as it is, so the cursor stays on the moment the user chose.
+        // The reload runs on the component's dispatcher, so the lists are not swapped mid-render.
+        if (!_live) return;
+        InvokeAsync(() => { try { Reload(); StateHasChanged(); } catch { /* ignore */ } });
     }
 
     /// <summary>Pull the full window from the store.</summary>
@@ -441,17 +444,22 @@ public class ReplayView : ComponentBase, IDisposable
         var f = Replay.LiveTail(AccountId, _name);
         // Even without a tail frame, the view re-renders so the header stays current.
         if (f is not ReplayFrame fr) { InvokeAsync(StateHasChanged); return; }
-        lock (_gate)
+        // The frame is appended on the component's dispatcher, so a render never sees the list
+        // change while it walks it.
+        InvokeAsync(() =>
         {
-            // Only strictly newer timestamps are appended, so repeated or out-of-order ticks are
-            // dropped. The list is kept within MaxFrames by removing the oldest frame.
-            if (_frames.Count == 0 || fr.Ts > _frames[^1].Ts)
+            lock (_gate)
             {
-                _frames.Add(fr);
-                if (_frames.Count > MaxFrames) _frames.RemoveAt(0);
+                // Only strictly newer timestamps are appended, so repeated or out-of-order ticks
+                // are dropped. The list is kept within MaxFrames by removing the oldest frame.
+                if (_frames.Count == 0 || fr.Ts > _frames[^1].Ts)
+                {
+                    _frames.Add(fr);
+                    if (_frames.Count > MaxFrames) _frames.RemoveAt(0);
+                }
             }
-        }
-        InvokeAsync(StateHasChanged);
+            StateHasChanged();
+        });
     }
 
     private void PlayTick()

@@ -649,20 +649,24 @@ public class SymbolChartView : ComponentBase, IAsyncDisposable
                 {
                     var last = _barData[^1];
                     var mid = row.Mid;
-                    // The live row only reshapes the newest loaded bar. Its time and open are
-                    // kept, and mid widens high/low and becomes the close. Nothing happens until
-                    // at least one bar is loaded.
+                    // A live row inside the newest loaded bar's bucket reshapes that bar: its time
+                    // and open are kept, and mid widens high/low and becomes the close. A row past
+                    // the bucket opens the next bar at mid. Nothing happens until at least one bar
+                    // is loaded.
                     if (ToMs(row.Ts) >= last.Time)
                     {
-                        var bar = new CandlestickData<long>
-                        {
-                            Time = last.Time,
-                            Open = last.Open,
-                            High = Math.Max(last.High, mid),
-                            Low = Math.Min(last.Low, mid),
-                            Close = mid
-                        };
-                        _barData[^1] = bar;
+                        var open = BarOpenMs(row.Ts, St.TickChartTimeframe);
+                        var bar = open > last.Time
+                            ? new CandlestickData<long> { Time = open, Open = mid, High = mid, Low = mid, Close = mid }
+                            : new CandlestickData<long>
+                            {
+                                Time = last.Time,
+                                Open = last.Open,
+                                High = Math.Max(last.High, mid),
+                                Low = Math.Min(last.Low, mid),
+                                Close = mid
+                            };
+                        if (open > last.Time) _barData.Add(bar); else _barData[^1] = bar;
                         await _candleSeries.Update(bar);
                     }
                 }
@@ -797,6 +801,19 @@ public class SymbolChartView : ComponentBase, IAsyncDisposable
     /// </summary>
     private static long ToMs(DateTime ts) =>
         new DateTimeOffset(DateTime.SpecifyKind(ts, DateTimeKind.Utc)).ToUnixTimeMilliseconds();
+
+    /// <summary>Open time in ms of the bar of timeframe key <paramref name="tf"/> that
+    /// <paramref name="ts"/> falls in, on the capture store's bucket grid: weeks open on Monday,
+    /// months on the 1st, shorter frames on whole multiples of their width.</summary>
+    private static long BarOpenMs(DateTime ts, string tf)
+    {
+        var t = DateTime.SpecifyKind(ts, DateTimeKind.Utc);
+        if (tf == "1M") return ToMs(new DateTime(t.Year, t.Month, 1, 0, 0, 0, DateTimeKind.Utc));
+        if (tf == "1W") return ToMs(t.Date.AddDays(-(((int)t.DayOfWeek + 6) % 7)));
+        var width = (tf switch { "1m" => 1, "5m" => 5, "15m" => 15, "1h" => 60, "4h" => 240, _ => 1440 }) * 60_000L;
+        var ms = ToMs(t);
+        return ms - ms % width;
+    }
 
     /// <summary>
     /// Zero or negative prices show a dash. The decimal count uses the same clamp as the series
