@@ -1,5 +1,6 @@
 using Bunit;
 using MineTia.Core;
+using MineTia.Core.Fix;
 using MineTia.Core.Services;
 using MineTia.Ui;
 using static MineTia.Tests.Harness;
@@ -75,5 +76,20 @@ public class ShellTests
                           && health.Snapshot.Single(r => r.AccountName == "Dual").TradeState == FixSessionState.LoggedOn);
         Assert.False(health.Snapshot.Single(r => r.AccountName == "Single").HasTrade);
         Assert.Equal((2, 2), (health.Aggregate.Up, health.Aggregate.Total));
+    }
+
+    [Fact]
+    public async Task Sonar_cues_a_drop_when_a_session_goes_down_and_a_recovery_when_it_logs_on()
+    {
+        await using var h = new Harness();
+        var s = await h.ConnectAsync(h.Local());
+        var sonar = new SonarService(h.Md, h.Orders, h.Mgr, new AppState(h.Db) { SonarEnabled = true });
+        var cues = new List<SonarCueKind>();
+        sonar.Cue += c => { lock (cues) cues.Add(c.Kind); };
+        await s.StopAsync();
+        s.Start();
+        await Until(() => s.State == FixSessionState.LoggedOn);
+        await Until(() => { lock (cues) return cues.Contains(SonarCueKind.Recover); });
+        Assert.Equal([SonarCueKind.Drop, SonarCueKind.Recover], cues);
     }
 }
