@@ -274,16 +274,16 @@ public class ConsolidatedView : ComponentBase, IDisposable
         var qty = St.TicketQty > 0 ? St.TicketQty : 0.1; // 0.1 default — a quick test needs no ticket discipline
         if (r.State == ConsolidatedBookService.ConsolidatedState.Crossed)
         {
-            // The legs are awaited in turn, and the sell leg is sent whatever the buy leg
-            // returned.
+            // The legs are awaited in turn, and the sell leg is sent only when the buy leg went
+            // out, so a rejected buy leaves no lone short.
             var b = await Mgr.PlaceOrderAsync(r.BestAskAcct, r.Name, "Buy", qty, "Market", 0, "GTC");
-            var s = await Mgr.PlaceOrderAsync(r.BestBidAcct, r.Name, "Sell", qty, "Market", 0, "GTC");
-            // A null from both legs reports the route as rejected, and a null from one says which
-            // leg went out alone. When the manager has no error text, "pre-flight" is shown.
+            var s = b != null ? await Mgr.PlaceOrderAsync(r.BestBidAcct, r.Name, "Sell", qty, "Market", 0, "GTC") : null;
+            // A null buy leg reports the route as rejected, and a null sell leg says the buy went
+            // out alone. When the manager has no error text, "pre-flight" is shown.
             _lastRoute = b != null && s != null
                 ? $"arb {r.Name}: bought {r.BestAskAcctName} · sold {r.BestBidAcctName}"
-                : b != null || s != null
-                ? $"route {r.Name}: only {(b != null ? "bought " + r.BestAskAcctName : "sold " + r.BestBidAcctName)}, other leg rejected: " + (Mgr.LastPlaceError ?? "pre-flight")
+                : b != null
+                ? $"route {r.Name}: bought {r.BestAskAcctName} only, sell leg rejected: " + (Mgr.LastPlaceError ?? "pre-flight")
                 : "route " + r.Name + " rejected: " + (Mgr.LastPlaceError ?? "pre-flight");
         }
         else
