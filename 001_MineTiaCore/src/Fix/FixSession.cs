@@ -684,6 +684,7 @@ public sealed class FixSession : IAsyncDisposable
         // than 60 s of silence and a reconnect after more than 90 s. Checks run only once per
         // period, so detection can lag by up to one period.
         var period = TimeSpan.FromSeconds(Math.Max(5, Account.HeartbeatSec));
+        TimeSpan Idle() => DateTime.UtcNow - new DateTime(Interlocked.Read(ref _lastInboundTicks), DateTimeKind.Utc);
         try
         {
             while (!ct.IsCancellationRequested)
@@ -693,13 +694,13 @@ public sealed class FixSession : IAsyncDisposable
                 {
                     // A logon left unanswered for more than three periods closes the socket, so
                     // RunAsync tries again.
-                    if (State == FixSessionState.LogonSent && DateTime.UtcNow - new DateTime(Interlocked.Read(ref _lastInboundTicks), DateTimeKind.Utc) > 3 * period)
+                    if (State == FixSessionState.LogonSent && Idle() > 3 * period)
                     { StateDetail = "no answer to logon — reconnecting"; try { _client?.Close(); } catch { } break; }
                     continue;
                 }
                 // A Heartbeat goes out every period regardless of other outbound traffic.
                 await SendAsync("0", Array.Empty<(int, string)>(), ct).ConfigureAwait(false);
-                var idle = DateTime.UtcNow - new DateTime(Interlocked.Read(ref _lastInboundTicks), DateTimeKind.Utc);
+                var idle = Idle();
                 if (idle > 3 * period)
                 {
                     StateDetail = $"no inbound for {idle.TotalSeconds:0}s — reconnecting";

@@ -247,8 +247,8 @@ CREATE TABLE IF NOT EXISTS tick_bars (
                            first(mid ORDER BY ts) AS o, max(mid) AS h, min(mid) AS l,
                            last(mid ORDER BY ts) AS c, count(*) AS ticks
                     FROM ticks WHERE ts < $cutoff
-                    GROUP BY bucket, account_id, symbol;", cutoff);
-            Exec("DELETE FROM ticks WHERE ts < $cutoff;", cutoff);
+                    GROUP BY bucket, account_id, symbol;", ("cutoff", cutoff));
+            Exec("DELETE FROM ticks WHERE ts < $cutoff;", ("cutoff", cutoff));
         }
     }
 
@@ -525,11 +525,11 @@ CREATE TABLE IF NOT EXISTS tick_bars (
                                 Volatile.Read(ref _pendingTicks), InitError ?? _drainError);
     }
 
-    private void Exec(string sql, DateTime? cutoff = null)
+    private void Exec(string sql, params (string Name, object Value)[] args)
     {
         using var cmd = _con!.CreateCommand();
         cmd.CommandText = sql;
-        if (cutoff is { } c) cmd.Parameters.Add(new DuckDBParameter("cutoff", c));
+        foreach (var (name, value) in args) cmd.Parameters.Add(new DuckDBParameter(name, value));
         cmd.ExecuteNonQuery();
     }
 

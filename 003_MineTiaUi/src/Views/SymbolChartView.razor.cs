@@ -656,7 +656,8 @@ public class SymbolChartView : ComponentBase, IAsyncDisposable
                     if (ToMs(row.Ts) >= last.Time)
                     {
                         var open = BarOpenMs(row.Ts, St.TickChartTimeframe);
-                        var bar = open > last.Time
+                        var opensNext = open > last.Time;
+                        var bar = opensNext
                             ? new CandlestickData<long> { Time = open, Open = mid, High = mid, Low = mid, Close = mid }
                             : new CandlestickData<long>
                             {
@@ -666,7 +667,7 @@ public class SymbolChartView : ComponentBase, IAsyncDisposable
                                 Low = Math.Min(last.Low, mid),
                                 Close = mid
                             };
-                        if (open > last.Time) _barData.Add(bar); else _barData[^1] = bar;
+                        if (opensNext) _barData.Add(bar); else _barData[^1] = bar;
                         await _candleSeries.Update(bar);
                     }
                 }
