@@ -55,6 +55,13 @@ public class CaptureTests
         var stats = duck.ColumnStats("main", "ticks", "symbol", [new("bid", ">", "100")]);
         Assert.True(stats.Ok, stats.Error);
         Assert.Equal((4L, 0L), (stats.Distinct, stats.Nulls));
+
+        // A failed scroll-back read throws, so the chart views don't take it for "nothing older".
+        using var chart = new TickChartService(duck, h.Md);
+        duck.Dispose();
+        Assert.Empty(chart.LoadRecentTicks(id, "EURUSD"));
+        Assert.Throws<InvalidOperationException>(() => chart.LoadOlderTicks(id, "EURUSD", DateTime.UtcNow));
+        Assert.Throws<InvalidOperationException>(() => chart.LoadOlderBars(id, "EURUSD", "1m", DateTime.UtcNow));
     }
 
     [Fact]

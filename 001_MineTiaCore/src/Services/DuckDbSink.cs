@@ -351,31 +351,43 @@ CREATE TABLE IF NOT EXISTS tick_bars (
     private static DateTime Utc(DbDataReader r, int i) => DateTime.SpecifyKind(r.GetDateTime(i), DateTimeKind.Utc);
 
     /// <summary>The newest ticks of a symbol before <paramref name="beforeUtc"/>, at most
-    /// <paramref name="cap"/>, oldest first; Up marks a mid at or above the one before it.</summary>
-    public List<ChartTickRow> ReadTicks(long accountId, string symbol, DateTime beforeUtc, int cap)
+    /// <paramref name="cap"/>, oldest first; Up marks a mid at or above the one before it. A failed
+    /// read gives none, or throws when <paramref name="orThrow"/> is set.</summary>
+    public List<ChartTickRow> ReadTicks(long accountId, string symbol, DateTime beforeUtc, int cap, bool orThrow = false)
     {
-        var rows = Read(@"SELECT ts, bid, ask, mid FROM ticks
-            WHERE account_id = $a AND symbol = $s AND ts < $before ORDER BY ts DESC LIMIT $cap",
-            r => (Ts: Utc(r, 0), Bid: r.GetDouble(1), Ask: r.GetDouble(2), Mid: r.GetDouble(3)),
-            ("a", accountId), ("s", symbol), ("before", beforeUtc.ToUniversalTime()), ("cap", cap));
+        List<(DateTime Ts, double Bid, double Ask, double Mid)> rows;
+        try
+        {
+            rows = ReadOrThrow(@"SELECT ts, bid, ask, mid FROM ticks
+                WHERE account_id = $a AND symbol = $s AND ts < $before ORDER BY ts DESC LIMIT $cap",
+                r => (Ts: Utc(r, 0), Bid: r.GetDouble(1), Ask: r.GetDouble(2), Mid: r.GetDouble(3)),
+                ("a", accountId), ("s", symbol), ("before", beforeUtc.ToUniversalTime()), ("cap", cap));
+        }
+        catch when (!orThrow) { return new(); }
         rows.Reverse();
         return rows.Select((t, i) => new ChartTickRow(t.Ts, t.Bid, t.Ask, t.Mid, i == 0 || t.Mid >= rows[i - 1].Mid)).ToList();
     }
 
     /// <summary>OHLC bars of the mid for a ChartTimeframes key, from the raw ticks and the rolled-up
     /// minute bars, the newest <paramref name="cap"/> opening before <paramref name="beforeUtc"/>,
-    /// oldest first. An unknown key gives none.</summary>
-    public List<ChartBarRow> ReadBars(long accountId, string symbol, string timeframe, DateTime beforeUtc, int cap)
+    /// oldest first. An unknown key gives none, and so does a failed read unless
+    /// <paramref name="orThrow"/> is set.</summary>
+    public List<ChartBarRow> ReadBars(long accountId, string symbol, string timeframe, DateTime beforeUtc, int cap, bool orThrow = false)
     {
         if (ChartTimeframes.Interval(timeframe) is not { } interval) return new();
-        var rows = Read(@"WITH pts AS (
-                SELECT ts, mid AS o, mid AS h, mid AS l, mid AS c, 1 AS n FROM ticks WHERE account_id = $a AND symbol = $s
-                UNION ALL
-                SELECT bucket, o, h, l, c, ticks FROM tick_bars WHERE account_id = $a AND symbol = $s)
-            SELECT time_bucket(CAST($i AS INTERVAL), ts) AS b, arg_min(o, ts), max(h), min(l), arg_max(c, ts), CAST(sum(n) AS BIGINT)
-            FROM pts GROUP BY b HAVING b < $before ORDER BY b DESC LIMIT $cap",
-            r => new ChartBarRow(Utc(r, 0), r.GetDouble(1), r.GetDouble(2), r.GetDouble(3), r.GetDouble(4), Convert.ToInt64(r.GetValue(5))),
-            ("a", accountId), ("s", symbol), ("i", interval), ("before", beforeUtc.ToUniversalTime()), ("cap", cap));
+        List<ChartBarRow> rows;
+        try
+        {
+            rows = ReadOrThrow(@"WITH pts AS (
+                    SELECT ts, mid AS o, mid AS h, mid AS l, mid AS c, 1 AS n FROM ticks WHERE account_id = $a AND symbol = $s
+                    UNION ALL
+                    SELECT bucket, o, h, l, c, ticks FROM tick_bars WHERE account_id = $a AND symbol = $s)
+                SELECT time_bucket(CAST($i AS INTERVAL), ts) AS b, arg_min(o, ts), max(h), min(l), arg_max(c, ts), CAST(sum(n) AS BIGINT)
+                FROM pts GROUP BY b HAVING b < $before ORDER BY b DESC LIMIT $cap",
+                r => new ChartBarRow(Utc(r, 0), r.GetDouble(1), r.GetDouble(2), r.GetDouble(3), r.GetDouble(4), Convert.ToInt64(r.GetValue(5))),
+                ("a", accountId), ("s", symbol), ("i", interval), ("before", beforeUtc.ToUniversalTime()), ("cap", cap));
+        }
+        catch when (!orThrow) { return new(); }
         rows.Reverse();
         return rows;
     }

@@ -43,9 +43,10 @@ public sealed class TickChartService : IDisposable
         _sink.ReadTicks(accountId, symbol, DateTime.UtcNow.AddSeconds(1), cap);
 
     /// <summary>Older tick page before beforeUtc. Pass the
-    /// oldest loaded tick time to page farther back.</summary>
+    /// oldest loaded tick time to page farther back. A failed read throws, so that it is not
+    /// taken for "nothing older".</summary>
     public List<ChartTickRow> LoadOlderTicks(long accountId, string symbol, DateTime beforeUtc, int cap = PageRowCap) =>
-        _sink.ReadTicks(accountId, symbol, beforeUtc, cap);
+        _sink.ReadTicks(accountId, symbol, beforeUtc, cap, orThrow: true);
 
     /// <summary>Tick page ending at atUtc (inclusive) — the "center the chart here" read.
     /// cap bounds the window below.</summary>
@@ -57,9 +58,9 @@ public sealed class TickChartService : IDisposable
         _sink.ReadBars(accountId, symbol, timeframe, DateTime.UtcNow.AddSeconds(1), cap);
 
     /// <summary>Older bar page before beforeUtc.
-    /// Pass the oldest loaded bar's open time to page farther back.</summary>
+    /// Pass the oldest loaded bar's open time to page farther back. A failed read throws.</summary>
     public List<ChartBarRow> LoadOlderBars(long accountId, string symbol, string timeframe, DateTime beforeUtc, int cap = 500) =>
-        _sink.ReadBars(accountId, symbol, timeframe, beforeUtc, cap);
+        _sink.ReadBars(accountId, symbol, timeframe, beforeUtc, cap, orThrow: true);
 
     /// <summary>Coverage epochs (md_sessions) for a symbol on one account.</summary>
     public List<ChartSessionRow> Sessions(long accountId, string symbol) =>
