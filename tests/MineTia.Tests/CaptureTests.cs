@@ -56,12 +56,12 @@ public class CaptureTests
         Assert.True(stats.Ok, stats.Error);
         Assert.Equal((4L, 0L), (stats.Distinct, stats.Nulls));
 
-        // A failed scroll-back read throws, so the chart views don't take it for "nothing older".
+        // A failed scroll-back read (DuckDB refuses a negative LIMIT) throws, so the chart views
+        // don't take it for "nothing older".
         using var chart = new TickChartService(duck, h.Md);
-        duck.Dispose();
-        Assert.Empty(chart.LoadRecentTicks(id, "EURUSD"));
-        Assert.Throws<InvalidOperationException>(() => chart.LoadOlderTicks(id, "EURUSD", DateTime.UtcNow));
-        Assert.Throws<InvalidOperationException>(() => chart.LoadOlderBars(id, "EURUSD", "1m", DateTime.UtcNow));
+        Assert.Empty(chart.LoadRecentTicks(id, "EURUSD", -1));
+        Assert.ThrowsAny<Exception>(() => chart.LoadOlderTicks(id, "EURUSD", DateTime.UtcNow, -1));
+        Assert.ThrowsAny<Exception>(() => chart.LoadOlderBars(id, "EURUSD", "1m", DateTime.UtcNow, -1));
     }
 
     [Fact]

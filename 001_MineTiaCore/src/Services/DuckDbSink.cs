@@ -352,7 +352,7 @@ CREATE TABLE IF NOT EXISTS tick_bars (
 
     /// <summary>The newest ticks of a symbol before <paramref name="beforeUtc"/>, at most
     /// <paramref name="cap"/>, oldest first; Up marks a mid at or above the one before it. A failed
-    /// read gives none, or throws when <paramref name="orThrow"/> is set.</summary>
+    /// read gives none, or throws when <paramref name="orThrow"/> is set and the store is on.</summary>
     public List<ChartTickRow> ReadTicks(long accountId, string symbol, DateTime beforeUtc, int cap, bool orThrow = false)
     {
         List<(DateTime Ts, double Bid, double Ask, double Mid)> rows;
@@ -363,7 +363,7 @@ CREATE TABLE IF NOT EXISTS tick_bars (
                 r => (Ts: Utc(r, 0), Bid: r.GetDouble(1), Ask: r.GetDouble(2), Mid: r.GetDouble(3)),
                 ("a", accountId), ("s", symbol), ("before", beforeUtc.ToUniversalTime()), ("cap", cap));
         }
-        catch when (!orThrow) { return new(); }
+        catch when (!orThrow || !Enabled) { return new(); }
         rows.Reverse();
         return rows.Select((t, i) => new ChartTickRow(t.Ts, t.Bid, t.Ask, t.Mid, i == 0 || t.Mid >= rows[i - 1].Mid)).ToList();
     }
@@ -371,7 +371,7 @@ CREATE TABLE IF NOT EXISTS tick_bars (
     /// <summary>OHLC bars of the mid for a ChartTimeframes key, from the raw ticks and the rolled-up
     /// minute bars, the newest <paramref name="cap"/> opening before <paramref name="beforeUtc"/>,
     /// oldest first. An unknown key gives none, and so does a failed read unless
-    /// <paramref name="orThrow"/> is set.</summary>
+    /// <paramref name="orThrow"/> is set and the store is on.</summary>
     public List<ChartBarRow> ReadBars(long accountId, string symbol, string timeframe, DateTime beforeUtc, int cap, bool orThrow = false)
     {
         if (ChartTimeframes.Interval(timeframe) is not { } interval) return new();
@@ -387,7 +387,7 @@ CREATE TABLE IF NOT EXISTS tick_bars (
                 r => new ChartBarRow(Utc(r, 0), r.GetDouble(1), r.GetDouble(2), r.GetDouble(3), r.GetDouble(4), Convert.ToInt64(r.GetValue(5))),
                 ("a", accountId), ("s", symbol), ("i", interval), ("before", beforeUtc.ToUniversalTime()), ("cap", cap));
         }
-        catch when (!orThrow) { return new(); }
+        catch when (!orThrow || !Enabled) { return new(); }
         rows.Reverse();
         return rows;
     }

@@ -43,8 +43,8 @@ public sealed class TickChartService : IDisposable
         _sink.ReadTicks(accountId, symbol, DateTime.UtcNow.AddSeconds(1), cap);
 
     /// <summary>Older tick page before beforeUtc. Pass the
-    /// oldest loaded tick time to page farther back. A failed read throws, so that it is not
-    /// taken for "nothing older".</summary>
+    /// oldest loaded tick time to page farther back. A failed read on the open store throws, so
+    /// that it is not taken for "nothing older".</summary>
     public List<ChartTickRow> LoadOlderTicks(long accountId, string symbol, DateTime beforeUtc, int cap = PageRowCap) =>
         _sink.ReadTicks(accountId, symbol, beforeUtc, cap, orThrow: true);
 
@@ -58,7 +58,8 @@ public sealed class TickChartService : IDisposable
         _sink.ReadBars(accountId, symbol, timeframe, DateTime.UtcNow.AddSeconds(1), cap);
 
     /// <summary>Older bar page before beforeUtc.
-    /// Pass the oldest loaded bar's open time to page farther back. A failed read throws.</summary>
+    /// Pass the oldest loaded bar's open time to page farther back. A failed read on the open
+    /// store throws.</summary>
     public List<ChartBarRow> LoadOlderBars(long accountId, string symbol, string timeframe, DateTime beforeUtc, int cap = 500) =>
         _sink.ReadBars(accountId, symbol, timeframe, beforeUtc, cap, orThrow: true);
 
