@@ -5,10 +5,10 @@ using System.Linq;
 namespace MineTia.Core.Services;
 
 /// <summary>
-/// PHASE I — derived slippage + latency scoring from <see cref="OrderRecord"/> execution terminals (no extra store rows).
+/// Derived slippage + latency scoring from <see cref="OrderRecord"/> execution terminals (no extra store rows).
 /// Scoring is a pure projection of the recorded <c>ArrivalMark</c>, fill price and timestamps.
 /// slip = (Mark − Fill) × dir where dir = +1 for Buy, −1 otherwise.
-/// Latency = UpdatedUtc − SentUtc. Unknown mark / sent ⇒ 0 metric, never NaN.
+/// Latency = UpdatedUtc − CreatedUtc. Unknown mark / creation time ⇒ 0 metric, never NaN.
 /// </summary>
 public sealed class FillQualityService : IDisposable
 {
@@ -50,24 +50,24 @@ public sealed class FillQualityService : IDisposable
             bool markKnown = o.ArrivalMark > 0;
             // Any side other than the exact string "Buy" scores as a sell.
             int dir = o.Side == "Buy" ? 1 : -1;
-            double slipPoints = 0, slipPips = 0;
+            double slipPips = 0, slipBps = 0;
             if (markKnown)
             {
                 double raw = (o.ArrivalMark - o.AvgPx) * dir;
                 // Example: digits 5, raw 0.00012 gives 0.00012 × 10^4 = 1.2. With no resolver
                 // digits is 0, so the factor is 0.1.
-                slipPoints = raw * Math.Pow(10, digits - 1);
+                slipPips = raw * Math.Pow(10, digits - 1);
                 // Relative to the arrival mark: mark 1.1000 and raw 0.00011 give 1.0.
-                slipPips   = raw / o.ArrivalMark * 10000;
+                slipBps  = raw / o.ArrivalMark * 10000;
             }
-            double latencyMs = (o.CreatedUtc != default)
+            double latencyMs = o.CreatedUtc != default
                 ? (o.UpdatedUtc - o.CreatedUtc).TotalMilliseconds
                 : 0;
             // An update stamped before the send would give negative latency, so it is clamped to
             // 0.
             if (latencyMs < 0) latencyMs = 0;
             rows.Add(new FillScore(o.Symbol, o.Side, o.ArrivalMark, o.AvgPx, digits,
-                                   slipPoints, slipPips, latencyMs, markKnown, o.UpdatedUtc));
+                                   slipPips, slipBps, latencyMs, markKnown, o.UpdatedUtc));
             // The cap counts only rows that passed the filters; qualifying executions after the
             // 200th are dropped.
             if (rows.Count >= MaxRows) break;

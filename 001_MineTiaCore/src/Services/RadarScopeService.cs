@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace MineTia.Core.Services;
 
 /// <summary>
-/// PHASE I — RadarScope: per-symbol radar blips, per account.
+/// RadarScope: per-symbol radar blips, per account.
 /// Pure reads of <see cref="MarketDataStore"/> — no new rows.
 /// </summary>
 public sealed class RadarScopeService : IDisposable

@@ -5,7 +5,7 @@ using System.Linq;
 namespace MineTia.Core.Services;
 
 /// <summary>
-/// PHASE I — RadarScope (classic): per-symbol tick-rendering Momentum/Intensity/Width/direction over a rolling mid window.
+/// RadarScope (classic): per-symbol tick-rendering Momentum/Intensity/Width/direction over a rolling mid window.
 /// Pure reads of <see cref="MarketDataStore"/> quotes; emits <see cref="RadarPoint"/>. No persistence.
 /// </summary>
 public sealed class RadarService : IDisposable

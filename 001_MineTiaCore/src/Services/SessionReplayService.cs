@@ -3,7 +3,7 @@ using System;
 namespace MineTia.Core.Services;
 
 /// <summary>
-/// PHASE I — SESSION REPLAY: passive playback data for one symbol's bid/ask tape
+/// Session replay: passive playback data for one symbol's bid/ask tape
 /// off the DuckDB warehouse.
 ///
 /// DuckDB-only, like <see cref="TickChartService"/>: nothing here produces journal data or

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace MineTia.Core.Services;
 
 /// <summary>
-/// PHASE W — TICK CHART: paged bid/ask tick history + MTF OHLC reads off the
+/// Tick chart: paged bid/ask tick history + MTF OHLC reads off the
 /// DuckDB seam (<see cref="DuckDbSink.ReadTicks"/>/<see cref="DuckDbSink.ReadBars"/>),
 /// plus a live in-memory tail off <see cref="MarketDataStore"/>.
 ///
