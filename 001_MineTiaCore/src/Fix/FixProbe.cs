@@ -40,7 +40,7 @@ public static class FixProbe
                         return (true, $"Logon OK · {sw.ElapsedMilliseconds} ms · FIX.4.4 ✓");
                     }
                     if (m.MsgType == FixCodec.Logout)
-                        return (false, "Logon rejected: " + (m.First(58) ?? "no reason given"));
+                        return (false, "Logon rejected: " + (m.First(FixTags.Text) ?? "no reason given"));
                 }
             }
         }

@@ -160,7 +160,7 @@ public sealed class FixSession : IAsyncDisposable
         SetState(FixSessionState.Stopping, "disconnecting");
         // Logout is attempted with a 2 s cap before cancelling. Errors are ignored because
         // SendAsync throws when no stream is connected.
-        try { await SendAsync("5", Array.Empty<(int, string)>(), CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(2)); } catch { }
+        try { await SendAsync(FixCodec.Logout, Array.Empty<(int, string)>(), CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(2)); } catch { }
         try { cts.Cancel(); } catch { }
         try { if (_runTask is not null) await _runTask.WaitAsync(TimeSpan.FromSeconds(5)); } catch { }
         SetState(FixSessionState.Disconnected, "stopped");
@@ -225,7 +225,7 @@ public sealed class FixSession : IAsyncDisposable
             Interlocked.Exchange(ref _probeSentTicks, 0); // fresh socket — no stale probe window
             SetState(FixSessionState.LogonSent, "logon sent");
             // 98=0 declares no encryption. The password in 554 is masked by Journal.
-            await SendAsync("A", new (int, string)[]
+            await SendAsync(FixCodec.Logon, new (int, string)[]
             {
                 (98, "0"), (108, Account.HeartbeatSec.ToString(CultureInfo.InvariantCulture)),
                 (141, Account.ResetSeqOnLogon ? "Y" : "N"),
@@ -307,22 +307,22 @@ public sealed class FixSession : IAsyncDisposable
     {
         switch (m.MsgType)
         {
-            case "A": // Logon — the quote leg requests the SecurityList
+            case FixCodec.Logon: // the quote leg requests the SecurityList
                 _attempt = 0;
                 LoggedOnUtc = DateTime.UtcNow;
                 SetState(FixSessionState.LoggedOn, "logged on");
                 if (!OrdersOnly)
-                    await SendAsync("x", new (int, string)[] { (320, $"sl-{DateTime.UtcNow.Ticks}"), (559, "0") }, ct).ConfigureAwait(false);
+                    await SendAsync(FixCodec.SecurityListRequest, new (int, string)[] { (320, $"sl-{DateTime.UtcNow.Ticks}"), (559, "0") }, ct).ConfigureAwait(false);
                 return true;
-            case "5": // Logout
-                StateDetail = m.First(58) ?? "logout";
+            case FixCodec.Logout:
+                StateDetail = m.First(FixTags.Text) ?? "logout";
                 return false;
-            case "1": // TestRequest → Heartbeat
+            case FixCodec.TestRequest: // answered with a Heartbeat
                 // The Heartbeat echoes the TestReqID (112), or sends it empty if the request had
                 // none.
-                await SendAsync("0", new (int, string)[] { (112, m.First(112) ?? string.Empty) }, ct).ConfigureAwait(false);
+                await SendAsync(FixCodec.Heartbeat, new (int, string)[] { (112, m.First(112) ?? string.Empty) }, ct).ConfigureAwait(false);
                 return true;
-            case "0": // Heartbeat — one echoing our RTT probe's TestReqID (112) completes the measurement
+            case FixCodec.Heartbeat: // one echoing our RTT probe's TestReqID (112) completes the measurement
                 var pid = m.First(112);
                 if (!string.IsNullOrEmpty(pid) && pid == _rttProbeId)
                 {
@@ -332,15 +332,15 @@ public sealed class FixSession : IAsyncDisposable
                     if (t != 0) { LastRttMs = (DateTime.UtcNow.Ticks - t) / 10_000.0; RaiseChanged(); }
                 }
                 return true;
-            case "y": // SecurityList
+            case FixCodec.SecurityList:
                 HandleSecurityList(m);
                 await AutoSubscribeAsync(ct).ConfigureAwait(false);
                 return true;
-            case "W": HandleMdSnapshot(m); return true;
-            case "X": HandleMdIncremental(m); return true;
-            case "8": try { ExecutionReport?.Invoke(m); } catch { } return true; // ExecutionReport
-            case "9": try { ExecutionReport?.Invoke(m); } catch { } return true; // OrderCancelReject
-            case "Y": StateDetail = $"MD reject: {m.First(58) ?? "?"}"; RaiseChanged(); return true;
+            case FixCodec.MdSnapshot: HandleMdSnapshot(m); return true;
+            case FixCodec.MdIncremental: HandleMdIncremental(m); return true;
+            case FixCodec.ExecutionReport: try { ExecutionReport?.Invoke(m); } catch { } return true;
+            case FixCodec.OrderCancelReject: try { ExecutionReport?.Invoke(m); } catch { } return true;
+            case FixCodec.MdReject: StateDetail = $"MD reject: {m.First(FixTags.Text) ?? "?"}"; RaiseChanged(); return true;
             default: return true;
         }
     }
@@ -462,7 +462,7 @@ public sealed class FixSession : IAsyncDisposable
         Commit();
         foreach (var wid in touched)
         {
-            if (!_byWireId.TryGetValue(wid, out var sym2)) continue;
+            if (!_byWireId.TryGetValue(wid, out var info)) continue;
             DepthLevel[] bids, asks;
             // The ladder is copied under the lock that guards the book against an unsubscribe.
             lock (_gate)
@@ -472,8 +472,8 @@ public sealed class FixSession : IAsyncDisposable
                 asks = book.Asks.OrderBy(kv => kv.Key).Select(kv => new DepthLevel(kv.Key, kv.Value)).ToArray();
             }
             // A tick is published only when both sides of the book still hold at least one level.
-            if (bids.Length > 0 && asks.Length > 0) try { Tick?.Invoke(sym2, bids[0].Price, asks[0].Price); } catch { }
-            try { DepthTick?.Invoke(sym2, bids, asks); } catch { }
+            if (bids.Length > 0 && asks.Length > 0) try { Tick?.Invoke(info, bids[0].Price, asks[0].Price); } catch { }
+            try { DepthTick?.Invoke(info, bids, asks); } catch { }
         }
     }
 
@@ -503,8 +503,8 @@ public sealed class FixSession : IAsyncDisposable
                 await SubscribeAsync(_byWireId.Keys.ToArray(), ct).ConfigureAwait(false);
                 break;
             case SubscribeMode.Manual:
-                var mids = ManualWireIds();
-                if (mids.Count > 0) await SubscribeAsync(mids, ct).ConfigureAwait(false);
+                var ids = ManualWireIds();
+                if (ids.Count > 0) await SubscribeAsync(ids, ct).ConfigureAwait(false);
                 break;
         }
     }
@@ -535,7 +535,7 @@ public sealed class FixSession : IAsyncDisposable
                 (FixTags.MDEntryType, "0"), (FixTags.MDEntryType, "1"), (FixTags.NoRelatedSym, chunk.Length.ToString()),
             };
             foreach (var id in chunk) body.Add((FixTags.Symbol, id));
-            await SendAsync("V", body, ct).ConfigureAwait(false);
+            await SendAsync(FixCodec.MarketDataRequest, body, ct).ConfigureAwait(false);
             // Ids are marked subscribed only after their request has been written.
             lock (_gate) foreach (var id in chunk) _subscribed.Add(id);
         }
@@ -560,7 +560,7 @@ public sealed class FixSession : IAsyncDisposable
             (FixTags.NoRelatedSym, "1"), (FixTags.Symbol, wireId),
         };
         // A request that fails to go out clears the mark again, so a later call can retry it.
-        try { await SendAsync("V", body, ct).ConfigureAwait(false); }
+        try { await SendAsync(FixCodec.MarketDataRequest, body, ct).ConfigureAwait(false); }
         catch { lock (_gate) _depthSubscribed.Remove(wireId); throw; }
         RaiseChanged();
     }
@@ -578,7 +578,7 @@ public sealed class FixSession : IAsyncDisposable
             (FixTags.MarketDepth, "0"), (FixTags.NoRelatedSym, "1"), (FixTags.Symbol, wireId),
         };
         // A failed unsubscribe send is ignored because the local state has already been removed.
-        try { await SendAsync("V", body, ct).ConfigureAwait(false); } catch { }
+        try { await SendAsync(FixCodec.MarketDataRequest, body, ct).ConfigureAwait(false); } catch { }
         RaiseChanged();
     }
 
@@ -591,7 +591,7 @@ public sealed class FixSession : IAsyncDisposable
         {
             var body = new List<(int, string)> { (FixTags.MDReqID, $"md-u-{DateTime.UtcNow.Ticks}"), (FixTags.SubscriptionRequestType, "2"), (FixTags.NoRelatedSym, chunk.Length.ToString()) };
             foreach (var id in chunk) body.Add((FixTags.Symbol, id));
-            await SendAsync("V", body, ct).ConfigureAwait(false);
+            await SendAsync(FixCodec.MarketDataRequest, body, ct).ConfigureAwait(false);
             lock (_gate) foreach (var id in chunk) _subscribed.Remove(id);
         }
         RaiseChanged();
@@ -600,7 +600,7 @@ public sealed class FixSession : IAsyncDisposable
     // ---------------- trade path ----------------
 
     /// <summary>Optional order tags for advanced order types, added to a New Order Single:
-    /// StopPx (99), ExpireTime (126, GTD only), MinQty (110), MaxShow (111), ExecInst (18) and
+    /// StopPx (99), ExpireTime (126, GTD only), MinQty (110), MaxFloor (111), ExecInst (18) and
     /// Text (58).</summary>
     public readonly record struct AdvancedOrderTags(
         double StopPx = 0, DateTime? ExpireTimeUtc = null,
@@ -628,11 +628,11 @@ public sealed class FixSession : IAsyncDisposable
         // A GTD order without ExpireTimeUtc is sent without tag 126.
         if (tif == "GTD" && adv.ExpireTimeUtc.HasValue) body.Add((FixTags.ExpireTime, FixCodec.FixTimeUtc(adv.ExpireTimeUtc.Value)));
         if (adv.MinQtyUnits > 0) body.Add((FixTags.MinQty, FixCodec.Qty(adv.MinQtyUnits)));
-        if (adv.DisplayQtyUnits > 0) body.Add((FixTags.MaxShow, FixCodec.Qty(adv.DisplayQtyUnits)));
+        if (adv.DisplayQtyUnits > 0) body.Add((FixTags.MaxFloor, FixCodec.Qty(adv.DisplayQtyUnits)));
         if (!string.IsNullOrEmpty(adv.ExecInst)) body.Add((FixTags.ExecInst, adv.ExecInst));
         if (!string.IsNullOrEmpty(positionId)) body.Add((FixTags.PosMaintRptID, positionId));
         if (!string.IsNullOrEmpty(adv.Text)) body.Add((FixTags.Text, adv.Text));
-        await SendAsync("D", body, ct).ConfigureAwait(false);
+        await SendAsync(FixCodec.NewOrderSingle, body, ct).ConfigureAwait(false);
         return clOrdId;
     }
 
@@ -644,7 +644,7 @@ public sealed class FixSession : IAsyncDisposable
         // An empty ticket or "0" is treated as having no OrderID.
         if (!string.IsNullOrEmpty(ticket) && ticket != "0") body.Add((FixTags.OrderID, ticket));
         body.Add((FixTags.TransactTime, FixCodec.FixTimeUtc(DateTime.UtcNow)));
-        return SendAsync("F", body, ct);
+        return SendAsync(FixCodec.OrderCancelRequest, body, ct);
     }
 
     /// <summary>Round-trip probe: sends a TestRequest whose Heartbeat echo sets <see cref="LastRttMs"/>.
@@ -660,7 +660,7 @@ public sealed class FixSession : IAsyncDisposable
         Interlocked.Exchange(ref _rttSentTicks, DateTime.UtcNow.Ticks);
         try
         {
-            await SendAsync("1", new (int, string)[] { (112, _rttProbeId) }, ct).ConfigureAwait(false);
+            await SendAsync(FixCodec.TestRequest, new (int, string)[] { (112, _rttProbeId) }, ct).ConfigureAwait(false);
         }
         catch
         {
@@ -699,7 +699,7 @@ public sealed class FixSession : IAsyncDisposable
                     continue;
                 }
                 // A Heartbeat goes out every period regardless of other outbound traffic.
-                await SendAsync("0", Array.Empty<(int, string)>(), ct).ConfigureAwait(false);
+                await SendAsync(FixCodec.Heartbeat, Array.Empty<(int, string)>(), ct).ConfigureAwait(false);
                 var idle = Idle();
                 if (idle > 3 * period)
                 {
@@ -714,7 +714,7 @@ public sealed class FixSession : IAsyncDisposable
                 {
                     Interlocked.Exchange(ref _probeSentTicks, DateTime.UtcNow.Ticks);
                     _testReqId = $"vft-ka-{DateTime.UtcNow.Ticks}";
-                    await SendAsync("1", new (int, string)[] { (112, _testReqId) }, ct).ConfigureAwait(false);
+                    await SendAsync(FixCodec.TestRequest, new (int, string)[] { (112, _testReqId) }, ct).ConfigureAwait(false);
                 }
             }
         }
@@ -753,17 +753,18 @@ public sealed class FixSession : IAsyncDisposable
     void Journal(bool outbound, string msgType, FixCodec.Message m)
     {
         // Full-refresh snapshots journal only the first and then every 500th.
-        if (msgType == "W" && Interlocked.Increment(ref _mdJournaled) % 500 != 1)
+        if (msgType == FixCodec.MdSnapshot && Interlocked.Increment(ref _mdJournaled) % 500 != 1)
             return;
-        // Heartbeats and TestRequests are flagged as trim entries.
-        var trim = msgType is "0" or "1";
+        // Heartbeats and TestRequests are flagged as admin entries.
+        var isAdmin = msgType is FixCodec.Heartbeat or FixCodec.TestRequest;
         // Order-related types keep up to 40 fields in the text, all others 14.
-        var dump = msgType is "D" or "8" or "F" or "9" or "3" or "j" ? 40 : 14;
+        var dump = msgType is FixCodec.NewOrderSingle or FixCodec.ExecutionReport or FixCodec.OrderCancelRequest
+            or FixCodec.OrderCancelReject or FixCodec.Reject or FixCodec.BusinessReject ? 40 : 14;
         // Header/trailer tags stay out of the text; the password is masked.
         var text = string.Join(' ', m.Fields
             .Where(f => f.Tag is not (8 or 9 or 10 or 49 or 52 or 56))
             .Take(dump).Select(f => f.Tag == 554 ? "554=***" : $"{f.Tag}={f.Value}"));
-        var entry = new FixLogEntry(DateTime.UtcNow, outbound, msgType, text, trim);
+        var entry = new FixLogEntry(DateTime.UtcNow, outbound, msgType, text, isAdmin);
         _log.Enqueue(entry);
         while (_log.Count > LogCap) _log.TryDequeue(out _);
         try { PersistLog?.Invoke(entry); } catch { }

@@ -25,7 +25,7 @@ public abstract class FixTags
     public const int TransactTime = 60;
     public const int StopPx = 99;
     public const int MinQty = 110;
-    public const int MaxShow = 111;
+    public const int MaxFloor = 111;
     public const int ExpireTime = 126;
     public const int NoRelatedSym = 146;
     public const int MDReqID = 262;

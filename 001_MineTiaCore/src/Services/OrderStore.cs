@@ -17,7 +17,7 @@ public sealed class OrderStore
     public Func<long, string, int>? DigitsResolver;
 
     /// <summary>Post-update hook for raw execution data: (order, message, lot digits).</summary>
-    public Action<OrderRecord, Fix.FixCodec.Message, int>? ExecCaptured;
+    public Action<OrderRecord, FixCodec.Message, int>? ExecCaptured;
 
     private readonly ConfigDb _db;
     private readonly ConcurrentDictionary<string, OrderRecord> _orders = new();
@@ -44,15 +44,15 @@ public sealed class OrderStore
     /// </summary>
     public OrderRecord Track(OrderRecord o)
     {
-        if (_orders.TryGetValue(o.ClOrdId, out var ex))
+        if (_orders.TryGetValue(o.ClOrdId, out var existing))
         {
-            o.Status = ex.Status;
-            o.FilledQty = ex.FilledQty;
-            o.AvgPx = ex.AvgPx;
-            if (!string.IsNullOrEmpty(ex.Ticket)) o.Ticket = ex.Ticket;
-            if (!string.IsNullOrEmpty(ex.PositionId)) o.PositionId = ex.PositionId;
-            if (!string.IsNullOrEmpty(ex.RejectText)) o.RejectText = ex.RejectText;
-            o.UpdatedUtc = ex.UpdatedUtc;
+            o.Status = existing.Status;
+            o.FilledQty = existing.FilledQty;
+            o.AvgPx = existing.AvgPx;
+            if (!string.IsNullOrEmpty(existing.Ticket)) o.Ticket = existing.Ticket;
+            if (!string.IsNullOrEmpty(existing.PositionId)) o.PositionId = existing.PositionId;
+            if (!string.IsNullOrEmpty(existing.RejectText)) o.RejectText = existing.RejectText;
+            o.UpdatedUtc = existing.UpdatedUtc;
         }
         // Replaces the stored instance, so references held to the previous record stop receiving
         // updates.
@@ -60,16 +60,16 @@ public sealed class OrderStore
         _db.JournalOrder(o);
         // A report that came before the order was tracked journaled a stub row; the upsert keeps
         // its blank fields, so the order's own fields are written over it.
-        if (ex is not null) _db.JournalOrderDetails(o);
+        if (existing is not null) _db.JournalOrderDetails(o);
         Raise();
         return o;
     }
 
     /// <summary>Applies an execution report or an order cancel reject to the tracked order.</summary>
-    public void OnExecReport(long accountId, Fix.FixCodec.Message m)
+    public void OnExecReport(long accountId, FixCodec.Message m)
     {
-        var clOrdId = m.First(11);
-        var origClOrdId = m.First(41);
+        var clOrdId = m.First(FixTags.ClOrdID);
+        var origClOrdId = m.First(FixTags.OrigClOrdID);
         // Prefer 11 when tracked, else OrigClOrdID (41), so a replace or cancel report updates the
         // original order's record; otherwise 11 keys a new stub.
         var key = clOrdId != null && _orders.ContainsKey(clOrdId) ? clOrdId
@@ -96,27 +96,27 @@ public sealed class OrderStore
             "1" => OrderStatus.PartiallyFilled,
             _ => OrderStatus.New,
         };
-        if (m.MsgType == "9")
-            o.RejectText = m.First(58) ?? "cancel rejected";
+        if (m.MsgType == FixCodec.OrderCancelReject)
+            o.RejectText = m.First(FixTags.Text) ?? "cancel rejected";
 
         // 37/721: "0" means no id, treat as absent.
-        var ticket = m.First(37);
+        var ticket = m.First(FixTags.OrderID);
         if (!string.IsNullOrEmpty(ticket) && ticket != "0") o.Ticket = ticket;
-        var posId = m.First(721);
+        var posId = m.First(FixTags.PosMaintRptID);
         if (!string.IsNullOrEmpty(posId) && posId != "0") o.PositionId = posId;
 
         // Quantity: cumulative native quantity (14, else 32), converted to lots with the
         // contract size for the symbol's digits (55, else the order's wire id).
-        var digits = DigitsResolver?.Invoke(accountId, m.First(55) ?? o.WireId) ?? 0;
+        var digits = DigitsResolver?.Invoke(accountId, m.First(FixTags.Symbol) ?? o.WireId) ?? 0;
         // 14 wins and 32 is only the fallback. A zero or missing quantity leaves FilledQty as it
         // was, e.g. 150000 native at a contract size of 100000 stores 1.5 lots.
-        var cum = m.Double(14, m.Double(32, 0));
+        var cum = m.Double(FixTags.CumQty, m.Double(FixTags.LastQty, 0));
         if (cum > 0) o.FilledQty = cum / FixCodec.ContractSizeForDigits(digits);
         // Price: average price (6), else last price (31).
-        var px = m.Double(6, m.Double(31, 0));
+        var px = m.Double(FixTags.AvgPx, m.Double(FixTags.LastPx, 0));
         // A missing or zero price keeps the previous average.
         if (px > 0) o.AvgPx = px;
-        var text = m.First(58);
+        var text = m.First(FixTags.Text);
         // Only real rejects. Plain 35=8 exec reports may carry informational notes in 58,
         // those must not overwrite the RejectText field.
         if (!string.IsNullOrEmpty(text) && o.Status == OrderStatus.Rejected)
@@ -152,7 +152,7 @@ public sealed class OrderStore
             .GroupBy(o => (o.AccountId, o.Symbol,
                            PositionId: (isHedging?.Invoke(o.AccountId) ?? false)
                                        && !string.IsNullOrEmpty(o.PositionId)
-                               ? o.PositionId!
+                               ? o.PositionId
                                : ""))
             .Select(g =>
             {
