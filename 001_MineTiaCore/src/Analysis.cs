@@ -1,5 +1,3 @@
-using DuckDB.NET.Data;
-
 namespace MineTia.Core;
 
 public sealed class AnalysisWatchlist

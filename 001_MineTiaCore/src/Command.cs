@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace MineTia.Core;
 
 /// <summary>An action the palette can run — the single source for both keyboard

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace MineTia.Core;
 
 /// <summary>A configured cTrader account reached via the FIX gateway.</summary>

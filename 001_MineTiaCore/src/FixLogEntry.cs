@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace MineTia.Core;
 
 /// <summary>One raw FIX frame.</summary>

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace MineTia.Core;
 
 /// <summary>One level of the book.</summary>
@@ -62,7 +60,7 @@ public sealed class DepthBook
     public bool HasDepth => Bids.Length > 0 || Asks.Length > 0;
 }
 
-/// <summary>One instrument from the FIX 35=f SecurityList — the dropdown's model.</summary>
+/// <summary>One instrument from the FIX 35=y SecurityList — the dropdown's model.</summary>
 public sealed record SymbolInfo(string WireId, string Name, int Digits)
 {
     /// <summary>

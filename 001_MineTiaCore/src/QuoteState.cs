@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace MineTia.Core;
 
 /// <summary>Live quote for one symbol.</summary>

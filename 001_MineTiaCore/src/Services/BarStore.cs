@@ -80,7 +80,7 @@ public sealed class BarStore : IDisposable
     {
         var secs = tf.Seconds();
         if (secs <= 0) return utc;
-        var ticks = (long)secs * TimeSpan.TicksPerSecond;
+        var ticks = secs * TimeSpan.TicksPerSecond;
         // Floors to a whole multiple of the frame width; M5 at 10:07:42 gives 10:05:00. The result
         // is always marked UTC.
         return new DateTime(utc.Ticks - (utc.Ticks % ticks), DateTimeKind.Utc);

@@ -122,7 +122,7 @@ public sealed class BracketEngine : IDisposable
         }
     }
 
-    private async System.Threading.Tasks.Task FireCloseAsync(Bracket b)
+    private async Task FireCloseAsync(Bracket b)
     {
         try
         {

@@ -121,7 +121,7 @@ public sealed class ConsolidatedBookService : IDisposable
 
             double bestBid = double.MinValue, bestAsk = double.MaxValue;
             int bI = -1, aI = -1;
-            double widestAsk = double.MaxValue;
+            double tightestSpread = double.MaxValue;
             int present = 0;
             for (int i = 0; i < venues.Count; i++)
             {
@@ -133,7 +133,7 @@ public sealed class ConsolidatedBookService : IDisposable
                 if (q.Bid > bestBid) { bestBid = q.Bid; bI = i; }
                 if (q.Ask < bestAsk) { bestAsk = q.Ask; aI = i; }
                 double spr = q.Ask - q.Bid;
-                if (spr < widestAsk) widestAsk = spr;
+                if (spr < tightestSpread) tightestSpread = spr;
             }
             // Every stored quote has a positive bid and ask, so bI and aI are set whenever this
             // passes.
@@ -172,11 +172,11 @@ public sealed class ConsolidatedBookService : IDisposable
                 if (state == ConsolidatedState.Crossed) crossed++;
                 else if (state == ConsolidatedState.Locked) locked++;
 
-                double widest = bestAsk - bestBid; // < 0 when crossed
+                double insideSpread = bestAsk - bestBid; // < 0 when crossed
                 // The edge is the tightest spread any single account quotes minus the consolidated
                 // spread, in pips and clamped at zero. Example: 1.2 pips alone and 0.8
                 // consolidated gives 0.4.
-                edgeSum += Math.Max(0, (widestAsk - widest) * mult);
+                edgeSum += Math.Max(0, (tightestSpread - insideSpread) * mult);
                 edgeN++;
             }
 

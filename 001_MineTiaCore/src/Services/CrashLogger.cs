@@ -23,7 +23,7 @@ public sealed class CrashLogger
         LogDirectory = logDir;
         ErrorLogPath = Path.Combine(logDir, "error.log");
         // If creation fails, every later write fails too and is silently dropped.
-        try { Directory.CreateDirectory(logDir); } catch { /* 後段の Write で握りつぶす */ }
+        try { Directory.CreateDirectory(logDir); } catch { /* a missing folder surfaces later, as writes that fail silently */ }
     }
 
     /// <summary>

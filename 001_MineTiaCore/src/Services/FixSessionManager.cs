@@ -190,10 +190,10 @@ public sealed class FixSessionManager : IAsyncDisposable
         if (s == null || sym == null) { LastPlaceError = "unknown symbol"; return null; }
         // Command traffic routes to the paired TRADE session if this account has one;
         // otherwise the quote leg handles it as before.
-        var t = _tradeLegs.TryGetValue(accountId, out var tleg) ? tleg : s;
+        var leg = TradeLeg(accountId) ?? s;
         // The symbol is looked up on the quote leg, but the logon check applies to the session
         // that will actually send.
-        if (t.State != FixSessionState.LoggedOn) { LastPlaceError = "order session not logged on"; return null; }
+        if (leg.State != FixSessionState.LoggedOn) { LastPlaceError = "order session not logged on"; return null; }
         // A value of 0 means the field is unset, so only positive values are checked against Qty.
         if (req.DisplayQty > 0 && req.DisplayQty > req.Qty) { LastPlaceError = "display qty (111) exceeds order qty"; return null; }
         if (req.MinQty > 0 && req.MinQty > req.Qty) { LastPlaceError = "min qty (110) exceeds order qty"; return null; }
@@ -212,13 +212,13 @@ public sealed class FixSessionManager : IAsyncDisposable
             if (trigger <= 0) { LastPlaceError = "stop order requires a stop price (99)"; return null; }
             // FIX has no standard stop-side validation; a stop wrongly placed through the market
             // would fire (or never fire) at the broker. Guard against the cached bid/ask midpoint.
-            var md = _md?.Get(accountId, sym.WireId)?.Mid ?? 0;
+            var mid = _md.Get(accountId, sym.WireId)?.Mid ?? 0;
             // With no cached quote or a zero mid, the side check is skipped. With a mid of 1.1000,
             // a buy stop at 1.0990 is rejected.
-            if (md > 0)
+            if (mid > 0)
             {
-                if (req.Side == "Buy"  && trigger < md) { LastPlaceError = "buy stop must be at or above the market"; return null; }
-                if (req.Side == "Sell" && trigger > md) { LastPlaceError = "sell stop must be at or below the market"; return null; }
+                if (req.Side == "Buy"  && trigger < mid) { LastPlaceError = "buy stop must be at or above the market"; return null; }
+                if (req.Side == "Sell" && trigger > mid) { LastPlaceError = "sell stop must be at or below the market"; return null; }
             }
         }
         // Risk gate runs BEFORE any order id is minted: a block charges the account no message
@@ -238,7 +238,7 @@ public sealed class FixSessionManager : IAsyncDisposable
             DisplayQtyUnits: req.DisplayQty > 0 ? req.DisplayQty * contractSize : 0,
             ExecInst:      req.ExecInst ?? "",
             Text:          req.Text ?? "");
-        var id = await t.SendOrderAsync(sym.WireId, req.Side, contractQty, req.Type, req.Price, req.Tif,
+        var id = await leg.SendOrderAsync(sym.WireId, req.Side, contractQty, req.Type, req.Price, req.Tif,
                                         req.PositionId, tags).ConfigureAwait(false);
         // The record keeps ticket-unit quantities, not the contract units sent on the wire.
         var rec = _orders.Track(new OrderRecord
@@ -251,7 +251,7 @@ public sealed class FixSessionManager : IAsyncDisposable
             MinQty = req.MinQty, DisplayQty = req.DisplayQty,
             ExecInst = req.ExecInst ?? "", Text = req.Text ?? "",
             CreatedUtc = DateTime.UtcNow, UpdatedUtc = DateTime.UtcNow,
-            ArrivalMark = _md?.Get(accountId, sym.WireId)?.Mid ?? 0
+            ArrivalMark = _md.Get(accountId, sym.WireId)?.Mid ?? 0
         });
         return rec;
     }

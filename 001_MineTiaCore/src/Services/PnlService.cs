@@ -93,19 +93,19 @@ public sealed class PnlService : IDisposable
                      .Where(o => o.Status is OrderStatus.Filled or OrderStatus.PartiallyFilled or OrderStatus.Canceled
                                  && o.FilledQty > 0)
                      .Where(o => scopeAccountId == 0 || o.AccountId == scopeAccountId)
-                     .GroupBy(o => GroupKey(o)))
+                     .GroupBy(GroupKey))
         {
             double net = 0;       // position net qty (+long / -short)
             double openPx = 0;    // average open price of the position
             // The contract size comes from the digits known now, for every fill in the bucket.
-            double cs = FixCodec.ContractSizeForDigits(DigitsFor(g.Key.Item1, g.Key.Item2));
+            double contractSize = FixCodec.ContractSizeForDigits(DigitsFor(g.Key.AccountId, g.Key.Symbol));
             // Order is by time of the last report, not by the fill's own time.
             foreach (var o in g.OrderBy(x => x.UpdatedUtc))
             {
                 double signed = o.Side == "Sell" ? -o.FilledQty : o.FilledQty;
-                double ClosePx = o.AvgPx;
+                double closePx = o.AvgPx;
                 // An unpriced fill is skipped entirely and changes neither net nor open price.
-                if (ClosePx <= 0) continue;
+                if (closePx <= 0) continue;
                 bool expands = net == 0 || Math.Sign(signed) == Math.Sign(net);
                 if (!expands)
                 {
@@ -113,21 +113,21 @@ public sealed class PnlService : IDisposable
                     // other side.
                     var closedQty = Math.Min(Math.Abs(signed), Math.Abs(net));
                     // Signed like the position being closed.
-                    double gross = closedQty * (ClosePx - openPx) * Math.Sign(net) * cs;
+                    double gross = closedQty * (closePx - openPx) * Math.Sign(net) * contractSize;
                     if (o.UpdatedUtc.ToLocalTime().Date == today) { realized += gross; closed++; }
                     var prev = Math.Sign(net);
                     net += signed;
                     // Snapping tiny residue to zero lets the next fill open fresh instead of being
                     // treated as a reversal.
                     if (Math.Abs(net) < 1e-12) { net = 0; openPx = 0; }                // closed out
-                    else if (Math.Sign(net) != prev) openPx = ClosePx;                 // reversed across zero
+                    else if (Math.Sign(net) != prev) openPx = closePx;                 // reversed across zero
                 }
                 else
                 {
                     // Quantity-weighted average open price.
                     double oldQty = Math.Abs(net), addQty = Math.Abs(signed);
                     // 1 lot @ 1.10 plus 3 lots @ 1.20 gives (1.10 + 3.60) / 4 = 1.175.
-                    openPx = (oldQty + addQty) > 0 ? (oldQty * openPx + addQty * ClosePx) / (oldQty + addQty) : 0;
+                    openPx = (oldQty + addQty) > 0 ? (oldQty * openPx + addQty * closePx) / (oldQty + addQty) : 0;
                     net += signed;
                 }
             }
@@ -137,10 +137,10 @@ public sealed class PnlService : IDisposable
 
     /// <summary>Position bucket for an order: on a hedging account the PositionID separates
     /// positions of the same symbol; otherwise the symbol alone keys the bucket.</summary>
-    private (long, string, string) GroupKey(OrderRecord o)
+    private (long AccountId, string Symbol, string PositionId) GroupKey(OrderRecord o)
     {
         var posId = (_isHedging?.Invoke(o.AccountId) ?? false) && !string.IsNullOrEmpty(o.PositionId)
-            ? o.PositionId!
+            ? o.PositionId
             : "";
         return (o.AccountId, o.Symbol, posId);
     }
@@ -167,7 +167,7 @@ public sealed class PnlService : IDisposable
         {
             // Always all accounts, whatever scope the view shows, keyed by local date.
             double realized = RealizedToday(scopeAccountId: 0).Realized;
-            _db.SetSetting($"pnl.realized.{DateTime.Now:yyy-MM-dd}",
+            _db.SetSetting($"pnl.realized.{DateTime.Now:yyyy-MM-dd}",
                 realized.ToString(CultureInfo.InvariantCulture));
         }
         catch { /* never fail the order path */ }

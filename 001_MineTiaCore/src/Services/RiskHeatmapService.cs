@@ -69,18 +69,18 @@ public sealed class RiskHeatmapService : IDisposable
             // absent from gross, net, deltas and PositionCount.
             if (q == null || q.Bid <= 0 || q.Ask <= 0 || row.AvgPx <= 0) continue;   // no mark yet → not in book
             var digits = DigitsFor(row.AccountId, row.Symbol, q.Digits);
-            var uppu = FixCodec.ContractSizeForDigits(digits);
+            var contractSize = FixCodec.ContractSizeForDigits(digits);
             // A zero NetQty falls into the short branch and marks at ask, matching the flat/short
             // convention. Its notional and P&L come out zero anyway because the lot count is zero.
             var mark = row.NetQty > 0 ? q.Bid : q.Ask;          // close-out price for the current side
             var dir = row.NetQty > 0 ? 1 : -1;
-            var an = Math.Abs(row.NetQty);
-            var notional = mark * an * uppu;
+            var lots = Math.Abs(row.NetQty);
+            var notional = mark * lots * contractSize;
             // Example: long 2 lots, average 1.1000, bid 1.1050, and 100000 units per lot give
             // (0.0050) × 1 × 2 × 100000 = +1000.
-            var pnl = (mark - row.AvgPx) * dir * an * uppu;
+            var pnl = (mark - row.AvgPx) * dir * lots * contractSize;
             var side = row.NetQty > 0 ? "Buy" : "Sell";
-            tiles.Add(new RiskTile(row, row.Symbol, side, an, mark, true, notional, pnl, dir * notional, digits, false, 0));
+            tiles.Add(new RiskTile(row, row.Symbol, side, lots, mark, true, notional, pnl, dir * notional, digits, false, 0));
         }
         // Below this point tiles is non-empty, so Aggregate and Max cannot throw. On ties, the
         // earlier tile wins.

@@ -46,7 +46,7 @@ public sealed class SymbolChartService
         // A failure to subscribe must not stop the chart from opening; the history still loads and
         // the live tail stays empty.
         try { await _mgr.SetSymbolSubscriptionAsync(accountId, symbol, true).ConfigureAwait(false); }
-        catch { /* 未接続等は表示開始を妨げない */ }
+        catch { /* a session that is not connected must not stop the chart from opening */ }
     }
 
     /// <summary>
