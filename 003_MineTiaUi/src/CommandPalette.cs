@@ -33,42 +33,42 @@ public class CommandPalette : ComponentBase, IAsyncDisposable
     /// </summary>
     private const double QtyStep = 0.01;
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // Command palette
         if (_open)
         {
-            __builder.OpenElement(0, "div");
-            __builder.AddAttribute(1, "class", "pal-overlay");
-            __builder.AddAttribute(2, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Close));
-            __builder.OpenElement(3, "div");
-            __builder.AddAttribute(4, "class", "pal");
+            builder.OpenElement(0, "div");
+            builder.AddAttribute(1, "class", "pal-overlay");
+            builder.AddAttribute(2, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Close));
+            builder.OpenElement(3, "div");
+            builder.AddAttribute(4, "class", "pal");
             // Clicks inside the panel must not reach the overlay, whose click handler closes it.
-            __builder.AddEventStopPropagationAttribute(5, "onclick", true);
+            builder.AddEventStopPropagationAttribute(5, "onclick", true);
 
-            __builder.OpenElement(6, "div");
-            __builder.AddAttribute(7, "class", "pal-in");
-            __builder.OpenElement(8, "span");
-            __builder.AddAttribute(9, "class", "mag");
-            __builder.AddContent(10, Icons.Search(15));
-            __builder.CloseElement();
-            __builder.AddMarkupContent(11, "\n                ");
-            __builder.OpenElement(12, "input");
-            __builder.AddAttribute(13, "class", "pal-input");
-            __builder.AddAttribute(14, "placeholder", "Type a command, symbol or account…");
-            __builder.AddAttribute(15, "spellcheck", "false");
-            __builder.AddAttribute(16, "autocomplete", "off");
-            __builder.AddAttribute(17, "value", _query);
-            __builder.AddAttribute(18, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnInput));
-            __builder.AddElementReferenceCapture(19, r => _input = r);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(20, "\n                ");
-            __builder.AddMarkupContent(21, "<span class=\"pal-esc\">ESC</span>");
-            __builder.CloseElement();
+            builder.OpenElement(6, "div");
+            builder.AddAttribute(7, "class", "pal-in");
+            builder.OpenElement(8, "span");
+            builder.AddAttribute(9, "class", "mag");
+            builder.AddContent(10, Icons.Search(15));
+            builder.CloseElement();
+            builder.AddMarkupContent(11, "\n                ");
+            builder.OpenElement(12, "input");
+            builder.AddAttribute(13, "class", "pal-input");
+            builder.AddAttribute(14, "placeholder", "Type a command, symbol or account…");
+            builder.AddAttribute(15, "spellcheck", "false");
+            builder.AddAttribute(16, "autocomplete", "off");
+            builder.AddAttribute(17, "value", _query);
+            builder.AddAttribute(18, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnInput));
+            builder.AddElementReferenceCapture(19, r => _input = r);
+            builder.CloseElement();
+            builder.AddMarkupContent(20, "\n                ");
+            builder.AddMarkupContent(21, "<span class=\"pal-esc\">ESC</span>");
+            builder.CloseElement();
 
             var cmds = Filtered();
-            __builder.OpenElement(22, "div");
-            __builder.AddAttribute(23, "class", "pal-list");
+            builder.OpenElement(22, "div");
+            builder.AddAttribute(23, "class", "pal-list");
             // A group header is drawn whenever the group changes. This relies on BuildCommands
             // adding commands group by group, and on Filtered keeping that order.
             string? grp = null; int idx = 0;
@@ -77,87 +77,87 @@ public class CommandPalette : ComponentBase, IAsyncDisposable
                 if (c.Group != grp)
                 {
                     grp = c.Group;
-                    __builder.OpenElement(24, "div");
-                    __builder.AddAttribute(25, "class", "pal-grp");
-                    __builder.AddContent(26, c.Group);
-                    __builder.CloseElement();
+                    builder.OpenElement(24, "div");
+                    builder.AddAttribute(25, "class", "pal-grp");
+                    builder.AddContent(26, c.Group);
+                    builder.CloseElement();
                 }
                 // The lambdas below must capture a copy of the row index. If they captured idx,
                 // every handler would see its final value after the loop.
                 var i = idx;
-                __builder.OpenElement(27, "div");
-                __builder.AddAttribute(28, "class", "pal-row " + (i == _sel ? "act" : null));
-                __builder.AddAttribute(29, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Run(c)));
-                __builder.AddAttribute(30, "onmouseenter", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _sel = i; }));
-                __builder.OpenElement(31, "span");
-                __builder.AddAttribute(32, "class", "pic");
-                __builder.AddContent(33, c.Icon);
-                __builder.CloseElement();
-                __builder.AddMarkupContent(34, "\n                        ");
-                __builder.OpenElement(35, "span");
-                __builder.AddAttribute(36, "class", "plab");
-                __builder.AddContent(37, c.Label);
-                __builder.OpenElement(38, "small");
-                __builder.AddContent(39, c.Sublabel);
-                __builder.CloseElement();
-                __builder.CloseElement();
-                __builder.AddMarkupContent(40, "\n                        ");
-                __builder.OpenElement(41, "span");
-                __builder.AddAttribute(42, "class", "pkey");
-                __builder.AddContent(43, c.Shortcut);
-                __builder.CloseElement();
-                __builder.CloseElement();
+                builder.OpenElement(27, "div");
+                builder.AddAttribute(28, "class", "pal-row " + (i == _sel ? "act" : null));
+                builder.AddAttribute(29, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Run(c)));
+                builder.AddAttribute(30, "onmouseenter", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _sel = i; }));
+                builder.OpenElement(31, "span");
+                builder.AddAttribute(32, "class", "pic");
+                builder.AddContent(33, c.Icon);
+                builder.CloseElement();
+                builder.AddMarkupContent(34, "\n                        ");
+                builder.OpenElement(35, "span");
+                builder.AddAttribute(36, "class", "plab");
+                builder.AddContent(37, c.Label);
+                builder.OpenElement(38, "small");
+                builder.AddContent(39, c.Sublabel);
+                builder.CloseElement();
+                builder.CloseElement();
+                builder.AddMarkupContent(40, "\n                        ");
+                builder.OpenElement(41, "span");
+                builder.AddAttribute(42, "class", "pkey");
+                builder.AddContent(43, c.Shortcut);
+                builder.CloseElement();
+                builder.CloseElement();
                 idx++;
             }
-            if (cmds.Count == 0) __builder.AddMarkupContent(44, "<div class=\"pal-none\">No matching command</div>");
-            __builder.CloseElement();
+            if (cmds.Count == 0) builder.AddMarkupContent(44, "<div class=\"pal-none\">No matching command</div>");
+            builder.CloseElement();
 
-            __builder.AddMarkupContent(45, "\n            ");
-            __builder.AddMarkupContent(46, "<div class=\"pal-foot\"><span><b>↑↓</b> navigate</span><span><b>↵</b> run</span><span><b>Esc</b> close</span><span><b>?</b> cheat-sheet</span></div>");
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.AddMarkupContent(45, "\n            ");
+            builder.AddMarkupContent(46, "<div class=\"pal-foot\"><span><b>↑↓</b> navigate</span><span><b>↵</b> run</span><span><b>Esc</b> close</span><span><b>?</b> cheat-sheet</span></div>");
+            builder.CloseElement();
+            builder.CloseElement();
         }
 
         // Hotkey cheat-sheet
         if (_cheat)
         {
-            __builder.OpenElement(47, "div");
-            __builder.AddAttribute(48, "class", "pal-overlay");
-            __builder.AddAttribute(49, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _cheat = false; }));
-            __builder.OpenElement(50, "div");
-            __builder.AddAttribute(51, "class", "pal pal-cheat");
-            __builder.AddEventStopPropagationAttribute(52, "onclick", true);
-            __builder.OpenElement(53, "div");
-            __builder.AddAttribute(54, "class", "pal-in");
-            __builder.OpenElement(55, "span");
-            __builder.AddAttribute(56, "class", "mag");
-            __builder.AddContent(57, Icons.Search(15));
-            __builder.CloseElement();
-            __builder.AddMarkupContent(58, "<span class=\"pal-cheat-t\">Hotkey cheat-sheet</span>");
-            __builder.AddMarkupContent(59, "<span class=\"pal-esc\">ESC</span>");
-            __builder.CloseElement();
-            __builder.AddMarkupContent(60, "\n            ");
-            __builder.OpenElement(61, "div");
-            __builder.AddAttribute(62, "class", "cheat");
+            builder.OpenElement(47, "div");
+            builder.AddAttribute(48, "class", "pal-overlay");
+            builder.AddAttribute(49, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _cheat = false; }));
+            builder.OpenElement(50, "div");
+            builder.AddAttribute(51, "class", "pal pal-cheat");
+            builder.AddEventStopPropagationAttribute(52, "onclick", true);
+            builder.OpenElement(53, "div");
+            builder.AddAttribute(54, "class", "pal-in");
+            builder.OpenElement(55, "span");
+            builder.AddAttribute(56, "class", "mag");
+            builder.AddContent(57, Icons.Search(15));
+            builder.CloseElement();
+            builder.AddMarkupContent(58, "<span class=\"pal-cheat-t\">Hotkey cheat-sheet</span>");
+            builder.AddMarkupContent(59, "<span class=\"pal-esc\">ESC</span>");
+            builder.CloseElement();
+            builder.AddMarkupContent(60, "\n            ");
+            builder.OpenElement(61, "div");
+            builder.AddAttribute(62, "class", "cheat");
             foreach (var r in CheatRows)
             {
-                __builder.OpenElement(63, "div");
-                __builder.AddAttribute(64, "class", "cq");
-                __builder.OpenElement(65, "span");
-                __builder.AddAttribute(66, "class", "kc " + r.color);
-                __builder.AddContent(67, r.key);
-                __builder.CloseElement();
-                __builder.OpenElement(68, "span");
-                __builder.AddAttribute(69, "class", "cl");
+                builder.OpenElement(63, "div");
+                builder.AddAttribute(64, "class", "cq");
+                builder.OpenElement(65, "span");
+                builder.AddAttribute(66, "class", "kc " + r.color);
+                builder.AddContent(67, r.key);
+                builder.CloseElement();
+                builder.OpenElement(68, "span");
+                builder.AddAttribute(69, "class", "cl");
                 // Descriptions are emitted as raw markup so their <b> tags render. CheatRows holds
                 // only these fixed strings.
-                __builder.AddContent(70, (MarkupString)r.desc);
-                __builder.CloseElement();
-                __builder.CloseElement();
+                builder.AddContent(70, (MarkupString)r.desc);
+                builder.CloseElement();
+                builder.CloseElement();
             }
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
         }
     }
 

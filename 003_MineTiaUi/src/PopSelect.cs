@@ -125,7 +125,7 @@ public class PopSelect : ComponentBase, IDisposable
     }
 
     /// <summary>Unlabeled items show their value — a null Label must never throw mid-render
-    /// (§Gotcha: a throw mid-open strands the panel with no working close path).</summary>
+    /// (a throw mid-open strands the panel with no working close path).</summary>
     private string LabelFor(string v) => Label?.Invoke(v) ?? v;
 
     /// <summary>

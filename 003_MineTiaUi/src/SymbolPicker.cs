@@ -50,74 +50,74 @@ public class SymbolPicker : ComponentBase, IDisposable
     List<string> _all = new();
     List<string> _filtered = new();
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "sympick " + (Disabled ? "disabled" : null));
-        __builder.OpenElement(2, "button");
-        __builder.AddAttribute(3, "type", "button");
-        __builder.AddAttribute(4, "class", "sympick-btn " + ButtonClass);
-        __builder.AddAttribute(5, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, Toggle));
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "sympick " + (Disabled ? "disabled" : null));
+        builder.OpenElement(2, "button");
+        builder.AddAttribute(3, "type", "button");
+        builder.AddAttribute(4, "class", "sympick-btn " + ButtonClass);
+        builder.AddAttribute(5, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, Toggle));
         // Keeps the button click from bubbling to handlers on ancestor elements.
-        WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 6, "onclick", true);
-        __builder.AddAttribute(7, "disabled", Disabled);
-        __builder.AddElementReferenceCapture(8, __value => _btn = __value);
-        __builder.OpenElement(9, "span");
-        __builder.AddAttribute(10, "class", "sympick-cur " + (string.IsNullOrEmpty(Value) ? "ph" : null));
-        __builder.AddContent(11, string.IsNullOrEmpty(Value) ? Placeholder : Value);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(12, "\n    ");
-        __builder.OpenElement(13, "span");
-        __builder.AddAttribute(14, "class", "cx");
-        __builder.AddContent(15, _open ? "▴" : "▾");
-        __builder.CloseElement();
-        __builder.CloseElement();
+        WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(builder, 6, "onclick", true);
+        builder.AddAttribute(7, "disabled", Disabled);
+        builder.AddElementReferenceCapture(8, value => _btn = value);
+        builder.OpenElement(9, "span");
+        builder.AddAttribute(10, "class", "sympick-cur " + (string.IsNullOrEmpty(Value) ? "ph" : null));
+        builder.AddContent(11, string.IsNullOrEmpty(Value) ? Placeholder : Value);
+        builder.CloseElement();
+        builder.AddMarkupContent(12, "\n    ");
+        builder.OpenElement(13, "span");
+        builder.AddAttribute(14, "class", "cx");
+        builder.AddContent(15, _open ? "▴" : "▾");
+        builder.CloseElement();
+        builder.CloseElement();
         if (_open)
         {
-            __builder.OpenElement(16, "div");
+            builder.OpenElement(16, "div");
             // Covers the page beneath the popover, so clicking anywhere outside closes it even
             // when the JS watch isn't running.
-            __builder.AddAttribute(17, "class", "sympick-backdrop");
-            __builder.AddAttribute(18, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, Close));
-            __builder.CloseElement();
-            __builder.AddMarkupContent(19, "\n    ");
-            __builder.OpenElement(20, "div");
-            __builder.AddAttribute(21, "class", "sympick-pop");
-            __builder.AddAttribute(22, "style", _popStyle);
-            WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 23, "onclick", true);
-            __builder.OpenElement(24, "div");
-            __builder.AddAttribute(25, "class", "sympick-search");
-            __builder.AddContent(26, Icons.Search(12, null));
-            __builder.AddMarkupContent(27, "\n        ");
-            __builder.OpenElement(28, "input");
-            __builder.AddAttribute(29, "placeholder", SearchPlaceholder);
-            __builder.AddAttribute(30, "spellcheck", "false");
-            __builder.AddAttribute(31, "autocomplete", "off");
-            __builder.AddAttribute(32, "value", _query);
-            __builder.AddAttribute(33, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnInput));
-            __builder.AddAttribute(34, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnKey));
-            __builder.AddElementReferenceCapture(35, __value => _input = __value);
-            __builder.CloseElement();
+            builder.AddAttribute(17, "class", "sympick-backdrop");
+            builder.AddAttribute(18, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, Close));
+            builder.CloseElement();
+            builder.AddMarkupContent(19, "\n    ");
+            builder.OpenElement(20, "div");
+            builder.AddAttribute(21, "class", "sympick-pop");
+            builder.AddAttribute(22, "style", _popStyle);
+            WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(builder, 23, "onclick", true);
+            builder.OpenElement(24, "div");
+            builder.AddAttribute(25, "class", "sympick-search");
+            builder.AddContent(26, Icons.Search(12, null));
+            builder.AddMarkupContent(27, "\n        ");
+            builder.OpenElement(28, "input");
+            builder.AddAttribute(29, "placeholder", SearchPlaceholder);
+            builder.AddAttribute(30, "spellcheck", "false");
+            builder.AddAttribute(31, "autocomplete", "off");
+            builder.AddAttribute(32, "value", _query);
+            builder.AddAttribute(33, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnInput));
+            builder.AddAttribute(34, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnKey));
+            builder.AddElementReferenceCapture(35, value => _input = value);
+            builder.CloseElement();
             if (_query.Length > 0)
             {
-                __builder.OpenElement(36, "button");
-                __builder.AddAttribute(37, "class", "clr");
-                __builder.AddAttribute(38, "title", "Clear");
-                __builder.AddAttribute(39, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, Clear));
-                WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 40, "onclick", true);
-                __builder.AddMarkupContent(41, "✕");
-                __builder.CloseElement();
+                builder.OpenElement(36, "button");
+                builder.AddAttribute(37, "class", "clr");
+                builder.AddAttribute(38, "title", "Clear");
+                builder.AddAttribute(39, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, Clear));
+                WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(builder, 40, "onclick", true);
+                builder.AddMarkupContent(41, "✕");
+                builder.CloseElement();
             }
-            __builder.CloseElement();
-            __builder.AddMarkupContent(42, "\n      ");
-            __builder.OpenElement(43, "div");
-            __builder.AddAttribute(44, "class", "sympick-list");
+            builder.CloseElement();
+            builder.AddMarkupContent(42, "\n      ");
+            builder.OpenElement(43, "div");
+            builder.AddAttribute(44, "class", "sympick-list");
             if (_filtered.Count == 0)
             {
-                __builder.OpenElement(45, "div");
-                __builder.AddAttribute(46, "class", "sympick-empty");
-                __builder.AddContent(47, _all.Count == 0 ? "no symbols available" : "no match for \"" + _query + "\"");
-                __builder.CloseElement();
+                builder.OpenElement(45, "div");
+                builder.AddAttribute(46, "class", "sympick-empty");
+                builder.AddContent(47, _all.Count == 0 ? "no symbols available" : "no match for \"" + _query + "\"");
+                builder.CloseElement();
             }
             else
             {
@@ -127,29 +127,29 @@ public class SymbolPicker : ComponentBase, IDisposable
                     // of the index for its handlers.
                     int idx = i;
                     string sym = _filtered[i];
-                    __builder.OpenElement(48, "div");
-                    __builder.AddAttribute(49, "class", "sympick-item " + (idx == _hi ? "hi" : null) + " " + (sym == Value ? "sel" : null));
-                    __builder.AddAttribute(50, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Pick(sym)));
-                    __builder.AddAttribute(51, "onmouseenter", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { _hi = idx; }));
-                    __builder.AddContent(52, Highlight(sym));
-                    __builder.CloseElement();
+                    builder.OpenElement(48, "div");
+                    builder.AddAttribute(49, "class", "sympick-item " + (idx == _hi ? "hi" : null) + " " + (sym == Value ? "sel" : null));
+                    builder.AddAttribute(50, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Pick(sym)));
+                    builder.AddAttribute(51, "onmouseenter", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { _hi = idx; }));
+                    builder.AddContent(52, Highlight(sym));
+                    builder.CloseElement();
                 }
             }
-            __builder.CloseElement();
-            __builder.AddMarkupContent(53, "\n      ");
-            __builder.OpenElement(54, "div");
-            __builder.AddAttribute(55, "class", "sympick-foot");
-            __builder.OpenElement(56, "span");
+            builder.CloseElement();
+            builder.AddMarkupContent(53, "\n      ");
+            builder.OpenElement(54, "div");
+            builder.AddAttribute(55, "class", "sympick-foot");
+            builder.OpenElement(56, "span");
             // The shown count is capped at MaxRows, so "250 / 1200" means the list was cut off.
-            __builder.AddContent(57, _filtered.Count);
-            __builder.AddContent(58, " / ");
-            __builder.AddContent(59, _all.Count);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(60, "<span>↑↓ move · ⏎ pick · esc</span>");
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.AddContent(57, _filtered.Count);
+            builder.AddContent(58, " / ");
+            builder.AddContent(59, _all.Count);
+            builder.CloseElement();
+            builder.AddMarkupContent(60, "<span>↑↓ move · ⏎ pick · esc</span>");
+            builder.CloseElement();
+            builder.CloseElement();
         }
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 
     /// <summary>

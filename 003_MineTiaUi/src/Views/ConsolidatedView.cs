@@ -31,196 +31,196 @@ public class ConsolidatedView : ComponentBase, IDisposable
 
     ConsolidatedBookService.ConsolidatedSnapshot _snap = ConsolidatedBookService.ConsolidatedSnapshot.Empty;
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // The snapshot is taken once per render so the header, KPI cards and rows all read the
         // same figures. It stays empty until the first render, so Snap and Rows must only be read
         // from inside this method.
         _snap = Cvr.Compute(); // computed once per render — the template reads this
 
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "content flush");
-        __builder.OpenElement(2, "div");
-        __builder.AddAttribute(3, "class", "cvr-view");
-        __builder.OpenElement(4, "div");
-        __builder.AddAttribute(5, "class", "tk-head");
-        __builder.AddMarkupContent(6, "<span class=\"tk-name\">Consolidated · Cross-Venue BBO Radar</span>\n            ");
-        __builder.OpenElement(7, "span");
-        __builder.AddAttribute(8, "class", "tk-sub");
-        __builder.AddContent(9, "BEST-OF-BOOK ACROSS ");
-        __builder.AddContent(10, Snap.VenuesTotal);
-        __builder.AddMarkupContent(11, " VENUES · ");
-        __builder.AddContent(12, Snap.Rows.Count);
-        __builder.AddContent(13, " SYMBOLS");
-        __builder.CloseElement();
-        __builder.AddMarkupContent(14, "\n            ");
-        __builder.OpenElement(15, "span");
-        __builder.AddAttribute(16, "class", "tk-search");
-        __builder.AddAttribute(17, "style", "margin-left:auto");
-        __builder.AddContent(18, Icons.Search(11));
-        __builder.OpenElement(19, "input");
-        __builder.AddAttribute(20, "placeholder", "Filter…");
-        __builder.AddAttribute(21, "value", BindConverter.FormatValue(               _filter));
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "content flush");
+        builder.OpenElement(2, "div");
+        builder.AddAttribute(3, "class", "cvr-view");
+        builder.OpenElement(4, "div");
+        builder.AddAttribute(5, "class", "tk-head");
+        builder.AddMarkupContent(6, "<span class=\"tk-name\">Consolidated · Cross-Venue BBO Radar</span>\n            ");
+        builder.OpenElement(7, "span");
+        builder.AddAttribute(8, "class", "tk-sub");
+        builder.AddContent(9, "BEST-OF-BOOK ACROSS ");
+        builder.AddContent(10, Snap.VenuesTotal);
+        builder.AddMarkupContent(11, " VENUES · ");
+        builder.AddContent(12, Snap.Rows.Count);
+        builder.AddContent(13, " SYMBOLS");
+        builder.CloseElement();
+        builder.AddMarkupContent(14, "\n            ");
+        builder.OpenElement(15, "span");
+        builder.AddAttribute(16, "class", "tk-search");
+        builder.AddAttribute(17, "style", "margin-left:auto");
+        builder.AddContent(18, Icons.Search(11));
+        builder.OpenElement(19, "input");
+        builder.AddAttribute(20, "placeholder", "Filter…");
+        builder.AddAttribute(21, "value", BindConverter.FormatValue(_filter));
         // Each keystroke updates _filter and triggers a re-render, which recomputes the snapshot
         // from the service.
-        __builder.AddAttribute(22, "oninput", EventCallback.Factory.CreateBinder(this, __value => _filter = __value, _filter));
-        __builder.SetUpdatesAttributeName("value");
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(23, "\n\n        ");
+        builder.AddAttribute(22, "oninput", EventCallback.Factory.CreateBinder(this, value => _filter = value, _filter));
+        builder.SetUpdatesAttributeName("value");
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(23, "\n\n        ");
         // KPI strip — Best-price venue / Avg edge captured / Crossed / Venues.
-        __builder.OpenElement(24, "div");
-        __builder.AddAttribute(25, "class", "cvr-wrap");
-        __builder.OpenElement(26, "div");
-        __builder.AddAttribute(27, "class", "cvr-strip");
-        __builder.OpenElement(28, "div");
-        __builder.AddAttribute(29, "class", "cvr-card");
-        __builder.AddMarkupContent(30, "<span class=\"cl\">Best-price venue</span>\n                    ");
-        __builder.OpenElement(31, "span");
-        __builder.AddAttribute(32, "class", "cv");
-        __builder.AddContent(33, Snap.BestVenue);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(34, "\n                    ");
-        __builder.AddMarkupContent(35, "<span class=\"cs\">most touches now</span>");
-        __builder.CloseElement();
-        __builder.AddMarkupContent(36, "\n                ");
-        __builder.OpenElement(37, "div");
-        __builder.AddAttribute(38, "class", "cvr-card");
-        __builder.AddMarkupContent(39, "<span class=\"cl\">Avg edge captured</span>\n                    ");
-        __builder.OpenElement(40, "span");
-        __builder.AddAttribute(41, "class", "cv good");
-        __builder.AddContent(42, "+");
-        __builder.AddContent(43, Snap.AvgEdgePips.ToString("F1", Ci));
-        __builder.AddContent(44, "p");
-        __builder.CloseElement();
-        __builder.AddMarkupContent(45, "\n                    ");
-        __builder.AddMarkupContent(46, "<span class=\"cs\">vs tightest single venue</span>");
-        __builder.CloseElement();
-        __builder.AddMarkupContent(47, "\n                ");
-        __builder.OpenElement(48, "div");
-        __builder.AddAttribute(49, "class", "cvr-card");
-        __builder.AddMarkupContent(50, "<span class=\"cl\">Crossed / locked</span>\n                    ");
-        __builder.OpenElement(51, "span");
-        __builder.AddAttribute(52, "class", "cv " + (Snap.Crossed > 0 ? "good" : null));
-        __builder.AddContent(53, Snap.Crossed);
-        __builder.AddContent(54, " / ");
-        __builder.AddContent(55, Snap.Locked);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(56, "\n                    ");
-        __builder.AddMarkupContent(57, "<span class=\"cs\">rows right now</span>");
-        __builder.CloseElement();
-        __builder.AddMarkupContent(58, "\n                ");
-        __builder.OpenElement(59, "div");
-        __builder.AddAttribute(60, "class", "cvr-card");
-        __builder.AddMarkupContent(61, "<span class=\"cl\">Venues live</span>\n                    ");
-        __builder.OpenElement(62, "span");
-        __builder.AddAttribute(63, "class", "cv");
-        __builder.AddContent(64, Snap.VenuesLive);
-        __builder.AddContent(65, " / ");
-        __builder.AddContent(66, Snap.VenuesTotal);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(67, "\n                    ");
-        __builder.AddMarkupContent(68, "<span class=\"cs\">quote legs up</span>");
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(69, "\n\n            ");
-        __builder.OpenElement(70, "div");
-        __builder.AddAttribute(71, "class", "cvr");
-        __builder.OpenElement(72, "div");
-        __builder.AddAttribute(73, "class", "cvr-h");
-        __builder.AddMarkupContent(74, "<span class=\"sym\">Symbol</span>");
+        builder.OpenElement(24, "div");
+        builder.AddAttribute(25, "class", "cvr-wrap");
+        builder.OpenElement(26, "div");
+        builder.AddAttribute(27, "class", "cvr-strip");
+        builder.OpenElement(28, "div");
+        builder.AddAttribute(29, "class", "cvr-card");
+        builder.AddMarkupContent(30, "<span class=\"cl\">Best-price venue</span>\n                    ");
+        builder.OpenElement(31, "span");
+        builder.AddAttribute(32, "class", "cv");
+        builder.AddContent(33, Snap.BestVenue);
+        builder.CloseElement();
+        builder.AddMarkupContent(34, "\n                    ");
+        builder.AddMarkupContent(35, "<span class=\"cs\">most touches now</span>");
+        builder.CloseElement();
+        builder.AddMarkupContent(36, "\n                ");
+        builder.OpenElement(37, "div");
+        builder.AddAttribute(38, "class", "cvr-card");
+        builder.AddMarkupContent(39, "<span class=\"cl\">Avg edge captured</span>\n                    ");
+        builder.OpenElement(40, "span");
+        builder.AddAttribute(41, "class", "cv good");
+        builder.AddContent(42, "+");
+        builder.AddContent(43, Snap.AvgEdgePips.ToString("F1", Ci));
+        builder.AddContent(44, "p");
+        builder.CloseElement();
+        builder.AddMarkupContent(45, "\n                    ");
+        builder.AddMarkupContent(46, "<span class=\"cs\">vs tightest single venue</span>");
+        builder.CloseElement();
+        builder.AddMarkupContent(47, "\n                ");
+        builder.OpenElement(48, "div");
+        builder.AddAttribute(49, "class", "cvr-card");
+        builder.AddMarkupContent(50, "<span class=\"cl\">Crossed / locked</span>\n                    ");
+        builder.OpenElement(51, "span");
+        builder.AddAttribute(52, "class", "cv " + (Snap.Crossed > 0 ? "good" : null));
+        builder.AddContent(53, Snap.Crossed);
+        builder.AddContent(54, " / ");
+        builder.AddContent(55, Snap.Locked);
+        builder.CloseElement();
+        builder.AddMarkupContent(56, "\n                    ");
+        builder.AddMarkupContent(57, "<span class=\"cs\">rows right now</span>");
+        builder.CloseElement();
+        builder.AddMarkupContent(58, "\n                ");
+        builder.OpenElement(59, "div");
+        builder.AddAttribute(60, "class", "cvr-card");
+        builder.AddMarkupContent(61, "<span class=\"cl\">Venues live</span>\n                    ");
+        builder.OpenElement(62, "span");
+        builder.AddAttribute(63, "class", "cv");
+        builder.AddContent(64, Snap.VenuesLive);
+        builder.AddContent(65, " / ");
+        builder.AddContent(66, Snap.VenuesTotal);
+        builder.CloseElement();
+        builder.AddMarkupContent(67, "\n                    ");
+        builder.AddMarkupContent(68, "<span class=\"cs\">quote legs up</span>");
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(69, "\n\n            ");
+        builder.OpenElement(70, "div");
+        builder.AddAttribute(71, "class", "cvr");
+        builder.OpenElement(72, "div");
+        builder.AddAttribute(73, "class", "cvr-h");
+        builder.AddMarkupContent(74, "<span class=\"sym\">Symbol</span>");
         foreach (var v in Snap.Venues)
         {
-            __builder.OpenElement(75, "span");
-            __builder.AddAttribute(76, "class", "venhead");
-            __builder.OpenElement(77, "span");
-            __builder.AddAttribute(78, "class", "vdot " + (v.Live ? null : "off"));
-            __builder.CloseElement();
-            __builder.AddContent(79, v.Name);
-            __builder.CloseElement();
+            builder.OpenElement(75, "span");
+            builder.AddAttribute(76, "class", "venhead");
+            builder.OpenElement(77, "span");
+            builder.AddAttribute(78, "class", "vdot " + (v.Live ? null : "off"));
+            builder.CloseElement();
+            builder.AddContent(79, v.Name);
+            builder.CloseElement();
         }
-        __builder.AddMarkupContent(80, "<span class=\"edge\">Inside · Route</span>");
-        __builder.CloseElement();
+        builder.AddMarkupContent(80, "<span class=\"edge\">Inside · Route</span>");
+        builder.CloseElement();
         // Sequence numbers are fixed source positions and repeat on every loop pass; Blazor diffs
         // by them, so they must stay constant rather than be counted up at runtime.
         foreach (var r in Rows)
         {
-            __builder.OpenElement(81, "div");
-            __builder.AddAttribute(82, "class", "cvr-r " + (r.State == ConsolidatedBookService.ConsolidatedState.Crossed ? "crossrow" : r.State == ConsolidatedBookService.ConsolidatedState.Locked ? "lockedrow" : null));
-            __builder.OpenElement(83, "span");
-            __builder.AddAttribute(84, "class", "sym");
-            __builder.AddContent(85, r.Name);
-            __builder.CloseElement();
+            builder.OpenElement(81, "div");
+            builder.AddAttribute(82, "class", "cvr-r " + (r.State == ConsolidatedBookService.ConsolidatedState.Crossed ? "crossrow" : r.State == ConsolidatedBookService.ConsolidatedState.Locked ? "lockedrow" : null));
+            builder.OpenElement(83, "span");
+            builder.AddAttribute(84, "class", "sym");
+            builder.AddContent(85, r.Name);
+            builder.CloseElement();
             foreach (var h in r.Venues)
             {
                 if (!h.HasQuote)
                 {
-                    __builder.AddMarkupContent(86, "<span class=\"ven\"><span class=\"vdash\">—</span></span>");
+                    builder.AddMarkupContent(86, "<span class=\"ven\"><span class=\"vdash\">—</span></span>");
                 }
                 else
                 {
-                    __builder.OpenElement(87, "span");
-                    __builder.AddAttribute(88, "class", "ven");
-                    __builder.OpenElement(89, "span");
-                    __builder.AddAttribute(90, "class", "vb " + (h.IsBestBid ? "win" : null) + " " + (h.Stale ? "stale" : null));
-                    __builder.AddContent(91, F(h.Bid, r.Digits));
-                    __builder.CloseElement();
-                    __builder.AddMarkupContent(92, "\n                                    ");
-                    __builder.OpenElement(93, "span");
-                    __builder.AddAttribute(94, "class", "va " + (h.IsBestAsk ? "win" : null) + " " + (h.Stale ? "stale" : null));
-                    __builder.AddContent(95, F(h.Ask, r.Digits));
-                    __builder.CloseElement();
-                    __builder.CloseElement();
+                    builder.OpenElement(87, "span");
+                    builder.AddAttribute(88, "class", "ven");
+                    builder.OpenElement(89, "span");
+                    builder.AddAttribute(90, "class", "vb " + (h.IsBestBid ? "win" : null) + " " + (h.Stale ? "stale" : null));
+                    builder.AddContent(91, F(h.Bid, r.Digits));
+                    builder.CloseElement();
+                    builder.AddMarkupContent(92, "\n                                    ");
+                    builder.OpenElement(93, "span");
+                    builder.AddAttribute(94, "class", "va " + (h.IsBestAsk ? "win" : null) + " " + (h.Stale ? "stale" : null));
+                    builder.AddContent(95, F(h.Ask, r.Digits));
+                    builder.CloseElement();
+                    builder.CloseElement();
                 }
             }
-            __builder.OpenElement(96, "span");
-            __builder.AddAttribute(97, "class", "edge");
-            __builder.OpenElement(98, "span");
-            __builder.AddAttribute(99, "class", "ev " + (r.State == ConsolidatedBookService.ConsolidatedState.Crossed ? "cross" : r.State == ConsolidatedBookService.ConsolidatedState.Locked ? "locked" : null));
-            __builder.AddContent(100, InsideText(r));
-            __builder.CloseElement();
-            __builder.AddMarkupContent(101, "\n                            ");
-            __builder.OpenElement(102, "button");
-            __builder.AddAttribute(103, "class", "route " + (r.State == ConsolidatedBookService.ConsolidatedState.Crossed ? "hot" : null));
+            builder.OpenElement(96, "span");
+            builder.AddAttribute(97, "class", "edge");
+            builder.OpenElement(98, "span");
+            builder.AddAttribute(99, "class", "ev " + (r.State == ConsolidatedBookService.ConsolidatedState.Crossed ? "cross" : r.State == ConsolidatedBookService.ConsolidatedState.Locked ? "locked" : null));
+            builder.AddContent(100, InsideText(r));
+            builder.CloseElement();
+            builder.AddMarkupContent(101, "\n                            ");
+            builder.OpenElement(102, "button");
+            builder.AddAttribute(103, "class", "route " + (r.State == ConsolidatedBookService.ConsolidatedState.Crossed ? "hot" : null));
             // Blazor leaves out a boolean attribute when it is false, so the button is only
             // disabled when CanRoute fails.
-            __builder.AddAttribute(104, "disabled", !CanRoute(r));
-            __builder.AddAttribute(105, "title", RouteTitle(r));
+            builder.AddAttribute(104, "disabled", !CanRoute(r));
+            builder.AddAttribute(105, "title", RouteTitle(r));
             // A foreach variable is fresh on each pass, so every button routes the row it was
             // rendered for.
-            __builder.AddAttribute(106, "onclick", Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Route(r)));
-            __builder.AddContent(107, r.State == ConsolidatedBookService.ConsolidatedState.Crossed ? "ARB ▷" : "Route ▷");
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.AddAttribute(106, "onclick", Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Route(r)));
+            builder.AddContent(107, r.State == ConsolidatedBookService.ConsolidatedState.Crossed ? "ARB ▷" : "Route ▷");
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
         }
         // Rows already has the filter applied, so a filter that matches nothing also shows the
         // waiting text.
         if (!Rows.Any())
         {
-            __builder.OpenElement(108, "div");
-            __builder.AddAttribute(109, "class", "cvr-empty");
-            __builder.AddContent(110, Snap.VenuesTotal == 0 ? "no sessions — connect an account to stream quotes" : "no quotes yet — waiting for the streams…");
-            __builder.CloseElement();
+            builder.OpenElement(108, "div");
+            builder.AddAttribute(109, "class", "cvr-empty");
+            builder.AddContent(110, Snap.VenuesTotal == 0 ? "no sessions — connect an account to stream quotes" : "no quotes yet — waiting for the streams…");
+            builder.CloseElement();
         }
-        __builder.CloseElement();
-        __builder.AddMarkupContent(111, "\n            ");
-        __builder.OpenElement(112, "div");
-        __builder.AddAttribute(113, "class", "cvr-note");
-        __builder.AddMarkupContent(114, "\n                Best bid = highest across venues · best ask = lowest across venues. Inside &le; 0 ⇒ crossed (arb) — pulses.\n                Route sends to the venue holding the touch (buy → lowest ask, sell → highest bid) through the single order choke point.\n                Top-of-book only · size-blind · a stale leg can flag a false cross · symbols paired by display name.\n");
+        builder.CloseElement();
+        builder.AddMarkupContent(111, "\n            ");
+        builder.OpenElement(112, "div");
+        builder.AddAttribute(113, "class", "cvr-note");
+        builder.AddMarkupContent(114, "\n                Best bid = highest across venues · best ask = lowest across venues. Inside &le; 0 ⇒ crossed (arb) — pulses.\n                Route sends to the venue holding the touch (buy → lowest ask, sell → highest bid) through the single order choke point.\n                Top-of-book only · size-blind · a stale leg can flag a false cross · symbols paired by display name.\n");
         if (_lastRoute != null)
         {
-            __builder.OpenElement(115, "span");
-            __builder.AddAttribute(116, "style", "color:var(--fg2)");
-            __builder.AddMarkupContent(117, " · ");
-            __builder.AddContent(118, _lastRoute);
-            __builder.CloseElement();
+            builder.OpenElement(115, "span");
+            builder.AddAttribute(116, "style", "color:var(--fg2)");
+            builder.AddMarkupContent(117, " · ");
+            builder.AddContent(118, _lastRoute);
+            builder.CloseElement();
         }
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
     }
 
     ConsolidatedBookService.ConsolidatedSnapshot Snap => _snap;

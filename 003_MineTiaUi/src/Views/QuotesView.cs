@@ -116,81 +116,81 @@ public class QuotesView : ComponentBase, IDisposable
     /// </summary>
     public void Dispose() { Md.Changed -= OnChanged; Mgr.Changed -= OnChanged; }
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __b)
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
-        __b.OpenElement(0, "div"); __b.AddAttribute(1, "class", "content flush"); __b.AddAttribute(2, "style", "display:flex;flex-direction:row;min-height:0");
-        __b.OpenElement(3, "div"); __b.AddAttribute(4, "class", "tk-view"); __b.AddAttribute(5, "style", "flex:1;min-width:0");
-        __b.OpenElement(6, "div"); __b.AddAttribute(7, "class", "tk-head");
-        __b.OpenElement(8, "span"); __b.AddAttribute(9, "class", "tk-name"); __b.AddContent(10, Title);
-        __b.CloseElement(); __b.AddMarkupContent(11, "\n            ");
-        __b.OpenElement(12, "span"); __b.AddAttribute(13, "class", "tk-sub"); __b.AddMarkupContent(14, "LIVE QUOTES · ");
-        __b.AddContent(15, TotalCount.ToString("n0")); __b.AddContent(16, " SYMBOLS");
+        builder.OpenElement(0, "div"); builder.AddAttribute(1, "class", "content flush"); builder.AddAttribute(2, "style", "display:flex;flex-direction:row;min-height:0");
+        builder.OpenElement(3, "div"); builder.AddAttribute(4, "class", "tk-view"); builder.AddAttribute(5, "style", "flex:1;min-width:0");
+        builder.OpenElement(6, "div"); builder.AddAttribute(7, "class", "tk-head");
+        builder.OpenElement(8, "span"); builder.AddAttribute(9, "class", "tk-name"); builder.AddContent(10, Title);
+        builder.CloseElement(); builder.AddMarkupContent(11, "\n            ");
+        builder.OpenElement(12, "span"); builder.AddAttribute(13, "class", "tk-sub"); builder.AddMarkupContent(14, "LIVE QUOTES · ");
+        builder.AddContent(15, TotalCount.ToString("n0")); builder.AddContent(16, " SYMBOLS");
         // The "SHOWING n" suffix appears only when the filter or the 200-row cap hides rows from
         // the full streaming set.
-        __b.AddContent(17, System.Linq.Enumerable.Count(Rows) >= TotalCount ? "" : $" · SHOWING {System.Linq.Enumerable.Count(Rows):n0}");
-        __b.CloseElement(); __b.AddMarkupContent(18, "\n            ");
-        __b.OpenElement(19, "span"); __b.AddAttribute(20, "class", "tk-search"); __b.AddAttribute(21, "style", "margin-left:auto");
-        __b.AddContent(22, Icons.Search(11, null));
-        __b.OpenElement(23, "input"); __b.AddAttribute(24, "placeholder", "Filter…"); __b.AddAttribute(25, "value", BindConverter.FormatValue(_filter));
+        builder.AddContent(17, System.Linq.Enumerable.Count(Rows) >= TotalCount ? "" : $" · SHOWING {System.Linq.Enumerable.Count(Rows):n0}");
+        builder.CloseElement(); builder.AddMarkupContent(18, "\n            ");
+        builder.OpenElement(19, "span"); builder.AddAttribute(20, "class", "tk-search"); builder.AddAttribute(21, "style", "margin-left:auto");
+        builder.AddContent(22, Icons.Search(11, null));
+        builder.OpenElement(23, "input"); builder.AddAttribute(24, "placeholder", "Filter…"); builder.AddAttribute(25, "value", BindConverter.FormatValue(_filter));
         // This keeps the rendered input value tied to _filter, so re-renders from ticks do not
         // overwrite what the user is typing.
-        __b.AddAttribute(26, "oninput", EventCallback.Factory.CreateBinder(this, __v => _filter = __v, _filter)); __b.SetUpdatesAttributeName("value"); __b.CloseElement();
-        __b.CloseElement(); __b.CloseElement(); __b.AddMarkupContent(27, "\n        ");
-        __b.OpenElement(28, "div"); __b.AddAttribute(29, "class", "tk-meta");
-        __b.OpenElement(30, "span"); __b.OpenElement(31, "span"); __b.AddAttribute(32, "class", "tk-fdot " + (Live ? "on" : null)); __b.CloseElement();
-        __b.OpenElement(33, "span"); __b.AddAttribute(34, "class", "tk-fname"); __b.AddMarkupContent(35, "FIX.4.4 · "); __b.AddContent(36, SessionLabel); __b.CloseElement(); __b.CloseElement();
-        if (Live) { __b.AddMarkupContent(37, "<span class=\"tk-live\">● LIVE · MD SNAPSHOT PUSH</span>"); }
-        else { __b.AddMarkupContent(38, "<span style=\"color:var(--fg-faint)\">○ OFFLINE</span>"); }
-        __b.OpenElement(39, "span"); __b.AddAttribute(40, "class", "tk-owner"); __b.AddContent(41, "db: "); __b.AddContent(42, Path.GetFileName(Db.DbPath)); __b.CloseElement();
-        __b.CloseElement(); __b.AddMarkupContent(43, "\n        ");
-        __b.OpenElement(44, "div"); __b.AddAttribute(45, "class", "tk-table");
-        __b.AddMarkupContent(46, "<div class=\"tk-h\"><span class=\"c-sym\">SYMBOL</span><span class=\"c-time\">TIME</span><span class=\"c-bid\">BID</span><span class=\"c-ask\">ASK</span>\n                <span class=\"c-last\">LAST</span><span class=\"c-dir\">DIR</span><span class=\"c-tps\">TICK/S</span><span class=\"c-tk\">TICKS (100 MID)</span></div>");
+        builder.AddAttribute(26, "oninput", EventCallback.Factory.CreateBinder(this, value => _filter = value, _filter)); builder.SetUpdatesAttributeName("value"); builder.CloseElement();
+        builder.CloseElement(); builder.CloseElement(); builder.AddMarkupContent(27, "\n        ");
+        builder.OpenElement(28, "div"); builder.AddAttribute(29, "class", "tk-meta");
+        builder.OpenElement(30, "span"); builder.OpenElement(31, "span"); builder.AddAttribute(32, "class", "tk-fdot " + (Live ? "on" : null)); builder.CloseElement();
+        builder.OpenElement(33, "span"); builder.AddAttribute(34, "class", "tk-fname"); builder.AddMarkupContent(35, "FIX.4.4 · "); builder.AddContent(36, SessionLabel); builder.CloseElement(); builder.CloseElement();
+        if (Live) { builder.AddMarkupContent(37, "<span class=\"tk-live\">● LIVE · MD SNAPSHOT PUSH</span>"); }
+        else { builder.AddMarkupContent(38, "<span style=\"color:var(--fg-faint)\">○ OFFLINE</span>"); }
+        builder.OpenElement(39, "span"); builder.AddAttribute(40, "class", "tk-owner"); builder.AddContent(41, "db: "); builder.AddContent(42, Path.GetFileName(Db.DbPath)); builder.CloseElement();
+        builder.CloseElement(); builder.AddMarkupContent(43, "\n        ");
+        builder.OpenElement(44, "div"); builder.AddAttribute(45, "class", "tk-table");
+        builder.AddMarkupContent(46, "<div class=\"tk-h\"><span class=\"c-sym\">SYMBOL</span><span class=\"c-time\">TIME</span><span class=\"c-bid\">BID</span><span class=\"c-ask\">ASK</span>\n                <span class=\"c-last\">LAST</span><span class=\"c-dir\">DIR</span><span class=\"c-tps\">TICK/S</span><span class=\"c-tk\">TICKS (100 MID)</span></div>");
         foreach (var q in Rows)
         {
             // Highlighting needs both the name and the resolved account to match, so a name shared
             // across accounts only lights the row tied to the selected account.
-            __b.OpenElement(47, "div"); __b.AddAttribute(48, "class", "tk-r " + (_selSymbol == q.Name && _selAccount == AccountFor(q) ? "sel" : null));
-            __b.AddAttribute(49, "style", "cursor:pointer"); __b.AddAttribute(50, "onclick", EventCallback.Factory.Create(this, () => Select(q)));
-            __b.OpenElement(51, "span"); __b.AddAttribute(52, "class", "c-sym"); __b.AddContent(53, q.Name); __b.CloseElement();
-            __b.AddMarkupContent(54, "\n                    ");
+            builder.OpenElement(47, "div"); builder.AddAttribute(48, "class", "tk-r " + (_selSymbol == q.Name && _selAccount == AccountFor(q) ? "sel" : null));
+            builder.AddAttribute(49, "style", "cursor:pointer"); builder.AddAttribute(50, "onclick", EventCallback.Factory.Create(this, () => Select(q)));
+            builder.OpenElement(51, "span"); builder.AddAttribute(52, "class", "c-sym"); builder.AddContent(53, q.Name); builder.CloseElement();
+            builder.AddMarkupContent(54, "\n                    ");
             // A default timestamp means the symbol has not ticked yet.
-            __b.OpenElement(55, "span"); __b.AddAttribute(56, "class", "c-time"); __b.AddContent(57, q.LastUtc == default ? "—" : q.LastUtc.ToLocalTime().ToString("HH:mm:ss.fff")); __b.CloseElement();
-            __b.AddMarkupContent(58, "\n                    ");
-            __b.OpenElement(59, "span"); __b.AddAttribute(60, "class", "c-bid"); __b.AddContent(61, F(q.Bid, q.Digits)); __b.CloseElement();
-            __b.AddMarkupContent(62, "\n                    ");
-            __b.OpenElement(63, "span"); __b.AddAttribute(64, "class", "c-ask"); __b.AddContent(65, F(q.Ask, q.Digits)); __b.CloseElement();
-            __b.AddMarkupContent(66, "\n                    ");
-            __b.OpenElement(67, "span"); __b.AddAttribute(68, "class", "c-last"); __b.AddAttribute(69, "style", "color:" + (q.Dir > 0 ? "var(--tick-up)" : q.Dir < 0 ? "var(--tick-dn)" : "var(--tx2)")); __b.AddContent(70, F(q.Mid, q.Digits)); __b.CloseElement();
-            __b.AddMarkupContent(71, "\n                    ");
-            __b.OpenElement(72, "span"); __b.AddAttribute(73, "class", "c-dir"); __b.AddAttribute(74, "style", "color:" + (q.Dir > 0 ? "var(--tick-up)" : q.Dir < 0 ? "var(--tick-dn)" : "var(--fg-faint)")); __b.AddContent(75, q.Dir > 0 ? "▲" : q.Dir < 0 ? "▼" : "·"); __b.CloseElement();
-            __b.AddMarkupContent(76, "\n                    ");
-            __b.OpenElement(77, "span"); __b.AddAttribute(78, "class", "c-tps " + (q.TicksPerSec == 0 ? "zero" : null)); __b.AddContent(79, (object)q.TicksPerSec); __b.CloseElement();
-            __b.AddMarkupContent(80, "\n                    ");
-            __b.OpenElement(81, "span"); __b.AddAttribute(82, "class", "c-tk");
+            builder.OpenElement(55, "span"); builder.AddAttribute(56, "class", "c-time"); builder.AddContent(57, q.LastUtc == default ? "—" : q.LastUtc.ToLocalTime().ToString("HH:mm:ss.fff")); builder.CloseElement();
+            builder.AddMarkupContent(58, "\n                    ");
+            builder.OpenElement(59, "span"); builder.AddAttribute(60, "class", "c-bid"); builder.AddContent(61, F(q.Bid, q.Digits)); builder.CloseElement();
+            builder.AddMarkupContent(62, "\n                    ");
+            builder.OpenElement(63, "span"); builder.AddAttribute(64, "class", "c-ask"); builder.AddContent(65, F(q.Ask, q.Digits)); builder.CloseElement();
+            builder.AddMarkupContent(66, "\n                    ");
+            builder.OpenElement(67, "span"); builder.AddAttribute(68, "class", "c-last"); builder.AddAttribute(69, "style", "color:" + (q.Dir > 0 ? "var(--tick-up)" : q.Dir < 0 ? "var(--tick-dn)" : "var(--tx2)")); builder.AddContent(70, F(q.Mid, q.Digits)); builder.CloseElement();
+            builder.AddMarkupContent(71, "\n                    ");
+            builder.OpenElement(72, "span"); builder.AddAttribute(73, "class", "c-dir"); builder.AddAttribute(74, "style", "color:" + (q.Dir > 0 ? "var(--tick-up)" : q.Dir < 0 ? "var(--tick-dn)" : "var(--fg-faint)")); builder.AddContent(75, q.Dir > 0 ? "▲" : q.Dir < 0 ? "▼" : "·"); builder.CloseElement();
+            builder.AddMarkupContent(76, "\n                    ");
+            builder.OpenElement(77, "span"); builder.AddAttribute(78, "class", "c-tps " + (q.TicksPerSec == 0 ? "zero" : null)); builder.AddContent(79, q.TicksPerSec); builder.CloseElement();
+            builder.AddMarkupContent(80, "\n                    ");
+            builder.OpenElement(81, "span"); builder.AddAttribute(82, "class", "c-tk");
             // This threshold matches Spark's own guard, since a polyline needs at least two
             // points.
-            if (q.MidCount >= 2) { __b.AddContent(83, Spark(q)); }
-            else { __b.AddMarkupContent(84, "<span class=\"tk-warm\">warming up…</span>"); }
-            __b.CloseElement(); __b.CloseElement();
+            if (q.MidCount >= 2) { builder.AddContent(83, Spark(q)); }
+            else { builder.AddMarkupContent(84, "<span class=\"tk-warm\">warming up…</span>"); }
+            builder.CloseElement(); builder.CloseElement();
         }
         if (!System.Linq.Enumerable.Any(Rows))
         {
-            __b.OpenElement(85, "div"); __b.AddAttribute(86, "style", "padding:30px;text-align:center;color:var(--tx-faint2);font-size:11px");
-            __b.AddContent(87, Live ? "no quotes yet — waiting for the stream…" : "session offline — connect the account to stream quotes"); __b.CloseElement();
+            builder.OpenElement(85, "div"); builder.AddAttribute(86, "style", "padding:30px;text-align:center;color:var(--tx-faint2);font-size:11px");
+            builder.AddContent(87, Live ? "no quotes yet — waiting for the stream…" : "session offline — connect the account to stream quotes"); builder.CloseElement();
         }
-        __b.CloseElement(); __b.AddMarkupContent(88, "\n        ");
-        __b.AddMarkupContent(89, "<div class=\"tk-note\">sorted by tick/s, most active first · sparkline = last 100 mid prices (in-memory ring, never persisted) · renders coalesced at 50 ms</div>");
-        __b.CloseElement(); __b.AddMarkupContent(90, "\n    ");
+        builder.CloseElement(); builder.AddMarkupContent(88, "\n        ");
+        builder.AddMarkupContent(89, "<div class=\"tk-note\">sorted by tick/s, most active first · sparkline = last 100 mid prices (in-memory ring, never persisted) · renders coalesced at 50 ms</div>");
+        builder.CloseElement(); builder.AddMarkupContent(90, "\n    ");
         // The per-symbol market-depth ladder, embedded alongside the list for the selected symbol.
-        __b.OpenElement(91, "div"); __b.AddAttribute(92, "class", "l2-rail");
-        __b.AddMarkupContent(93, "<div class=\"l2-rail-h mono\">MARKET DEPTH · L2 ORDER BOOK</div>\n        ");
-        __b.OpenComponent<DepthLadder>(94);
+        builder.OpenElement(91, "div"); builder.AddAttribute(92, "class", "l2-rail");
+        builder.AddMarkupContent(93, "<div class=\"l2-rail-h mono\">MARKET DEPTH · L2 ORDER BOOK</div>\n        ");
+        builder.OpenComponent<DepthLadder>(94);
         // Before any row is clicked, _selAccount is 0, so the ladder falls back to the effective
         // account with a null symbol.
-        __b.AddComponentParameter(95, "AccountId", _selAccount != 0 ? _selAccount : EffectiveAccountId);
-        __b.AddComponentParameter(96, "Symbol", _selSymbol);
-        __b.CloseComponent();
-        __b.CloseElement();
-        __b.CloseElement();
+        builder.AddComponentParameter(95, "AccountId", _selAccount != 0 ? _selAccount : EffectiveAccountId);
+        builder.AddComponentParameter(96, "Symbol", _selSymbol);
+        builder.CloseComponent();
+        builder.CloseElement();
+        builder.CloseElement();
     }
 }

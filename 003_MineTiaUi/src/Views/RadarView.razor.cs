@@ -9,11 +9,11 @@ using MineTia.Core.Services;
 namespace MineTia.Ui.Views;
 
 /// <summary>
-/// Market Radar (2026-06-02) — a dense cross-asset snapshot rendered as
-/// HTML, not a chart (atom #1: one chart technology). Whole-instrument
-/// scope only (regression 7). Clicking a dot opens a ring-native quick-
+/// Market Radar — a dense cross-asset snapshot rendered as
+/// HTML, not a chart (one chart technology). Whole-instrument
+/// scope only. Clicking a dot opens a ring-native quick-
 /// trade strip — but VolColors stay informational; P&amp;L colour is
-/// ring-only (regression 2).
+/// ring-only.
 /// </summary>
 public class RadarView : ComponentBase, IDisposable
 {
@@ -34,7 +34,7 @@ public class RadarView : ComponentBase, IDisposable
     private IReadOnlyList<RadarPoint> _points = System.Array.Empty<RadarPoint>();
     private string? _selWire;
 
-    // density cap — PERF(2026-06-02): animation cost is the DOT count, so
+    // density cap: animation cost is the DOT count, so
     // the view renders at most 200 dots; the cap keeps the most dynamic
     // (|momentum|+vol) points on screen, calm scans still show the count.
     private const int MaxDots = 200;
@@ -50,7 +50,7 @@ public class RadarView : ComponentBase, IDisposable
             : _points;
 
     /// <summary>Session live ⇒ in-band palette; else everything drops to
-    /// neutral — regression 9.</summary>
+    /// neutral.</summary>
     private bool Live
     {
         get
@@ -359,7 +359,7 @@ public class RadarView : ComponentBase, IDisposable
     /// <summary>Volatility axis → y%: 0 near bottom, 1 near top.</summary>
     private static double Y(RadarPoint p) => (1 - (0.10 + p.Vol * 0.80)) * 100;
 
-    /// <summary>Dot diameter: an honest encoding of spread (atom #4) —
+    /// <summary>Dot diameter: an honest encoding of spread —
     /// WIDER = more spread = more friction to enter. Price ⇆ P&amp;L is
     /// eliminated entirely: price never leaves the quote strip.</summary>
     private static double Dia(RadarPoint p) => 2 * (5 + Math.Min(9, p.Spread * 0.5));
@@ -396,7 +396,7 @@ public class RadarView : ComponentBase, IDisposable
         // This runs on every Radar.Changed, parameter set and window change, so it has to stay
         // cheap. The account map ignores the quote and always returns AccountId.
         _points = Radar.Compute(Quotes, St.RadarWindow, AccountForQuote);
-        // PERF(2026-06-02): keep the selection set when there is one (the
+        // Keep the selection set when there is one (the
         // bridge throttle stops selection storms now).
         if (_selWire == null && _points.Count > 0)
             _selWire = Leaders.First().WireId;
@@ -420,7 +420,7 @@ public class RadarView : ComponentBase, IDisposable
 
     protected override void OnInitialized()
     {
-        // PERF(2026-06-02): the field lives in the always-warm RadarService,
+        // The field lives in the always-warm RadarService,
         // so flipping back to the view starts with data, not a cold start.
         Radar.Changed += OnChanged;
         Recompute();

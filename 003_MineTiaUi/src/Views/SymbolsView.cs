@@ -67,45 +67,45 @@ public class SymbolsView : ComponentBase, IDisposable
     /// </summary>
     public void Dispose() => Mgr.Changed -= OnChanged;
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div"); __builder.AddAttribute(1, "class", "content");
-        if (S == null) { __builder.AddMarkupContent(2, "<div class=\"empty\">account not found</div>"); }
+        builder.OpenElement(0, "div"); builder.AddAttribute(1, "class", "content");
+        if (S == null) { builder.AddMarkupContent(2, "<div class=\"empty\">account not found</div>"); }
         else
         {
             var a = S.Account;
-            __builder.OpenElement(3, "div"); __builder.AddAttribute(4, "class", "view-label"); __builder.AddContent(5, a.Name.ToUpperInvariant()); __builder.AddMarkupContent(6, " · SYMBOLS · SECURITY LIST"); __builder.CloseElement();
-            __builder.AddMarkupContent(7, "\n        ");
-            __builder.OpenElement(8, "div"); __builder.AddAttribute(9, "class", "view-head-row");
-            __builder.OpenElement(10, "h1"); __builder.AddAttribute(11, "class", "view-title"); __builder.AddContent(12, "Symbols "); __builder.OpenElement(13, "span"); __builder.AddAttribute(14, "class", "muted"); __builder.AddContent(15, Symbols.Count.ToString("n0")); __builder.CloseElement(); __builder.CloseElement();
-            __builder.AddMarkupContent(16, "\n            ");
-            __builder.OpenElement(17, "span"); __builder.AddAttribute(18, "class", "demopill " + (a.SubscribeMode == SubscribeMode.All ? "real" : null));
-            __builder.AddContent(19, a.SubscribeMode switch { SubscribeMode.All => "all subscribed", SubscribeMode.Manual => $"manual · {S.ManualSymbols.Count} subscribed", _ => "subscriptions off" });
-            __builder.CloseElement();
-            __builder.AddMarkupContent(20, "\n            <span class=\"sp\"></span>");
+            builder.OpenElement(3, "div"); builder.AddAttribute(4, "class", "view-label"); builder.AddContent(5, a.Name.ToUpperInvariant()); builder.AddMarkupContent(6, " · SYMBOLS · SECURITY LIST"); builder.CloseElement();
+            builder.AddMarkupContent(7, "\n        ");
+            builder.OpenElement(8, "div"); builder.AddAttribute(9, "class", "view-head-row");
+            builder.OpenElement(10, "h1"); builder.AddAttribute(11, "class", "view-title"); builder.AddContent(12, "Symbols "); builder.OpenElement(13, "span"); builder.AddAttribute(14, "class", "muted"); builder.AddContent(15, Symbols.Count.ToString("n0")); builder.CloseElement(); builder.CloseElement();
+            builder.AddMarkupContent(16, "\n            ");
+            builder.OpenElement(17, "span"); builder.AddAttribute(18, "class", "demopill " + (a.SubscribeMode == SubscribeMode.All ? "real" : null));
+            builder.AddContent(19, a.SubscribeMode switch { SubscribeMode.All => "all subscribed", SubscribeMode.Manual => $"manual · {S.ManualSymbols.Count} subscribed", _ => "subscriptions off" });
+            builder.CloseElement();
+            builder.AddMarkupContent(20, "\n            <span class=\"sp\"></span>");
             if (a.SubscribeMode == SubscribeMode.Manual)
             {
-                __builder.OpenElement(21, "button"); __builder.AddAttribute(22, "class", "ca-btn ca-start"); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(23, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, SubscribeFiltered)); __builder.AddContent(24, "Subscribe filtered"); __builder.CloseElement();
-                __builder.AddMarkupContent(25, "\n                ");
-                __builder.OpenElement(26, "button"); __builder.AddAttribute(27, "class", "ca-btn ca-del"); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(28, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, UnsubscribeAll)); __builder.AddContent(29, "Unsubscribe all"); __builder.CloseElement();
+                builder.OpenElement(21, "button"); builder.AddAttribute(22, "class", "ca-btn ca-start"); builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(23, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, SubscribeFiltered)); builder.AddContent(24, "Subscribe filtered"); builder.CloseElement();
+                builder.AddMarkupContent(25, "\n                ");
+                builder.OpenElement(26, "button"); builder.AddAttribute(27, "class", "ca-btn ca-del"); builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(28, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, UnsubscribeAll)); builder.AddContent(29, "Unsubscribe all"); builder.CloseElement();
             }
-            __builder.CloseElement();
-            __builder.AddMarkupContent(30, "\n        ");
-            __builder.OpenElement(31, "div"); __builder.AddAttribute(32, "class", "sy-toolbar");
-            __builder.OpenElement(33, "div"); __builder.AddAttribute(34, "class", "sy-search"); __builder.AddContent(35, Icons.Search(13));
-            __builder.OpenElement(36, "input"); __builder.AddAttribute(37, "placeholder", "Filter symbols…"); __builder.AddAttribute(38, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(_filter)); __builder.AddAttribute<Microsoft.AspNetCore.Components.ChangeEventArgs>(39, "oninput", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<string>(this, __value => _filter = __value, _filter)); __builder.SetUpdatesAttributeName("value"); __builder.CloseElement(); __builder.CloseElement();
-            __builder.AddMarkupContent(40, "\n            ");
-            __builder.OpenElement(41, "div"); __builder.AddAttribute(42, "class", "sy-viewtog");
-            __builder.OpenElement(43, "button"); __builder.AddAttribute(44, "class", _tree ? "on" : null); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(45, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (Action)(() => _tree = true))); __builder.AddContent(46, "Tree"); __builder.CloseElement();
-            __builder.AddMarkupContent(47, "\n                ");
-            __builder.OpenElement(48, "button"); __builder.AddAttribute(49, "class", !_tree ? "on" : null); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(50, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (Action)(() => _tree = false))); __builder.AddContent(51, "Flat"); __builder.CloseElement(); __builder.CloseElement();
-            __builder.AddMarkupContent(52, "\n            ");
-            __builder.OpenElement(53, "span"); __builder.AddAttribute(54, "class", "sy-fcount"); __builder.AddAttribute(55, "style", "margin-left:auto"); __builder.AddContent(56, S.CatalogSynced ? "synced live on logon" : "from SQLite cache (offline)"); __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.AddMarkupContent(57, "\n        ");
-            __builder.OpenElement(58, "div"); __builder.AddAttribute(59, "class", "sy-table");
-            __builder.AddMarkupContent(60, "<div class=\"sy-h\"><span class=\"c-sym\">symbol</span><span class=\"c-id\">sec id</span><span class=\"c-desc\">folder</span><span class=\"c-dig\">digits</span><span class=\"c-sub\">subscribed</span></div>\n            ");
-            __builder.OpenElement(61, "div"); __builder.AddAttribute(62, "class", "sy-tbody");
+            builder.CloseElement();
+            builder.AddMarkupContent(30, "\n        ");
+            builder.OpenElement(31, "div"); builder.AddAttribute(32, "class", "sy-toolbar");
+            builder.OpenElement(33, "div"); builder.AddAttribute(34, "class", "sy-search"); builder.AddContent(35, Icons.Search(13));
+            builder.OpenElement(36, "input"); builder.AddAttribute(37, "placeholder", "Filter symbols…"); builder.AddAttribute(38, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(_filter)); builder.AddAttribute<Microsoft.AspNetCore.Components.ChangeEventArgs>(39, "oninput", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<string>(this, value => _filter = value, _filter)); builder.SetUpdatesAttributeName("value"); builder.CloseElement(); builder.CloseElement();
+            builder.AddMarkupContent(40, "\n            ");
+            builder.OpenElement(41, "div"); builder.AddAttribute(42, "class", "sy-viewtog");
+            builder.OpenElement(43, "button"); builder.AddAttribute(44, "class", _tree ? "on" : null); builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(45, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (Action)(() => _tree = true))); builder.AddContent(46, "Tree"); builder.CloseElement();
+            builder.AddMarkupContent(47, "\n                ");
+            builder.OpenElement(48, "button"); builder.AddAttribute(49, "class", !_tree ? "on" : null); builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(50, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (Action)(() => _tree = false))); builder.AddContent(51, "Flat"); builder.CloseElement(); builder.CloseElement();
+            builder.AddMarkupContent(52, "\n            ");
+            builder.OpenElement(53, "span"); builder.AddAttribute(54, "class", "sy-fcount"); builder.AddAttribute(55, "style", "margin-left:auto"); builder.AddContent(56, S.CatalogSynced ? "synced live on logon" : "from SQLite cache (offline)"); builder.CloseElement();
+            builder.CloseElement();
+            builder.AddMarkupContent(57, "\n        ");
+            builder.OpenElement(58, "div"); builder.AddAttribute(59, "class", "sy-table");
+            builder.AddMarkupContent(60, "<div class=\"sy-h\"><span class=\"c-sym\">symbol</span><span class=\"c-id\">sec id</span><span class=\"c-desc\">folder</span><span class=\"c-dig\">digits</span><span class=\"c-sub\">subscribed</span></div>\n            ");
+            builder.OpenElement(61, "div"); builder.AddAttribute(62, "class", "sy-tbody");
             if (_tree)
             {
                 foreach (var folder in Folders)
@@ -114,67 +114,67 @@ public class SymbolsView : ComponentBase, IDisposable
                     // This evaluates IsSub for every symbol in the folder, even when the folder is
                     // collapsed, so the pill shows an accurate "n / total" count.
                     var subCount = folder.Count(x => IsSub(x));
-                    __builder.OpenElement(63, "div"); __builder.AddAttribute(64, "class", "sy-r sy-folder"); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(65, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (Action)(() => ToggleFolder(folder.Key)))); __builder.OpenElement(66, "span"); __builder.AddAttribute(67, "class", "sy-fchev"); __builder.AddContent(68, open ? "▾" : "▸"); __builder.CloseElement();
-                    __builder.AddMarkupContent(69, "\n                            ");
-                    __builder.OpenElement(70, "span"); __builder.AddAttribute(71, "class", "sy-fico"); __builder.AddContent(72, Icons.Folder(14)); __builder.CloseElement();
-                    __builder.AddMarkupContent(73, "\n                            ");
-                    __builder.OpenElement(74, "span"); __builder.AddAttribute(75, "class", "sy-fname"); __builder.AddContent(76, folder.Key); __builder.CloseElement();
-                    __builder.AddMarkupContent(77, "\n                            ");
-                    __builder.OpenElement(78, "span"); __builder.AddAttribute(79, "class", "sy-fcount"); __builder.AddContent(80, folder.Count().ToString("n0")); __builder.CloseElement();
-                    __builder.AddMarkupContent(81, "\n                            ");
+                    builder.OpenElement(63, "div"); builder.AddAttribute(64, "class", "sy-r sy-folder"); builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(65, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (Action)(() => ToggleFolder(folder.Key)))); builder.OpenElement(66, "span"); builder.AddAttribute(67, "class", "sy-fchev"); builder.AddContent(68, open ? "▾" : "▸"); builder.CloseElement();
+                    builder.AddMarkupContent(69, "\n                            ");
+                    builder.OpenElement(70, "span"); builder.AddAttribute(71, "class", "sy-fico"); builder.AddContent(72, Icons.Folder(14)); builder.CloseElement();
+                    builder.AddMarkupContent(73, "\n                            ");
+                    builder.OpenElement(74, "span"); builder.AddAttribute(75, "class", "sy-fname"); builder.AddContent(76, folder.Key); builder.CloseElement();
+                    builder.AddMarkupContent(77, "\n                            ");
+                    builder.OpenElement(78, "span"); builder.AddAttribute(79, "class", "sy-fcount"); builder.AddContent(80, folder.Count().ToString("n0")); builder.CloseElement();
+                    builder.AddMarkupContent(81, "\n                            ");
                     // Stopping propagation keeps a click on the folder pill from also toggling the
                     // folder open or closed through the row's own handler.
-                    __builder.OpenElement(82, "span"); __builder.AddAttribute(83, "style", "margin-left:auto"); __builder.OpenElement(84, "span"); __builder.AddAttribute(85, "class", "sub-pill " + (subCount > 0 ? "on" : "off") + " " + (a.SubscribeMode != SubscribeMode.Manual ? "dis" : null)); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(86, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ToggleFolderSub(folder))); Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 87, "onclick", true); __builder.AddContent(88, subCount); __builder.AddContent(89, " / "); __builder.AddContent(90, folder.Count()); __builder.CloseElement(); __builder.CloseElement();
-                    __builder.CloseElement();
+                    builder.OpenElement(82, "span"); builder.AddAttribute(83, "style", "margin-left:auto"); builder.OpenElement(84, "span"); builder.AddAttribute(85, "class", "sub-pill " + (subCount > 0 ? "on" : "off") + " " + (a.SubscribeMode != SubscribeMode.Manual ? "dis" : null)); builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(86, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ToggleFolderSub(folder))); Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(builder, 87, "onclick", true); builder.AddContent(88, subCount); builder.AddContent(89, " / "); builder.AddContent(90, folder.Count()); builder.CloseElement(); builder.CloseElement();
+                    builder.CloseElement();
                     // At most 400 rows per open folder and 500 in flat view are drawn, which
                     // bounds render cost for large security lists. Symbols beyond those limits are
                     // not shown until the filter narrows the list.
                     if (open)
                         foreach (var s in folder.Take(400))
-                            __builder.AddContent(91, SymbolRow(s, 30));
+                            builder.AddContent(91, SymbolRow(s, 30));
                 }
             }
             else
             {
                 foreach (var s in Filtered.Take(500))
-                    __builder.AddContent(92, SymbolRow(s, 14));
+                    builder.AddContent(92, SymbolRow(s, 14));
             }
             // This tests the unfiltered set, so the hint appears only when no catalog or cache
             // exists at all, not when the filter simply matches nothing.
             if (Symbols.Count == 0)
-                __builder.AddMarkupContent(93, "<div class=\"sy-r\" style=\"justify-content:center;color:var(--tx-faint2)\">no security list yet — connect the account</div>");
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.AddMarkupContent(94, "\n        ");
-            __builder.OpenElement(95, "div"); __builder.AddAttribute(96, "class", "sy-note");
-            __builder.AddMarkupContent(97, "\n            security list synced on every logon (SecurityListRequest x → SecurityList y) · cached in SQLite for offline browsing\n            ");
-            __builder.AddContent(98, a.SubscribeMode == SubscribeMode.Manual ? " · click a pill to toggle; folder pills toggle the whole folder" : a.SubscribeMode == SubscribeMode.All ? " · ALL mode — every symbol is subscribed; switch the account to Manual to pick" : "");
-            __builder.CloseElement();
+                builder.AddMarkupContent(93, "<div class=\"sy-r\" style=\"justify-content:center;color:var(--tx-faint2)\">no security list yet — connect the account</div>");
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.AddMarkupContent(94, "\n        ");
+            builder.OpenElement(95, "div"); builder.AddAttribute(96, "class", "sy-note");
+            builder.AddMarkupContent(97, "\n            security list synced on every logon (SecurityListRequest x → SecurityList y) · cached in SQLite for offline browsing\n            ");
+            builder.AddContent(98, a.SubscribeMode == SubscribeMode.Manual ? " · click a pill to toggle; folder pills toggle the whole folder" : a.SubscribeMode == SubscribeMode.All ? " · ALL mode — every symbol is subscribed; switch the account to Manual to pick" : "");
+            builder.CloseElement();
         }
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 
     /// <summary>
     /// The pad is the left indent in pixels: 30 for rows nested under a folder, 14 in flat view.
     /// </summary>
-    private RenderFragment SymbolRow(SymbolInfo s, int pad) => __builder =>
+    private RenderFragment SymbolRow(SymbolInfo s, int pad) => builder =>
     {
         var sub = IsSub(s);
         var manual = S?.Account.SubscribeMode == SubscribeMode.Manual;
-        __builder.OpenElement(99, "div"); __builder.AddAttribute(100, "class", "sy-r"); __builder.AddAttribute(101, "style", $"padding-left:{pad}px");
-        __builder.OpenElement(102, "span"); __builder.AddAttribute(103, "class", "c-sym"); __builder.OpenElement(104, "span"); __builder.AddAttribute(105, "class", "sy-ic"); __builder.AddContent(106, Icons.Dollar(13)); __builder.CloseElement(); __builder.OpenElement(107, "span"); __builder.AddAttribute(108, "class", "sy-name"); __builder.AddContent(109, s.Name); __builder.CloseElement(); __builder.CloseElement();
-        __builder.AddMarkupContent(110, "\n            ");
-        __builder.OpenElement(111, "span"); __builder.AddAttribute(112, "class", "c-id"); __builder.AddContent(113, s.WireId); __builder.CloseElement();
-        __builder.AddMarkupContent(114, "\n            ");
-        __builder.OpenElement(115, "span"); __builder.AddAttribute(116, "class", "c-desc"); __builder.AddContent(117, s.Folder); __builder.CloseElement();
-        __builder.AddMarkupContent(118, "\n            ");
-        __builder.OpenElement(119, "span"); __builder.AddAttribute(120, "class", "c-dig"); __builder.AddContent(121, s.Digits); __builder.CloseElement();
-        __builder.AddMarkupContent(122, "\n            ");
-        __builder.OpenElement(123, "span"); __builder.AddAttribute(124, "class", "c-sub");
+        builder.OpenElement(99, "div"); builder.AddAttribute(100, "class", "sy-r"); builder.AddAttribute(101, "style", $"padding-left:{pad}px");
+        builder.OpenElement(102, "span"); builder.AddAttribute(103, "class", "c-sym"); builder.OpenElement(104, "span"); builder.AddAttribute(105, "class", "sy-ic"); builder.AddContent(106, Icons.Dollar(13)); builder.CloseElement(); builder.OpenElement(107, "span"); builder.AddAttribute(108, "class", "sy-name"); builder.AddContent(109, s.Name); builder.CloseElement(); builder.CloseElement();
+        builder.AddMarkupContent(110, "\n            ");
+        builder.OpenElement(111, "span"); builder.AddAttribute(112, "class", "c-id"); builder.AddContent(113, s.WireId); builder.CloseElement();
+        builder.AddMarkupContent(114, "\n            ");
+        builder.OpenElement(115, "span"); builder.AddAttribute(116, "class", "c-desc"); builder.AddContent(117, s.Folder); builder.CloseElement();
+        builder.AddMarkupContent(118, "\n            ");
+        builder.OpenElement(119, "span"); builder.AddAttribute(120, "class", "c-dig"); builder.AddContent(121, s.Digits); builder.CloseElement();
+        builder.AddMarkupContent(122, "\n            ");
+        builder.OpenElement(123, "span"); builder.AddAttribute(124, "class", "c-sub");
         // The click handler is attached in every mode, and the "dis" class only changes the pill's
         // look; ToggleSub itself ignores clicks unless the account is in Manual mode.
-        __builder.OpenElement(125, "span"); __builder.AddAttribute(126, "class", $"sub-pill {(sub ? "on" : "off")} {(manual ? null : "dis")}"); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(127, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ToggleSub(s))); __builder.AddContent(128, sub ? "● SUB" : "— OFF"); __builder.CloseElement(); __builder.CloseElement();
-        __builder.CloseElement();
+        builder.OpenElement(125, "span"); builder.AddAttribute(126, "class", $"sub-pill {(sub ? "on" : "off")} {(manual ? null : "dis")}"); builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(127, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ToggleSub(s))); builder.AddContent(128, sub ? "● SUB" : "— OFF"); builder.CloseElement(); builder.CloseElement();
+        builder.CloseElement();
     };
 
     /// <summary>
