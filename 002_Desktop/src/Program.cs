@@ -1,4 +1,4 @@
-using System;
+using System.Globalization;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Photino.Blazor;
@@ -13,15 +13,15 @@ internal class Program
     {
         // Invariant culture on every thread keeps number and date formatting stable, so prices
         // never gain a locale decimal comma.
-        System.Globalization.CultureInfo.DefaultThreadCurrentCulture    = System.Globalization.CultureInfo.InvariantCulture;
-        System.Globalization.CultureInfo.DefaultThreadCurrentUICulture  = System.Globalization.CultureInfo.InvariantCulture;
+        CultureInfo.DefaultThreadCurrentCulture    = CultureInfo.InvariantCulture;
+        CultureInfo.DefaultThreadCurrentUICulture  = CultureInfo.InvariantCulture;
         // Unhandled exceptions are written to the crash log under the application data folder.
         CrashLogger.Install();
         var builder = PhotinoBlazorAppBuilder.CreateDefault(args);
 
         // Quiet framework logging — silences the TLS / framing exception stream
         // that comes from post-Logout sockets (normal broker behaviour).
-        builder.Services.AddLogging(b => b.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Warning));
+        builder.Services.AddLogging(b => b.SetMinimumLevel(LogLevel.Warning));
 
         // A null OBVETO_DB value is passed straight to ConfigDb, which then decides the location
         // itself.
