@@ -22,9 +22,9 @@ public class Shell : ComponentBase, IDisposable
     /// <summary>
     /// Not cached: each read calls Db.GetWatchlists().
     /// </summary>
-    private List<MineTia.Core.Watchlist> Watchlists => Db.GetWatchlists();
+    private List<Watchlist> Watchlists => Db.GetWatchlists();
     private bool _wlRootOpen = true;
-    private MineTia.Core.FixAccount? _modalAccount;   // non-null opens AccountModal
+    private FixAccount? _modalAccount;   // non-null opens AccountModal
     /// <summary>
     /// Counts only LoggedOn sessions; connecting or logging-on sessions are excluded.
     /// </summary>
@@ -35,7 +35,7 @@ public class Shell : ComponentBase, IDisposable
     /// Only accounts that have a session in the manager are checked, so a disabled account without
     /// a session gets no banner.
     /// </summary>
-    private IEnumerable<MineTia.Core.FixAccount> DisabledAccounts() =>
+    private IEnumerable<FixAccount> DisabledAccounts() =>
         Mgr.Sessions.Select(s => s.Account).Where(a => Risk.IsDisabled(a.Id));
 
     /// <summary>
@@ -254,7 +254,7 @@ public class Shell : ComponentBase, IDisposable
             case "overview":
                 builder.OpenComponent<OverviewView>(351);
                 builder.AddComponentParameter(352, "OnAdd", EventCallback.Factory.Create(this, () => OpenAccountModal(null)));
-                builder.AddComponentParameter(353, "OnEdit", EventCallback.Factory.Create<MineTia.Core.FixAccount>(this, a => OpenAccountModal(a)));
+                builder.AddComponentParameter(353, "OnEdit", EventCallback.Factory.Create<FixAccount>(this, a => OpenAccountModal(a)));
                 builder.CloseComponent();
                 break;
             case "settings":
@@ -280,7 +280,7 @@ public class Shell : ComponentBase, IDisposable
             case "acct-overview":
                 builder.OpenComponent<SessionOverviewView>(359);
                 builder.AddComponentParameter(360, "AccountId", id);
-                builder.AddComponentParameter(361, "OnEdit", EventCallback.Factory.Create<MineTia.Core.FixAccount>(this, a => OpenAccountModal(a)));
+                builder.AddComponentParameter(361, "OnEdit", EventCallback.Factory.Create<FixAccount>(this, a => OpenAccountModal(a)));
                 builder.CloseComponent();
                 break;
             case "acct-symbols":
@@ -584,11 +584,11 @@ public class Shell : ComponentBase, IDisposable
     private string Sel(string key) => St.ActiveTabKey == key ? "sel" : "";
 
     /// <summary>Open the FIX account editor modal on a copy of the account; acc==null adds a new account.</summary>
-    private void OpenAccountModal(MineTia.Core.FixAccount? acc)
+    private void OpenAccountModal(FixAccount? acc)
     {
         _modalAccount = acc is null
-        ? new MineTia.Core.FixAccount { Name = "", Host = "127.0.0.1", Port = 5441 }
-        : new MineTia.Core.FixAccount
+        ? new FixAccount { Name = "", Host = "127.0.0.1", Port = 5441 }
+        : new FixAccount
         {
             Id = acc.Id, Name = acc.Name, Host = acc.Host, Port = acc.Port, UseTls = acc.UseTls,
             SenderCompId = acc.SenderCompId, TargetCompId = acc.TargetCompId,
