@@ -18,7 +18,7 @@ public sealed class ConfigDb : IDisposable
     /// Serialises every use of the shared connection by this instance, reads as well as writes,
     /// since one connection is not safe across threads and a read during an open transaction fails.
     /// </summary>
-    private readonly object _write = new();
+    private readonly object _gate = new();
 
     public string DbPath { get; }
     public const int FixLogCap = 1000;
@@ -37,7 +37,7 @@ public sealed class ConfigDb : IDisposable
         _db = new SqliteConnection("Data Source=" + DbPath);
         _db.Open();
         // WAL mode lets other connections read while a write is in progress; this instance's own
-        // reads and writes all take _write.
+        // reads and writes all take _gate.
         Exec("PRAGMA journal_mode=WAL");
         // The key file sits beside the database, so moving the DB without it leaves every stored
         // password unreadable. Decrypt then returns empty strings instead of throwing.
@@ -173,7 +173,7 @@ public sealed class ConfigDb : IDisposable
 
     public long SaveAlertRule(AlertRule a)
     {
-        lock (_write)
+        lock (_gate)
         {
             using var cmd = _db.CreateCommand();
             if (a.Id == 0)
@@ -212,7 +212,7 @@ public sealed class ConfigDb : IDisposable
 
     public List<AlertRule> LoadAlertRules()
     {
-        lock (_write)
+        lock (_gate)
         {
             var list = new List<AlertRule>();
             using var cmd = _db.CreateCommand();
@@ -234,12 +234,12 @@ public sealed class ConfigDb : IDisposable
     /// <summary>
     /// id is a long, so interpolating it into the SQL can only produce a number.
     /// </summary>
-    public void DeleteAlertRule(long id) { lock (_write) Exec($"DELETE FROM alerts WHERE id={id}"); }
+    public void DeleteAlertRule(long id) { lock (_gate) Exec($"DELETE FROM alerts WHERE id={id}"); }
 
     /// <summary>Append a fired-alert event and trim to the newest <paramref name="cap"/>.</summary>
     public long AppendAlertEvent(AlertEvent e, int cap = 200)
     {
-        lock (_write)
+        lock (_gate)
         {
             using var cmd = _db.CreateCommand();
             cmd.CommandText = """
@@ -265,7 +265,7 @@ public sealed class ConfigDb : IDisposable
 
     public List<AlertEvent> LoadAlertEvents(int limit = 200)
     {
-        lock (_write)
+        lock (_gate)
         {
             var list = new List<AlertEvent>();
             using var cmd = _db.CreateCommand();
@@ -285,12 +285,12 @@ public sealed class ConfigDb : IDisposable
         }
     }
 
-    public void MarkAlertEventsRead() { lock (_write) Exec("UPDATE alert_events SET read=1 WHERE read=0"); }
-    public void ClearAlertEvents() { lock (_write) Exec("DELETE FROM alert_events"); }
+    public void MarkAlertEventsRead() { lock (_gate) Exec("UPDATE alert_events SET read=1 WHERE read=0"); }
+    public void ClearAlertEvents() { lock (_gate) Exec("DELETE FROM alert_events"); }
 
     public long SaveBracket(Bracket b)
     {
-        lock (_write)
+        lock (_gate)
         {
             using var cmd = _db.CreateCommand();
             if (b.Id == 0)
@@ -336,7 +336,7 @@ public sealed class ConfigDb : IDisposable
     /// <summary>All brackets, newest first.</summary>
     public List<Bracket> LoadBrackets()
     {
-        lock (_write)
+        lock (_gate)
         {
             var list = new List<Bracket>();
             using var cmd = _db.CreateCommand();
@@ -364,7 +364,7 @@ public sealed class ConfigDb : IDisposable
         }
     }
 
-    public void DeleteBracket(long id) { lock (_write) Exec($"DELETE FROM brackets WHERE id={id}"); }
+    public void DeleteBracket(long id) { lock (_gate) Exec($"DELETE FROM brackets WHERE id={id}"); }
 
     /// <summary>True if <paramref name="table"/> already has a column named <paramref name="column"/>.
     /// Unlike <see cref="AddColumn"/> this doesn't ALTER TABLE, it only inspects the schema (used
@@ -396,7 +396,7 @@ public sealed class ConfigDb : IDisposable
 
     public List<FixAccount> GetAccounts()
     {
-        lock (_write)
+        lock (_gate)
         {
             var list = new List<FixAccount>();
             using var cmd = _db.CreateCommand();
@@ -429,7 +429,7 @@ public sealed class ConfigDb : IDisposable
 
     public long SaveAccount(FixAccount a)
     {
-        lock (_write)
+        lock (_gate)
         {
             using var cmd = _db.CreateCommand();
             if (a.Id == 0)
@@ -489,7 +489,7 @@ public sealed class ConfigDb : IDisposable
 
     public void DeleteAccount(long id)
     {
-        lock (_write)
+        lock (_gate)
         {
             // Related rows in the other tables are declared ON DELETE CASCADE, and SQLite applies
             // that only when foreign_keys is turned on. fix_log has no foreign key, so its rows
@@ -501,7 +501,7 @@ public sealed class ConfigDb : IDisposable
 
     public List<string> GetAccountSymbols(long accountId)
     {
-        lock (_write)
+        lock (_gate)
         {
             var list = new List<string>();
             using var cmd = _db.CreateCommand();
@@ -515,7 +515,7 @@ public sealed class ConfigDb : IDisposable
 
     public void SetAccountSymbol(long accountId, string symbol, bool on)
     {
-        lock (_write)
+        lock (_gate)
         {
             using var cmd = _db.CreateCommand();
             cmd.CommandText = on
@@ -530,7 +530,7 @@ public sealed class ConfigDb : IDisposable
 
     public void CacheSymbols(long accountId, IReadOnlyCollection<SymbolInfo> symbols)
     {
-        lock (_write)
+        lock (_gate)
         {
             // Delete and re-insert run in one transaction, so readers never see a half-replaced
             // catalog. An empty collection clears this account's cache.
@@ -566,7 +566,7 @@ public sealed class ConfigDb : IDisposable
 
     public List<SymbolInfo> GetCachedSymbols(long accountId)
     {
-        lock (_write)
+        lock (_gate)
         {
             var list = new List<SymbolInfo>();
             using var cmd = _db.CreateCommand();
@@ -582,7 +582,7 @@ public sealed class ConfigDb : IDisposable
 
     public List<Watchlist> GetWatchlists()
     {
-        lock (_write)
+        lock (_gate)
         {
             var lists = new Dictionary<long, Watchlist>();
             using var cmd = _db.CreateCommand();
@@ -605,7 +605,7 @@ public sealed class ConfigDb : IDisposable
 
     public long SaveWatchlist(Watchlist wl)
     {
-        lock (_write)
+        lock (_gate)
         {
             using var cmd = _db.CreateCommand();
             if (wl.Id == 0)
@@ -626,14 +626,14 @@ public sealed class ConfigDb : IDisposable
         }
     }
 
-    public void DeleteWatchlist(long id) { lock (_write) Exec($"DELETE FROM watchlists WHERE id={id}"); }
+    public void DeleteWatchlist(long id) { lock (_gate) Exec($"DELETE FROM watchlists WHERE id={id}"); }
 
     /// <summary>Add/remove a symbol from a watchlist on one account's exchange. <paramref name="accountId"/>
     /// identifies which account's quotes/symbols this entry belongs to, so two accounts bound to the
     /// same watchlist each get their own independent list (and lot size).</summary>
     public void SetWatchlistSymbol(long watchlistId, long accountId, string symbol, bool on, int sortOrder = 0)
     {
-        lock (_write)
+        lock (_gate)
         {
             using var cmd = _db.CreateCommand();
             cmd.CommandText = on
@@ -649,7 +649,7 @@ public sealed class ConfigDb : IDisposable
 
     public void SetWatchlistLots(long watchlistId, long accountId, string symbol, double lots)
     {
-        lock (_write)
+        lock (_gate)
         {
             using var cmd = _db.CreateCommand();
             // This only updates an existing entry; if the symbol is not on this watchlist for this
@@ -668,7 +668,7 @@ public sealed class ConfigDb : IDisposable
     /// <summary>Every analysis watchlist with its series, in sort order.</summary>
     public List<AnalysisWatchlist> GetAnalysisWatchlists()
     {
-        lock (_write)
+        lock (_gate)
         {
             var lists = new Dictionary<long, AnalysisWatchlist>();
             using var cmd = _db.CreateCommand();
@@ -689,7 +689,7 @@ public sealed class ConfigDb : IDisposable
     /// <summary>Inserts or updates the watchlist and replaces its series.</summary>
     public long SaveAnalysisWatchlist(AnalysisWatchlist wl)
     {
-        lock (_write)
+        lock (_gate)
         {
             using var tx = _db.BeginTransaction();
             using var cmd = _db.CreateCommand();
@@ -726,7 +726,7 @@ public sealed class ConfigDb : IDisposable
 
     public void DeleteAnalysisWatchlist(long id)
     {
-        lock (_write)
+        lock (_gate)
         {
             using var cmd = _db.CreateCommand();
             cmd.CommandText = "DELETE FROM analysis_series WHERE watchlist_id=$id; DELETE FROM analysis_watchlists WHERE id=$id";
@@ -755,7 +755,7 @@ public sealed class ConfigDb : IDisposable
     /// names fewer leaves the others unused.</summary>
     private void WriteOrder(OrderRecord o, string sql)
     {
-        lock (_write)
+        lock (_gate)
         {
             using var cmd = _db.CreateCommand();
             cmd.CommandText = sql;
@@ -787,7 +787,7 @@ public sealed class ConfigDb : IDisposable
 
     public List<OrderRecord> LoadJournal(int limit = 500)
     {
-        lock (_write)
+        lock (_gate)
         {
             var list = new List<OrderRecord>();
             using var cmd = _db.CreateCommand();
@@ -823,7 +823,7 @@ public sealed class ConfigDb : IDisposable
     /// <see cref="FixLogCap"/> rows per account+leg (purged incrementally on insert, not every time).</summary>
     public void AppendLog(long accountId, string leg, FixLogEntry e)
     {
-        lock (_write)
+        lock (_gate)
         {
             using var cmd = _db.CreateCommand();
             cmd.CommandText = """
@@ -857,7 +857,7 @@ public sealed class ConfigDb : IDisposable
     /// <summary>The newest <paramref name="limit"/> messages for one account+leg, oldest-first.</summary>
     public List<FixLogEntry> LoadLog(long accountId, string leg, int limit = 1000)
     {
-        lock (_write)
+        lock (_gate)
         {
             var list = new List<FixLogEntry>();
             using var cmd = _db.CreateCommand();
@@ -881,7 +881,7 @@ public sealed class ConfigDb : IDisposable
     /// <summary>The newest <paramref name="limit"/> messages of a given MsgType across all accounts/legs, oldest-first.</summary>
     public List<(long AccountId, string Leg, FixLogEntry Entry)> LoadLogByType(string msgType, int limit = 1000)
     {
-        lock (_write)
+        lock (_gate)
         {
             var list = new List<(long, string, FixLogEntry)>();
             using var cmd = _db.CreateCommand();
@@ -905,7 +905,7 @@ public sealed class ConfigDb : IDisposable
 
     public string? GetUiState(string key)
     {
-        lock (_write)
+        lock (_gate)
         {
             using var cmd = _db.CreateCommand();
             cmd.CommandText = "SELECT value_json FROM ui_state WHERE key=$k";
@@ -917,7 +917,7 @@ public sealed class ConfigDb : IDisposable
 
     public void SetUiState(string key, string json)
     {
-        lock (_write)
+        lock (_gate)
         {
             using var cmd = _db.CreateCommand();
             cmd.CommandText = "INSERT INTO ui_state (key,value_json) VALUES ($k,$v) ON CONFLICT(key) DO UPDATE SET value_json=$v";
@@ -930,7 +930,7 @@ public sealed class ConfigDb : IDisposable
     /// <summary>Generic app settings (string-valued); null when the key is unset.</summary>
     public string? GetSetting(string key)
     {
-        lock (_write)
+        lock (_gate)
         {
             using var cmd = _db.CreateCommand();
             cmd.CommandText = "SELECT value FROM app_settings WHERE key=$k";
@@ -941,7 +941,7 @@ public sealed class ConfigDb : IDisposable
 
     public void SetSetting(string key, string value)
     {
-        lock (_write)
+        lock (_gate)
         {
             using var cmd = _db.CreateCommand();
             cmd.CommandText = "INSERT INTO app_settings (key,value) VALUES ($k,$v) ON CONFLICT(key) DO UPDATE SET value=$v";
