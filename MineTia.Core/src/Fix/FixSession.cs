@@ -283,14 +283,14 @@ public sealed class FixSession : IAsyncDisposable
             // Per-connection state is cleared on every exit path, including errors and
             // cancellation.
             LoggedOnUtc = null;
-            CatalogSyncedReset();
+            ResetConnectionState();
             try { _client?.Close(); } catch { }
             _client = null; _stream = null;
         }
         return loggedOn;
     }
 
-    void CatalogSyncedReset()
+    void ResetConnectionState()
     {
         CatalogSynced = false;
         // Subscriptions and incremental books belong to one connection. After a reconnect,
